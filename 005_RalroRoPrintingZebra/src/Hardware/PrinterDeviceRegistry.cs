@@ -1,0 +1,29 @@
+using System.Text.Json.Serialization;
+
+namespace RalroRo.Printing.Zebra.Hardware;
+
+/// <summary>
+/// Values start at 1, so default 0 names no slot.
+/// </summary>
+public enum PrinterDeviceSlot
+{
+    Printer1 = 1,
+    Printer2 = 2
+}
+
+public enum PrinterDevicePurpose
+{
+    ProductLabels = 1,
+    BoxLabels = 2
+}
+
+/// <summary>
+/// NotVerified is 0, the value any unset field defaults to.
+/// </summary>
+public enum PrinterOriginCalibrationState
+{
+    NotVerified = 0,
+    TestPending = 1,
+    VerifiedLocked = 2,
+    ReverificationRequired = 3
+}
