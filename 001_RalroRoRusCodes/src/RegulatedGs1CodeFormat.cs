@@ -227,9 +227,9 @@ public static class RegulatedGs1CodeFormat
         }
 
         // The year is always read as 20YY, so "991231" gives 2099-12-31.
-        var year = 2000 + int.Parse(value.AsSpan(0, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        var month = int.Parse(value.AsSpan(2, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        var day = int.Parse(value.AsSpan(4, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
+        var year = 2000 + int.Parse(value.Substring(0, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
+        var month = int.Parse(value.Substring(2, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
+        var day = int.Parse(value.Substring(4, 2), NumberStyles.Integer, CultureInfo.InvariantCulture);
         if (month is < 1 or > 12)
         {
             return false;

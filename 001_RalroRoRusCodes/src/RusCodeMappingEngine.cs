@@ -44,7 +44,7 @@ public static class RusCodeMappingEngine
         IProgress<RusCodeReadProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        await using var copy = new MemoryStream();
+        using var copy = new MemoryStream();
         var buffer = new byte[64 * 1024];
         long bytesRead = 0;
         progress?.Report(new RusCodeReadProgress(0, "Dosya aktarımı başlatıldı.", 0, expectedLength));
