@@ -140,14 +140,14 @@ public sealed partial class MainForm : Form
         {
             var ctx = new RalroRo.Ai.Desktop.RalroRoAiDesktopContext
             {
-                ApiBaseUrl = "https://ai-gateway.example",
+                ApiBaseUrl = Environment.GetEnvironmentVariable("JT_AI_GATEWAY_URL") is { Length: > 0 } gatewayUrl ? gatewayUrl : "https://ai-gateway.example",
                 Surface = RalroRo.Mes.Contracts.RalroRoAiSurface.Etiketleme,
                 Workspace = "RALRORO_ETIKETLEME",
                 TrackId = string.Empty,
                 WindowTitle = "RalroRo AI — Etiketleme",
                 ClientName = "RalroRo Etiketleme AI",
+                AppVersion = typeof(MainForm).Assembly.GetName().Version?.ToString(3) ?? "5.8.299",
             };
-            ctx.AppVersion = typeof(MainForm).Assembly.GetName().Version?.ToString(3) ?? "5.8.299";
             // The using declaration disposes the dialog when this method returns. Because
             // ShowDialog blocks, that happens after the user closes the window.
             using var f = new RalroRo.Ai.Desktop.RalroRoAiWinFormsForm(ctx);
