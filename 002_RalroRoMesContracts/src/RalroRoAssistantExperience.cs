@@ -74,7 +74,7 @@ public sealed class RalroRoAssistantAppearance
     /// </summary>
     public RalroRoAssistantAppearance Normalize()
     {
-        static double Number(double v, double min, double max, double fallback) => double.IsFinite(v) ? Math.Clamp(v, min, max) : fallback;
+        static double Number(double v, double min, double max, double fallback) => !double.IsNaN(v) && !double.IsInfinity(v) ? Math.Clamp(v, min, max) : fallback;
         Revision = RalroRoAssistantExperience.Revision;
         Width = Number(Width, 300, 900, 420); Height = Number(Height, 360, 1000, 640); FontSize = Number(FontSize, 12, 24, 14);
         BubbleDiameter = Number(BubbleDiameter, 40, 88, 54); EdgeGap = Number(EdgeGap, 8, 40, 16);
