@@ -67,7 +67,12 @@ public enum RalroRoAiSurface
     DesktopLicenseAdmin = 7,
     MobileLicenseAdmin = 8,
     Mes = 9,
-    ServiceConsole = 10
+    ServiceConsole = 10,
+    // Second names used by 003/004 for the same surfaces (no new values).
+    None = Unknown,
+    Etiketleme = Labeling,
+    ParkurUi = ServerTrack,
+    QcProfile = SingleTrack
 }
 
 /// <summary>
