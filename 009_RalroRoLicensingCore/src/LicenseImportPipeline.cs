@@ -432,7 +432,7 @@ public sealed class LicenseImportPipeline<TLicense>
         var backup = path + ".bak";
         try
         {
-            await using (var stream = new FileStream(
+            using (var stream = new FileStream(
                 temp,
                 FileMode.CreateNew,
                 FileAccess.Write,
@@ -474,7 +474,7 @@ public sealed class LicenseImportPipeline<TLicense>
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".rollback.tmp";
         try
         {
-            await using (var stream = new FileStream(
+            using (var stream = new FileStream(
                 temp,
                 FileMode.CreateNew,
                 FileAccess.Write,

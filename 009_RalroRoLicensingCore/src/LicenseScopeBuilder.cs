@@ -17,7 +17,7 @@ public static class LicenseScopeBuilder
 
     public static string NormalizeScope(string? scope)
     {
-        var parts = (scope ?? string.Empty).Split(':', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = (scope ?? string.Empty).Split(':').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
         // Anything other than exactly three non-empty parts is normalised as one token.
         // NormalizeToken strips ':', so the parts run together.
         if (parts.Length != 3)
@@ -57,7 +57,7 @@ public static class LicenseScopeBuilder
 
     public static (string ProductRole, string DeploymentMode, string UsageType) SplitScope(string? scope)
     {
-        var parts = (scope ?? string.Empty).Split(':', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = (scope ?? string.Empty).Split(':').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
         // Extra parts beyond the third are ignored. Fewer than three give three empty strings, not
         // a partial result.
         if (parts.Length < 3)

@@ -260,7 +260,7 @@ public static class MachineFingerprintProvider
         {
             // The key lives in the platform crypto provider as a non-exportable machine key. Only
             // the public blob is exported, and any failure drops the TPM source.
-            CngProvider provider = CngProvider.MicrosoftPlatformCryptoProvider;
+            CngProvider provider = new CngProvider("Microsoft Platform Crypto Provider");
             using CngKey key = CngKey.Exists(TpmKeyName, provider, CngKeyOpenOptions.MachineKey)
                 ? CngKey.Open(TpmKeyName, provider, CngKeyOpenOptions.MachineKey)
                 : CngKey.Create(CngAlgorithm.ECDsaP256, TpmKeyName, new CngKeyCreationParameters

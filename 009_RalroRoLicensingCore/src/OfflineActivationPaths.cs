@@ -46,6 +46,9 @@ public sealed class OfflineActivationPaths
     public string ProductLicenses(string productRole) => Path.Combine(LicensesRoot, Safe(productRole));
     public string ProductState(string productRole) => Path.Combine(StateRoot, Safe(productRole));
     public string ProductLogs(string productRole) => Path.Combine(LogsRoot, Safe(productRole));
+    /// <summary>The installed licence and its state file, as 005 LicenseStorageService names them.</summary>
+    public string LicenseFile(string productRole) => Path.Combine(ProductLicenses(productRole), "license.lic");
+    public string StateFile(string productRole) => Path.Combine(ProductState(productRole), "license-state.json");
     /// <summary>
     /// The mirror is keyed by product code, unlike the other folders, which use the role, so both
     /// go through the same Safe mapping.

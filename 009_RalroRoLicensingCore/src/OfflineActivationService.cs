@@ -285,7 +285,7 @@ public sealed class OfflineActivationService
         Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         var backup = path + ".bak";
-        await using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+        using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
         {
             await JsonSerializer.SerializeAsync(stream, value, JsonOptions, cancellationToken).ConfigureAwait(false);
             await stream.FlushAsync(cancellationToken).ConfigureAwait(false);

@@ -155,7 +155,7 @@ public sealed class LicenseFileStore
         if (!File.Exists(path)) return null;
         try
         {
-            await using FileStream stream = File.OpenRead(path);
+            using FileStream stream = File.OpenRead(path);
             return await JsonSerializer.DeserializeAsync<LicensePayload>(stream, LicenseJson.Options, cancellationToken).ConfigureAwait(false);
         }
         catch (JsonException ex)
@@ -171,7 +171,7 @@ public sealed class LicenseFileStore
         // from sharing one temp file.
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         string backup = path + ".bak";
-        await using (FileStream stream = new(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+        using (FileStream stream = new(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
         {
             await JsonSerializer.SerializeAsync(stream, license, LicenseJson.Options, cancellationToken).ConfigureAwait(false);
             await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
@@ -214,7 +214,7 @@ public sealed class LicenseFileStore
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".rollback.tmp";
         try
         {
-            await using (FileStream stream = new(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+            using (FileStream stream = new(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
             {
                 await stream.WriteAsync(content, cancellationToken).ConfigureAwait(false);
                 await stream.FlushAsync(cancellationToken).ConfigureAwait(false);

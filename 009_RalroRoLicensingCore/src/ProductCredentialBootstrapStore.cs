@@ -345,9 +345,9 @@ public sealed partial class ProductCredentialBootstrapStore
         return new string((value ?? string.Empty).Where(Uri.IsHexDigit).Select(char.ToUpperInvariant).ToArray());
     }
 
-    [GeneratedRegex("^[a-z0-9][a-z0-9-]{2,63}$", RegexOptions.CultureInvariant)]
-    private static partial Regex AccountIdRegex();
+    private static readonly Regex AccountIdRegexValue = new("^[a-z0-9][a-z0-9-]{2,63}$", RegexOptions.CultureInvariant);
+    private static Regex AccountIdRegex() => AccountIdRegexValue;
 
-    [GeneratedRegex("^[A-Fa-f0-9]{64}$", RegexOptions.CultureInvariant)]
-    private static partial Regex Sha256Regex();
+    private static readonly Regex Sha256RegexValue = new("^[A-Fa-f0-9]{64}$", RegexOptions.CultureInvariant);
+    private static Regex Sha256Regex() => Sha256RegexValue;
 }

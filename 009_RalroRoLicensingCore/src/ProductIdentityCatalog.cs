@@ -38,7 +38,7 @@ public static class ProductIdentityCatalog
         // An unknown role gets a deterministic id taken from the first 16 bytes of a SHA-256 over
         // a prefixed uppercase role, so the same role always yields the same Guid.
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes("RalroRo.ProductId.v1|" + normalized.ToUpperInvariant()));
-        var bytes = hash[..16];
+        var bytes = hash.AsSpan(0, 16).ToArray();
         // These set the version nibble to 5 and the RFC 4122 variant bits; the Guid(byte[])
         // constructor reads the first fields little-endian, so the bytes land in different places
         // in the string form.

@@ -11,7 +11,7 @@ public static partial class ProfessionalLicenseSchema
  /// <summary>
  /// Ids are a known prefix plus 20 to 32 uppercase hex digits; lowercase hex fails.
  /// </summary>
- [GeneratedRegex("^(CUS|ENT|LIC|DEV|ACT|EVT|REV)-[A-F0-9]{20,32}$", RegexOptions.CultureInvariant)]private static partial Regex IdentifierRegex();
+ private static readonly Regex IdentifierRegexValue = new("^(CUS|ENT|LIC|DEV|ACT|EVT|REV)-[A-F0-9]{20,32}$", RegexOptions.CultureInvariant);private static Regex IdentifierRegex() => IdentifierRegexValue;
  /// <summary>
  /// The prefix check stops an id of another type, such as DEV-, from passing as CUS.
  /// </summary>

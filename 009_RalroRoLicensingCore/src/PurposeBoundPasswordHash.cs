@@ -40,7 +40,7 @@ namespace RalroRo.Licensing.Core
             try
             {
                 purposeBoundPassword = BuildPurposeBoundInput(password, purpose);
-                hash = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(purposeBoundPassword, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512, HashSizeBytes);
+                using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(purposeBoundPassword, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512)) hash = kdf.GetBytes(HashSizeBytes);
                 // The result is "scheme$iterations$salt$hash". For example,
                 // "JT-SERVICE-ROOT-v1$600000$…$…" holds 44 base64 characters for the 32-byte salt
                 // and 88 for the 64-byte hash. The invariant culture keeps the count as plain
@@ -94,7 +94,7 @@ namespace RalroRo.Licensing.Core
                     purposeBoundPassword = BuildPurposeBoundInput(password, purpose);
                     // The derived length equals the stored hash length, so FixedTimeEquals
                     // compares buffers of the same length.
-                    actual = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(purposeBoundPassword, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512, expected.Length);
+                    using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(purposeBoundPassword, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA512)) actual = kdf.GetBytes(expected.Length);
                     var valid = System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(actual, expected);
                     // Rehash is requested only after a successful match, and only when the stored
                     // parameters differ from the current defaults.

@@ -71,16 +71,16 @@ public static partial class RootRecoveryApprovalProtocol
     public static readonly TimeSpan MaximumReceiptLifetime = TimeSpan.FromMinutes(5);
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
 
-    private const string TrustedPublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAvkDkOoGQ30vsE0hOoQPl\nCaxEv7c4YnhceV2+GYg+nr2TX8wbR2E3a/fMp8LLw4JLuEGE+yY8zV2XZtvLbb4m\nikaG8AkNsIYOEjM5EDusOxF9afMohJvs53GRgkl2Qb3522MtTgMsgV0gI7Exb9zU\nSB9kw/aMc1vRpQuYq3Njxnm4KIMTIl/ke1OB4PF2Rx0Ws60E6E3SSxQ5Z0iFgfFN\nOU8HahJXYyb/HbK/zbSHFCrNR38kJBBDMndg8HDECALms8MgZAFgHxjpFj1QJxMx\np62GIDAh10W2ZNmpJMMj7hFhEANSED5tcbzThfLuz7BLag/F8j1bJRPNZUvRAPpH\nxQIDAQAB\n-----END PUBLIC KEY-----";
+    internal const string TrustedPublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAvkDkOoGQ30vsE0hOoQPl\nCaxEv7c4YnhceV2+GYg+nr2TX8wbR2E3a/fMp8LLw4JLuEGE+yY8zV2XZtvLbb4m\nikaG8AkNsIYOEjM5EDusOxF9afMohJvs53GRgkl2Qb3522MtTgMsgV0gI7Exb9zU\nSB9kw/aMc1vRpQuYq3Njxnm4KIMTIl/ke1OB4PF2Rx0Ws60E6E3SSxQ5Z0iFgfFN\nOU8HahJXYyb/HbK/zbSHFCrNR38kJBBDMndg8HDECALms8MgZAFgHxjpFj1QJxMx\np62GIDAh10W2ZNmpJMMj7hFhEANSED5tcbzThfLuz7BLag/F8j1bJRPNZUvRAPpH\nxQIDAQAB\n-----END PUBLIC KEY-----";
 
     /// <summary>
     /// Request ids are exactly 32 hex characters; challenges are 40 to 128 URL-safe base64
     /// characters.
     /// </summary>
-    [GeneratedRegex("^[a-fA-F0-9]{32}$", RegexOptions.CultureInvariant)] private static partial Regex RequestIdRegex();
-    [GeneratedRegex("^[a-fA-F0-9]{64}$", RegexOptions.CultureInvariant)] private static partial Regex Sha256Regex();
-    [GeneratedRegex("^[A-Za-z0-9._:@/-]{1,128}$", RegexOptions.CultureInvariant)] private static partial Regex IdentifierRegex();
-    [GeneratedRegex("^[A-Za-z0-9_-]{40,128}$", RegexOptions.CultureInvariant)] private static partial Regex ChallengeRegex();
+    private static readonly Regex RequestIdRegexValue = new("^[a-fA-F0-9]{32}$", RegexOptions.CultureInvariant); private static Regex RequestIdRegex() => RequestIdRegexValue;
+    private static readonly Regex Sha256RegexValue = new("^[a-fA-F0-9]{64}$", RegexOptions.CultureInvariant); private static Regex Sha256Regex() => Sha256RegexValue;
+    private static readonly Regex IdentifierRegexValue = new("^[A-Za-z0-9._:@/-]{1,128}$", RegexOptions.CultureInvariant); private static Regex IdentifierRegex() => IdentifierRegexValue;
+    private static readonly Regex ChallengeRegexValue = new("^[A-Za-z0-9_-]{40,128}$", RegexOptions.CultureInvariant); private static Regex ChallengeRegex() => ChallengeRegexValue;
 
     public static RootRecoveryChallengePayload CreateChallenge(string requestId, string challenge, string deviceId, DateTimeOffset issuedAtUtc, DateTimeOffset expiresAtUtc)
     {
