@@ -1,14 +1,9 @@
 using System.ComponentModel;
 using System.Text.Json;
-using RalroRo.Printing.Zebra.Configuration;
-using RalroRo.MerkeziLisans.Client;
 using RalroRo.MerkeziLisans;
-using RalroRo.Printing.Zebra.Documents;
 using RalroRo.Printing.Zebra.Hardware;
 using RalroRo.Printing.Zebra.Import;
-using RalroRo.Printing.Zebra.Paths;
 using RalroRo.Printing.Zebra.Printing;
-using RalroRo.Printing.Zebra.Sample;
 using RalroRo.Printing.Zebra.Templates;
 
 namespace RalroRo.Printing.Zebra.App;

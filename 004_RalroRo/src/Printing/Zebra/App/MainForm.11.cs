@@ -24,8 +24,8 @@ public sealed partial class MainForm : Form
             // write to the same file.
             var safeName = $"{DateTime.Now:yyyyMMdd_HHmmss}_{item.PrintOrder:0000}_{item.Kind}_{zplHash}.zpl";
             var filePath = Path.Combine(root, safeName);
-            File.WriteAllText(filePath, zpl, Encoding.UTF8);
-            File.WriteAllText(Path.Combine(root, "LAST_SENT_ZPL.zpl"), zpl, Encoding.UTF8);
+            File.WriteAllText(filePath, zpl, System.Text.Encoding.UTF8);
+            File.WriteAllText(Path.Combine(root, "LAST_SENT_ZPL.zpl"), zpl, System.Text.Encoding.UTF8);
 
             var infoPath = Path.Combine(root, "LAST_SENT_ZPL_INFO.txt");
             var info =
@@ -46,7 +46,7 @@ public sealed partial class MainForm : Form
                 $"Hash={zplHash}{Environment.NewLine}" +
                 $"File={filePath}{Environment.NewLine}" +
                 $"CriticalZpl={ExtractCriticalZplLines(zpl)}{Environment.NewLine}";
-            File.WriteAllText(infoPath, info, Encoding.UTF8);
+            File.WriteAllText(infoPath, info, System.Text.Encoding.UTF8);
         }
         catch (Exception ex)
         {
@@ -380,7 +380,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private (int Start, int End) ResolveCurrentGroupRange(int selectedOrder)
+    private (int StartOrder, int EndOrder) ResolveCurrentGroupRange(int selectedOrder)
     {
         if (_importResult is null || _importResult.SequencePlan.Items.Count == 0)
         {
@@ -412,7 +412,7 @@ public sealed partial class MainForm : Form
             // After a normal print the cursor continues from the row after the last printed one;
             // if nothing printable follows, the search restarts from order 1 before the selected
             // row is considered.
-            var next = ResolveNextPrintableItemFrom(_lastNormalPrintCursorOrder + 1, allowWrapToStart: true) ?? ResolveNextPrintableItemFrom(1, allowWrapToStart: true);
+            var next = ResolveNextPrintableItemFrom(_lastNormalPrintCursorOrder + 1, includeStart: true) ?? ResolveNextPrintableItemFrom(1, includeStart: true);
             if (next is not null)
             {
                 return next.PrintOrder;
@@ -425,7 +425,7 @@ public sealed partial class MainForm : Form
             return selectedItem.PrintOrder;
         }
 
-        var firstPrintable = ResolveNextPrintableItemFrom(currentOrder, allowWrapToStart: true) ?? ResolveNextPrintableItemFrom(1, allowWrapToStart: true);
+        var firstPrintable = ResolveNextPrintableItemFrom(currentOrder, includeStart: true) ?? ResolveNextPrintableItemFrom(1, includeStart: true);
 
         // If nothing is printable anywhere, the current row is returned anyway, and the caller's
         // status checks decide what happens.

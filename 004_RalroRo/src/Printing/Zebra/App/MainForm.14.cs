@@ -4,15 +4,10 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using RalroRo.Printing.Zebra.App.Clipboard;
 using RalroRo.Printing.Zebra.App.Special;
-using RalroRo.Printing.Zebra.Designer;
-using RalroRo.Printing.Zebra.Excel;
-using RalroRo.Printing.Zebra.Excel.Diagnostics;
 using RalroRo.Printing.Zebra.Labels;
 using RalroRo.Printing.Zebra.Licensing;
 using RalroRo.Printing.Zebra.Models;
-using RalroRo.Printing.Zebra.Preview;
 using RalroRo.Printing.Zebra.PrintEngine;
 using RalroRo.Printing.Zebra.PrintEngine.Profiles;
 using RalroRo.Printing.Zebra.Storage;
@@ -118,7 +113,7 @@ namespace RalroRo.Printing.Zebra.App
             }
         }
 
-        private sealed partial class SpecialCharactersDialogClosure
+        private sealed partial class SpecialSetupDialogScope
         {
             public Form form;
             public SplitContainer mainSplit;

@@ -2,7 +2,6 @@ using RalroRo.Printing.Zebra.Hardware;
 using RalroRo.Printing.Zebra.Import;
 using RalroRo.Printing.Zebra.PrintEngine.Profiles;
 using RalroRo.Printing.Zebra.Printing;
-using RalroRo.Printing.Zebra.Settings;
 using ZXing;
 using System.Collections.Concurrent;
 
@@ -13,6 +12,8 @@ public sealed partial class MainForm : Form
     private enum SequenceScrollMode
     {
         Preserve,
+        // Preserve leaves the scroll position alone; None names the same state.
+        None = Preserve,
         NearTop,
         RowTop
     }
@@ -34,9 +35,9 @@ public sealed partial class MainForm : Form
         PrintStateRecord to,
         PrintAuditAction action,
         string? reason,
-        string? error,
-        string? zplHash,
-        ResolvedPrinterRoute? route)
+        string? error = null,
+        string? zplHash = null,
+        ResolvedPrinterRoute? route = null)
     {
         if (_printAuditStore is null || string.IsNullOrWhiteSpace(_currentJobId))
             return;
@@ -68,7 +69,9 @@ public sealed partial class MainForm : Form
         entry.ZplHash = zplHash;
         entry.ReprintCount = to.ReprintCount;
 
-        await _printAuditStore.AppendAsync(entry, CancellationToken.None).ConfigureAwait(true);
+        // An audit write failure is only logged, so it never undoes a saved state or stops printing.
+        try { await _printAuditStore.AppendAsync(entry, CancellationToken.None).ConfigureAwait(true); }
+        catch (Exception ex) { Log("PrintAudit yazılamadı: " + ex.Message); }
     }
 
     private async Task SaveActiveJobSnapshotAsync(ImportWizardResult result, string cachedDataFilePath, string note)

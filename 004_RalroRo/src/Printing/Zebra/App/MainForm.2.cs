@@ -1,23 +1,11 @@
 using RalroRo.Printing.Zebra.Access;
-using RalroRo.Printing.Zebra.Diagnostics;
-using RalroRo.Printing.Zebra.Enterprise.Validation;
-using RalroRo.Printing.Zebra.Format;
 using RalroRo.Printing.Zebra.Hardware;
 using RalroRo.Printing.Zebra.Import;
-using RalroRo.Printing.Zebra.Insight;
-using RalroRo.Printing.Zebra.JsonDecider;
 using RalroRo.Printing.Zebra.Labels;
 using RalroRo.Printing.Zebra.Licensing;
-using RalroRo.Printing.Zebra.Model;
 using RalroRo.Printing.Zebra.Printing;
-using RalroRo.Printing.Zebra.Qr;
-using RalroRo.Printing.Zebra.Rendering;
 using RalroRo.Printing.Zebra.Scenarios;
-using RalroRo.Printing.Zebra.Setup;
-using RalroRo.Printing.Zebra.Setup.Templates;
-using RalroRo.Printing.Zebra.Shared;
 using RalroRo.Printing.Zebra.Storage;
-using RalroRo.Printing.Zebra.Updates;
 using System;
 using System.Drawing;
 using System.IO;
@@ -72,7 +60,7 @@ public sealed partial class MainForm : Form
         positionMenu.DropDownItems.Add("Aktif Konum Dosyası Aç...", null, async (_, _) => await OpenTemplateFileAsync(_activeLabelType).ConfigureAwait(true));
         positionMenu.DropDownItems.Add(new ToolStripSeparator());
         positionMenu.DropDownItems.Add("Konumları Kaydet", null, async (_, _) => await SaveTemplatesAsync().ConfigureAwait(true));
-        positionMenu.DropDownItems.Add("Varsayılanı Yükle", null, async (_, _) => await LoadBundledDefaultsAsync(userInitiated: true).ConfigureAwait(true));
+        positionMenu.DropDownItems.Add("Varsayılanı Yükle", null, async (_, _) => await LoadBundledDefaultsAsync(confirm: true).ConfigureAwait(true));
         positionMenu.DropDownItems.Add("Template Klasörünü Aç", null, (_, _) => OpenTemplatesFolder());
 
         var printMenu = new ToolStripMenuItem("Yazdırma");

@@ -1,20 +1,12 @@
 using System.ComponentModel;
 using RalroRo.MerkeziLisans;
 using RalroRo.Printing.Zebra.Access;
-using RalroRo.Printing.Zebra.Drawing;
 using RalroRo.Printing.Zebra.Import;
 using RalroRo.Printing.Zebra.Labels;
 using RalroRo.Printing.Zebra.Licensing;
 using RalroRo.Printing.Zebra.Printing;
-using RalroRo.Printing.Zebra.Royal;
 using RalroRo.Printing.Zebra.Startup;
 using RalroRo.Printing.Zebra.Storage;
-using RalroRo.Printing.Zebra.UI;
-using RusCodesLibrary = RalroRo.Printing.Zebra.RusCodes.RusCodesLibrary;
-using RusCodesPrintPayload = RalroRo.Printing.Zebra.RusCodes.RusCodesPrintPayload;
-using ZebraTemplateDesignerControl = RalroRo.Printing.Zebra.UI.TemplateDesignerControl;
-using ZebraTemplateStore = RalroRo.Printing.Zebra.Labels.TemplateStore;
-using ZebraPreviewRenderResult = RalroRo.Printing.Zebra.Drawing.PreviewRenderResult;
 
 namespace RalroRo.Printing.Zebra.App;
 
@@ -54,6 +46,12 @@ public sealed partial class MainForm : Form
     }
 
 #endregion
+
+      private const string LicenseGatewayUrlEnv = "JT_LICENSE_GATEWAY_URL";
+
+      /// <summary>Licence gateway address; JT_LICENSE_GATEWAY_URL overrides the fixed default.</summary>
+      private static string LicenseGatewayBaseUrl =>
+          Environment.GetEnvironmentVariable(LicenseGatewayUrlEnv) is { Length: > 0 } url ? url.Trim() : "https://www.ralroro.com";
 
       /// <summary>
       /// Builds the guard from the same storage, verifier and report store chain that the status
@@ -110,9 +108,9 @@ public sealed partial class MainForm : Form
 
       private async Task ShowLicenseGatewayHealthAsync()
       {
-          // The gateway address is fixed here and also repeated in the end-to-end probe below;
-          // both must change together.
-          const string gatewayBase = "https://www.ralroro.com";
+          // The gateway address comes from LicenseGatewayBaseUrl, which the end-to-end probe below
+          // uses too, so both always talk to the same gateway.
+          var gatewayBase = LicenseGatewayBaseUrl;
           var client = new LicenseGatewayClient(_dataPaths.LicenseRoot);
           var result = await client.CheckHealthAsync(gatewayBase).ConfigureAwait(true);
           var fingerprintService = new MachineFingerprintService();
@@ -146,7 +144,7 @@ public sealed partial class MainForm : Form
           // The probe runs against the licence loaded from disk at that moment; per its name it is
           // read-only, and its report is saved to the report store, whose LatestPath is then
           // logged.
-          var report = await probe.RunReadOnlyProbeAsync("https://www.ralroro.com", license).ConfigureAwait(true);
+          var report = await probe.RunReadOnlyProbeAsync(LicenseGatewayBaseUrl, license).ConfigureAwait(true);
           MessageBox.Show(this, report.ToDisplayText(), "Lisans Uçtan Uca Akış Raporu", MessageBoxButtons.OK, report.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
           Log("Lisans uçtan uca read-only akış raporu oluşturuldu: " + reportStore.LatestPath);
       }

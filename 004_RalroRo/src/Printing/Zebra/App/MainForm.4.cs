@@ -13,16 +13,8 @@ using RalroRo.Mes.Contracts;
 using RalroRo.Printing.Zebra;
 using RalroRo.Printing.Zebra.Access;
 using RalroRo.Printing.Zebra.App.Special;
-using RalroRo.Printing.Zebra.Catalog;
-using RalroRo.Printing.Zebra.Commands;
-using RalroRo.Printing.Zebra.Data;
-using RalroRo.Printing.Zebra.Excel;
-using RalroRo.Printing.Zebra.Identity;
-using RalroRo.Printing.Zebra.Influx;
 using RalroRo.Printing.Zebra.Labels;
-using RalroRo.Printing.Zebra.Security;
 using RalroRo.Printing.Zebra.Templates;
-using RalroRo.Printing.Zebra.Updates;
 using RalroRo.RusCodes;
 using ZXing;
 using ZXing.Common;
@@ -430,9 +422,9 @@ public sealed partial class MainForm : Form
             && template.GlobalOffsetXMm <= 20m)
         {
             return template.Clone(
-                xOffsetMm: decimal.Zero,
-                yOffsetMm: decimal.Zero,
-                perimeterMarginMm: template.GlobalOffsetXMm);
+                globalOffsetXMm: decimal.Zero,
+                globalOffsetYMm: decimal.Zero,
+                printMarginMm: template.GlobalOffsetXMm);
         }
 
         return template;
@@ -453,12 +445,12 @@ public sealed partial class MainForm : Form
         // template named "PRODUCT_x" is not renamed.
         if (template.LabelType == LabelType.Product && template.TemplateName.StartsWith("PRODUCT_", StringComparison.OrdinalIgnoreCase))
         {
-            return template.Clone(templateName: "PRODUCT", descriptionOverride: "Dinamik ürün şablonu; ölçü kullanıcı profilinden veya En/Boy alanından gelir.");
+            return template.Clone(templateName: "PRODUCT", description: "Dinamik ürün şablonu; ölçü kullanıcı profilinden veya En/Boy alanından gelir.");
         }
 
         if (template.LabelType == LabelType.Box && template.TemplateName.StartsWith("BOX_", StringComparison.OrdinalIgnoreCase))
         {
-            return template.Clone(templateName: "BOX", descriptionOverride: "Dinamik koli şablonu; ölçü kullanıcı profilinden veya En/Boy alanından gelir.");
+            return template.Clone(templateName: "BOX", description: "Dinamik koli şablonu; ölçü kullanıcı profilinden veya En/Boy alanından gelir.");
         }
 
         return template;

@@ -202,7 +202,7 @@ namespace RalroRo.Printing.Zebra.App
             if (_activeSpecialProfile is not null)
             {
                 // Editor settings are applied together with the profile only on this load path.
-                ApplySpecialProfileToCurrentUi(_activeSpecialProfile, applyEditorSettings: true);
+                ApplySpecialProfileToCurrentUi(_activeSpecialProfile, updateSourcePaths: true);
                 Log($"ÖZEL profil yüklendi: {_activeSpecialProfile.ProfileName}");
             }
             else

@@ -36,8 +36,8 @@ public sealed partial class MainForm : Form
         // Flushes pending edits from the element panel and format controls into the template
         // before it is read; without this the last unsaved edit would be missing from the
         // snapshot.
-        ApplySelectedElementPanel(applyToTemplate: false);
-        ApplyFormatSettingsToActiveTemplate(areaDirty: false, elementDirty: false);
+        ApplySelectedElementPanel(writeLog: false);
+        ApplyFormatSettingsToActiveTemplate(scaleElementsForLabelSizeChange: false, writeLog: false);
 
         var productTemplate = ApplyFirstHomeToTemplate(_productTemplate, _physicalOffsetXNumber.Value, _physicalOffsetYNumber.Value);
         var boxTemplate = ApplyFirstHomeToTemplate(_boxTemplate, _physicalOffsetXNumber.Value, _physicalOffsetYNumber.Value);

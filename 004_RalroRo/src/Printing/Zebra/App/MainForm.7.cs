@@ -12,11 +12,9 @@ using System.Windows.Forms;
 using RalroRo.Ai.Desktop;
 using RalroRo.Licensing.Core;
 using RalroRo.Printing.Zebra.Labels;
-using RalroRo.Printing.Zebra.Materials;
 using RalroRo.Printing.Zebra.PrintEngine;
 using RalroRo.Printing.Zebra.PrintEngine.Profiles;
 using RalroRo.Printing.Zebra.Templates;
-using RalroRo.Printing.Zebra.Views;
 using RalroRo.RusCodes;
 using ZXing;
 
@@ -215,7 +213,7 @@ public sealed partial class MainForm : Form
     }
 
     private static LabelTemplate? ApplyFirstHomeToTemplate(LabelTemplate? template, decimal xMm, decimal yMm)
-        => template?.Clone(firstPrintXMm: xMm, firstPrintYMm: yMm);
+        => template?.Clone(physicalPrintOffsetXMm: xMm, physicalPrintOffsetYMm: yMm);
 
     /// <summary>
     /// Ids from both templates are merged without regard to case, blanks are dropped, and the

@@ -210,7 +210,7 @@ public sealed partial class MainForm : Form
             _productTemplatePath = Path.Combine(_templatesRoot, "PRODUCT.json");
             _boxTemplatePath = Path.Combine(_templatesRoot, "BOX.json");
             // Default templates are ensured before loading so both template paths exist when read.
-            await EnsureAnfazDefaultTemplatesAsync().ConfigureAwait(true);
+            await EnsureDalrozaDefaultTemplatesAsync().ConfigureAwait(true);
             ApplyPersistentEditorSettingsToControls();
             // Migrations run innermost first: legacy margin, then print offset model, then
             // canonical name.
@@ -527,7 +527,7 @@ public sealed partial class MainForm : Form
 
         // Rows already marked as operator-printed are registered first so this reorder can place
         // them for tracking.
-        ReorderSequenceRowsForOperatorTracking(null, preserveSelection: false);
+        ReorderSequenceRowsForOperatorTracking(null, keepSelection: false);
         Log($"Sıra tablosu hazır. Gösterilen: {_sequenceRows.Count:N0}, Toplam: {plan.TotalCount:N0}");
         UpdateRemainingUnprintedStatus();
     }

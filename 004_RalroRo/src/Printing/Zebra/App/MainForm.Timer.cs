@@ -1,16 +1,9 @@
-using RalroRo.Printing.Zebra.Areas;
 using RalroRo.Printing.Zebra.Import;
 using RalroRo.Printing.Zebra.Labels;
-using RalroRo.Printing.Zebra.Logging;
-using RalroRo.Printing.Zebra.ModelBarcode;
-using RalroRo.Printing.Zebra.Ai;
 using RalroRo.Printing.Zebra.Models;
-using RalroRo.Printing.Zebra.Core;
-using RalroRo.Printing.Zebra.Printer;
 using RalroRo.Printing.Zebra.Printing;
 using RalroRo.Printing.Zebra.Startup;
 using RalroRo.Printing.Zebra.Templates;
-using RalroRo.Printing.Zebra.Zpl;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -19,7 +12,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PrinterRuntimeState = RalroRo.Printing.Zebra.Printer.PrinterRuntimeState;
 
 namespace RalroRo.Printing.Zebra.App;
 
@@ -96,7 +88,7 @@ public sealed partial class MainForm : Form
         var loadPath = activeSnapshot.ResolveBestSourceFile();
         // The snapshot is passed on so the load can restore this job's states automatically;
         // nothing here sends a label.
-        await LoadDataFileAsync(loadPath, suppressImportDialog: false, activeSnapshotForAutoRestore: activeSnapshot).ConfigureAwait(true);
+        await LoadDataFileAsync(loadPath, remember: false, recoverySnapshot: activeSnapshot).ConfigureAwait(true);
         await AppendStartupAsync(StartupBootStage.Completed, "Aktif iş güvenli geri yüklendi; otomatik tekrar baskı yapılmadı: " + activeSnapshot.JobId).ConfigureAwait(true);
     }
 
@@ -199,25 +191,6 @@ public sealed partial class MainForm : Form
             : _importResult.DataFilePath;
 
         await SaveActiveJobSnapshotAsync(_importResult, cachedPath, note).ConfigureAwait(true);
-    }
-
-    private async Task SaveActiveJobSnapshotAsync(ImportWizardResult result, string? cachedDataFilePath, string note)
-    {
-        if (_activeJobStore is null || string.IsNullOrWhiteSpace(_currentJobId))
-        {
-            return;
-        }
-
-        var snapshot = ActivePrintJobSnapshot.FromImportResult(_currentJobId, result, _printStates.Values, note);
-        // Paths are compared ignoring case, as Windows paths are; when the data file is already
-        // the cached copy, only the snapshot is saved and no file is copied.
-        if (string.Equals(result.DataFilePath, cachedDataFilePath, StringComparison.OrdinalIgnoreCase))
-        {
-            await _activeJobStore.SaveAsync(snapshot).ConfigureAwait(true);
-            return;
-        }
-
-        await _activeJobStore.SaveAsync(snapshot, result.DataFilePath, cachedDataFilePath).ConfigureAwait(true);
     }
 
     private static string GetKoliPrintOrderModeDisplayText(KoliPrintOrderMode mode)
@@ -364,49 +337,6 @@ public sealed partial class MainForm : Form
         await AppendAuditAsync(item, oldState.Status, newState, action, reason, error, zplHash, route).ConfigureAwait(true);
     }
 
-    private async Task AppendAuditAsync(
-        PrintSequenceItem item,
-        PrintLabelStatus from,
-        PrintStateRecord to,
-        PrintAuditAction action,
-        string? reason,
-        string? error,
-        string? zplHash,
-        ResolvedPrinterRoute? route = null)
-    {
-        try
-        {
-            if (_printAuditStore is null || string.IsNullOrWhiteSpace(_currentJobId))
-            {
-                return;
-            }
-
-            // An explicit route wins; without one the route is resolved again now, and may differ
-            // from the printer that was actually used if routing changed in between.
-            var route0 = route ?? _printRouting?.Resolve(_currentJobId, item);
-            var record = PrintAuditRecord.FromTransition(_currentJobId, item, from, to, action, reason, error, zplHash, _operatorName)
-                         with
-                         {
-                             OperatorDisplayName = to.OperatorName,
-                             RequesterName       = to.ReprintRequesterName,
-                             OperatorUserId      = to.OperatorUserId,
-                             OperatorSource      = to.OperatorSource,
-                             KoliPrintOrderMode  = _printRouting?.KoliPrintOrderMode,
-                             Slot                = route0?.Slot,
-                             PrinterName         = route0?.PrinterName,
-                             Endpoint            = route0?.BrainResolution.Printer?.Endpoint,
-                             TemplateLock        = _sessionCodeTemplateLock?.ToString(),
-                         };
-            // Audit errors are caught and logged, so a failed audit write never stops printing or
-            // recovery.
-            _ = await _printAuditStore.AppendAsync(record).ConfigureAwait(true);
-        }
-        catch (Exception ex)
-        {
-            Log("PrintAudit yazılamadı: " + ex.Message);
-        }
-    }
-
     private void ApplyStateToGrid(int printOrder, PrintStateRecord state)
     {
         var current = _sequenceRows.FirstOrDefault(x => x.Sira == printOrder);
@@ -548,7 +478,7 @@ public sealed partial class MainForm : Form
         var cursor = _lastNormalPrintCursorOrder > 0
             ? _lastNormalPrintCursorOrder + 1
             : CurrentPrintOrderOrDefault();
-        var next = ResolveNextPrintableItemFrom(cursor, skipLocked: true) ?? ResolveNextPrintableItemFrom(1, skipLocked: true);
+        var next = ResolveNextPrintableItemFrom(cursor, includeStart: true) ?? ResolveNextPrintableItemFrom(1, includeStart: true);
         var nextText = next is null ? "Yok" : $"{next.PrintOrder} - {next.DisplayName}";
 
         _remainingUnprintedLabel.Text =

@@ -20,22 +20,11 @@ using RalroRo.Ai.Desktop;
 using RalroRo.Licensing.Core;
 using RalroRo.MerkeziLisans;
 using RalroRo.Mes.Contracts;
-using RalroRo.Printing.Zebra.Barcodes;
-using RalroRo.Printing.Zebra.Configuration;
-using RalroRo.Printing.Zebra.DataSources.CsvBagging;
-using RalroRo.Printing.Zebra.DataSources.CsvProduct;
-using RalroRo.Printing.Zebra.Diagnostics;
-using RalroRo.Printing.Zebra.Exceptions;
 using RalroRo.Printing.Zebra.Labels;
-using RalroRo.Printing.Zebra.Maintenance;
 using RalroRo.Printing.Zebra.Models;
-using RalroRo.Printing.Zebra.Operations;
-using RalroRo.Printing.Zebra.Printers;
 using RalroRo.Printing.Zebra.Printing;
 using RalroRo.Printing.Zebra.Repositories;
-using RalroRo.Printing.Zebra.Services;
 using RalroRo.Printing.Zebra.Templates;
-using RalroRo.Printing.Zebra.Validation;
 
 namespace RalroRo.Printing.Zebra.App
 {
@@ -139,7 +128,7 @@ namespace RalroRo.Printing.Zebra.App
                         // otherwise the click does nothing.
                         if (AskExcelSourceModeForLoad(file))
                         {
-                            await LoadDataFileAsync(file, loadSequence: true).ConfigureAwait(true);
+                            await LoadDataFileAsync(file, remember: true).ConfigureAwait(true);
                         }
                     };
                     _recentFilesMenu.DropDownItems.Add(item);
