@@ -116,7 +116,7 @@ public sealed class AssistantAppearancePanel : UserControl
     {
         var data = Clone(_value);
         // NaN and infinities parse successfully, so they are rejected separately.
-        foreach (var item in _numbers) { if (!double.TryParse(item.Value.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var number) || !double.IsFinite(number)) { _message.Text = "Ölçü alanlarına geçerli sayı yazın."; return false; } typeof(RalroRoAssistantAppearance).GetProperty(item.Key)!.SetValue(data, number); }
+        foreach (var item in _numbers) { if (!double.TryParse(item.Value.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var number) || double.IsNaN(number) || double.IsInfinity(number)) { _message.Text = "Ölçü alanlarına geçerli sayı yazın."; return false; } typeof(RalroRoAssistantAppearance).GetProperty(item.Key)!.SetValue(data, number); }
         foreach (var item in _colors) { if (!Regex.IsMatch(item.Value.Text, "^#[0-9a-fA-F]{6}$")) { _message.Text = "Rengi #RRGGBB biçiminde yazın."; return false; } typeof(RalroRoAssistantAppearance).GetProperty(item.Key)!.SetValue(data, item.Value.Text); }
         // No font selection falls back to "Segoe UI"; Normalize runs last, so the stored value can
         // differ from what was typed.

@@ -39,8 +39,15 @@ public static class RalroRoAiWindowCapture
         protected override void OnRender(DrawingContext drawing)
         { var bounds = new Rect(AdornedElement.RenderSize); bounds.Inflate(3, 3); drawing.DrawRoundedRectangle(null, new Pen(Brushes.DodgerBlue, 3), bounds, 4, 4); }
     }
-    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window, WindowIdentity> Identity = new();
-    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<FrameworkElement, FieldIdentity> FieldIds = new();
+    // The WPF-typed tables live in a nested holder, so the WinForms path (run where WPF is absent,
+    // e.g. Mono) never loads WPF types when this class's static fields are set up.
+    static class WpfTables
+    {
+        internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window, WindowIdentity> Identity = new();
+        internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<FrameworkElement, FieldIdentity> FieldIds = new();
+    }
+    static System.Runtime.CompilerServices.ConditionalWeakTable<Window, WindowIdentity> Identity => WpfTables.Identity;
+    static System.Runtime.CompilerServices.ConditionalWeakTable<FrameworkElement, FieldIdentity> FieldIds => WpfTables.FieldIds;
     /// <summary>
     /// Prefers AutomationId, then Name, each cut to 100 characters.
     /// </summary>
