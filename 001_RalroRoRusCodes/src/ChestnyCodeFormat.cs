@@ -14,10 +14,10 @@ public sealed record ChestnyCodeValidationResult(
     string Error)
 {
     /// <summary>
-    /// The pattern binds as IsValid &amp;&amp; (Standard or Identification), so a valid Short code
-    /// is not printable.
+    /// Full marking codes carry a crypto part: Standard (AI 91/92) or Short (AI 93). An
+    /// identification-only code (KI) is valid but never printable.
     /// </summary>
-    public bool IsPrintableMarkingCode => IsValid && Kind is ChestnyCodeKind.Standard or ChestnyCodeKind.Identification;
+    public bool IsPrintableMarkingCode => IsValid && Kind is ChestnyCodeKind.Standard or ChestnyCodeKind.Short;
 }
 
 public static class ChestnyCodeFormat

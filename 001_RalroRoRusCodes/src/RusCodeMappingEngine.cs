@@ -146,7 +146,7 @@ public static class RusCodeMappingEngine
     private static RusCodeMappingResult ReadText(Stream stream, string extension, string fileName, RusCodeMappingPurpose purpose)
     {
         // leaveOpen keeps the caller's stream open. BOM detection overrides the UTF-8 default.
-        using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true);
+        using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
         var lines = new List<string>();
         while (reader.ReadLine() is { } line) lines.Add(line);
 
