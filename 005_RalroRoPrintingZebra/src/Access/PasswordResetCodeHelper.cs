@@ -18,7 +18,7 @@ public static class PasswordResetCodeHelper
     /// Must stay identical for Protect and Unprotect, or existing key files can no longer be
     /// decrypted.
     /// </summary>
-    private static readonly byte[] RecoverySecretEntropy = Encoding.UTF8.GetBytes("RalroRo.Zebra.PasswordReset.Entropy.v1");
+    private static readonly byte[] RecoverySecretEntropy = System.Text.Encoding.UTF8.GetBytes("RalroRo.Zebra.PasswordReset.Entropy.v1");
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = false,
@@ -41,7 +41,7 @@ public static class PasswordResetCodeHelper
         };
 
         var json = JsonSerializer.Serialize(payload, JsonOptions);
-        return RequestPrefix + ToBase64Url(Encoding.UTF8.GetBytes(json));
+        return RequestPrefix + ToBase64Url(System.Text.Encoding.UTF8.GetBytes(json));
     }
 
     /// <summary>
@@ -49,7 +49,7 @@ public static class PasswordResetCodeHelper
     /// original.
     /// </summary>
     public static string HashRequestCode(string requestCode)
-        => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Normalize(requestCode))));
+        => Convert.ToBase64String(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Normalize(requestCode))));
 
     public static string CreateExpectedAuthorizationCode(PasswordResetRequestRecord request)
     {
@@ -71,10 +71,10 @@ public static class PasswordResetCodeHelper
         try
         {
             using var hmac = new HMACSHA256(secret);
-            var bytes = hmac.ComputeHash(Encoding.UTF8.GetBytes(canonical));
+            var bytes = hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(canonical));
             // Keeps 20 of the 32 HMAC bytes, which encode to 27 base64url characters after the
             // 7-character prefix.
-            return AuthorizationPrefix + ToBase64Url(bytes[..20]);
+            return AuthorizationPrefix + ToBase64Url(bytes.Take(20).ToArray());
         }
         finally
         {
@@ -90,8 +90,8 @@ public static class PasswordResetCodeHelper
         // a code do not cause a mismatch.
         var expected = Normalize(CreateExpectedAuthorizationCode(request));
         var actual = Normalize(authorizationCode);
-        var expectedBytes = Encoding.UTF8.GetBytes(expected);
-        var actualBytes = Encoding.UTF8.GetBytes(actual);
+        var expectedBytes = System.Text.Encoding.UTF8.GetBytes(expected);
+        var actualBytes = System.Text.Encoding.UTF8.GetBytes(actual);
         // FixedTimeEquals needs equal lengths to compare in constant time; a length mismatch can
         // fail early because the expected length is fixed.
         return expectedBytes.Length == actualBytes.Length
@@ -164,7 +164,7 @@ public static class PasswordResetCodeHelper
         try
         {
             document = JsonSerializer.Deserialize<ProtectedRecoverySecretDocument>(
-                           File.ReadAllText(path, Encoding.UTF8),
+                           File.ReadAllText(path, System.Text.Encoding.UTF8),
                            JsonOptions)
                        ?? throw new CryptographicException("DPAPI kurtarma anahtarı belgesi boş.");
         }

@@ -28,8 +28,8 @@ public static class CalibrationTemplateApplier
         // added to the template's own values, so applying the same profile again adds them a
         // second time.
         return template.Clone(
-            widthMm: profile.LabelWidthMm,
-            heightMm: profile.LabelHeightMm,
+            labelWidthMm: profile.LabelWidthMm,
+            labelHeightMm: profile.LabelHeightMm,
             dpi: profile.Dpi,
             globalOffsetXMm: template.GlobalOffsetXMm,
             globalOffsetYMm: template.GlobalOffsetYMm,

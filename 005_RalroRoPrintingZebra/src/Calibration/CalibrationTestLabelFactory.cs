@@ -365,8 +365,7 @@ public static class CalibrationTestLabelFactory
         {
             Id = "originMetadata",
             Type = LabelElementType.Text,
-            LiteralText = string.Create(
-                CultureInfo.InvariantCulture,
+            LiteralText = FormattableString.Invariant(
                 $"X={profile.XOffsetMm:0.##} Y={profile.YOffsetMm:0.##} DPI={profile.Dpi}"),
             XMm = Math.Min(2m, Math.Max(0m, profile.LabelWidthMm - 8m)),
             YMm = Math.Max(5m, profile.LabelHeightMm - 4.2m),

@@ -38,8 +38,8 @@ public static class PrinterOriginCalibrationApplicator
 
         // Only the origin is replaced; the input template itself is not modified by this method.
         var calibrated = template.Clone(
-            originXMm: calibration.OriginXMm,
-            originYMm: calibration.OriginYMm);
+            physicalPrintOffsetXMm: calibration.OriginXMm,
+            physicalPrintOffsetYMm: calibration.OriginYMm);
         return new Result(calibrated, true, device.DeviceId, calibration.Revision, $"Cihaz 0 noktası uygulandı: revizyon {calibration.Revision}.");
     }
 }

@@ -14,7 +14,11 @@ public enum PrinterDeviceSlot
 public enum PrinterDevicePurpose
 {
     ProductLabels = 1,
-    BoxLabels = 2
+    BoxLabels = 2,
+    Product = ProductLabels,
+    ProductLabel = ProductLabels,
+    Box = BoxLabels,
+    BoxLabel = BoxLabels
 }
 
 /// <summary>
@@ -25,5 +29,9 @@ public enum PrinterOriginCalibrationState
     NotVerified = 0,
     TestPending = 1,
     VerifiedLocked = 2,
-    ReverificationRequired = 3
+    ReverificationRequired = 3,
+    PendingPhysicalVerification = NotVerified,
+    TestPrinted = TestPending,
+    Verified = VerifiedLocked,
+    NeedsReverification = ReverificationRequired
 }

@@ -329,7 +329,7 @@ public sealed class PrinterOriginCalibration
         Normalize();
         // Invariant culture with at most two decimals gives keys like
         // "DPI=203;MEDIA=Gap/Web;LABEL=100x50.5" on every machine locale.
-        return string.Create(CultureInfo.InvariantCulture, $"DPI={Dpi};MEDIA={MediaType};LABEL={LabelWidthMm:0.##}x{LabelHeightMm:0.##}");
+        return FormattableString.Invariant($"DPI={Dpi};MEDIA={MediaType};LABEL={LabelWidthMm:0.##}x{LabelHeightMm:0.##}");
     }
 
     private void ClearPendingTest()

@@ -1357,7 +1357,7 @@ public sealed class CsvXlsxImportService : ICsvXlsxImportService
         return mapping.PoolItemKind switch
         {
             OutputDataPoolItemKind.ManualText => mapping.ManualText ?? string.Empty,
-            OutputDataPoolItemKind.Symbol or OutputDataPoolItemKind.SpecialCharacter =>
+            OutputDataPoolItemKind.Symbol or OutputDataPoolItemKind.SpecialCharacter or OutputDataPoolItemKind.GeneratedDateTime or OutputDataPoolItemKind.RuntimeVariable =>
                 !string.IsNullOrEmpty(mapping.EffectiveStaticValue) ? mapping.EffectiveStaticValue : mapping.SymbolKey,
             OutputDataPoolItemKind.Counter => CounterDefinition.FormatCounter(
                 mapping.CounterStartValue + Math.Max(0, source.SourceRowIndex - 1) * Math.Max(1, mapping.CounterStep),
@@ -1717,7 +1717,7 @@ public sealed class CsvXlsxImportService : ICsvXlsxImportService
         }
 
         var columns = new string[cells.Keys.Max() + 1];
-        Array.Fill(columns, string.Empty);
+        for (var i = 0; i < columns.Length; i++) columns[i] = string.Empty;
         foreach (var pair in cells)
         {
             columns[pair.Key] = pair.Value;

@@ -88,7 +88,7 @@ public sealed class ImportWizardService
         var sequence = _sequenceBuilder.Build(imported, new PrintSequenceBuildOptions(
             options.KoliIcerigi,
             options.KoliPrintOrderMode,
-            AutoFillMissingBoxRowFromProductSample: true,
+            UseExplicitBoxRows: true,
             options.KoliKopyaAdedi));
 
         messages.Add($"Ürün satırı: {imported.ProductRows.Count}");
@@ -264,7 +264,7 @@ public sealed class ImportWizardService
     {
         var pathValue = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
         return pathValue
-            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(new[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0)
             .Select(x => Path.Combine(x, name))
             .FirstOrDefault(File.Exists);
     }
@@ -359,7 +359,7 @@ public sealed class ImportWizardService
     private static string GetSafeExtractionPath(string outputDirectory, string archivePath)
     {
         var parts = archivePath.Replace('\\', '/')
-            .Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0)
             .Select(SanitizeArchivePathPart)
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .ToArray();

@@ -78,7 +78,7 @@ public sealed class ItsCodeGenerator
     public static string CreateUniqueKeyHash(string gtin14, string batch, string expiryYyMmDd, string serial)
     {
         var input = string.Join("|", gtin14, batch, expiryYyMmDd, serial).ToUpperInvariant();
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(input)));
+        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input)));
     }
 
     /// <summary>

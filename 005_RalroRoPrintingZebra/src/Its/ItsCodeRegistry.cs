@@ -76,7 +76,7 @@ public sealed class ItsCodeRegistry
         var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // A missing registry file means nothing is known yet.
         if (!File.Exists(RegistryPath)) return result;
-        foreach (var line in File.ReadLines(RegistryPath, Encoding.UTF8))
+        foreach (var line in File.ReadLines(RegistryPath, System.Text.Encoding.UTF8))
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
             // Lines that fail to parse are skipped, so a truncated last line does not block the

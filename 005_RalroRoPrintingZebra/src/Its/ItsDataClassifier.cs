@@ -310,8 +310,9 @@ public static partial class ItsDataClassifier
         }).ToUpperInvariant();
     }
 
-    [GeneratedRegex(@"[ıİşŞğĞüÜöÖçÇ]", RegexOptions.CultureInvariant)]
+    private static readonly Regex TurkishLetterRegexInstance = new(@"[ıİşŞğĞüÜöÖçÇ]", RegexOptions.CultureInvariant);
     private static partial Regex TurkishLetterRegex();
+    private static partial Regex TurkishLetterRegex() => TurkishLetterRegexInstance;
 }
 
 public sealed record ItsDetectionResult(

@@ -14,11 +14,15 @@ public enum LabelDataField
     ProductCode = 4,
     ProductionDate = 5,
     ExpireDate = 6,
-    Status = 7
+    Status = 7,
+    FullCode = ProductRawData,
+    BoxCode = BoxRawData
 }
 
 public enum LabelType
 {
     Product = 1,
-    Box = 2
+    Box = 2,
+    Urun = Product,
+    Koli = Box
 }

@@ -39,7 +39,7 @@ public sealed record BoxLabelRow(
         return this with
         {
             BoxRawData = ZplFieldDataEncoder.NormalizeImportedCell(BoxRawData),
-            Status = ZplFieldDataEncoder.NormalizeImportedCell(Status, singleLine: false),
+            Status = ZplFieldDataEncoder.NormalizeImportedCell(Status, preserveGroupSeparator: false),
             ExtraFields = NormalizeExtraFields(ExtraFields)
         };
     }

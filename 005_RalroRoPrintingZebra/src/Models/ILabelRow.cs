@@ -9,8 +9,8 @@ public interface ILabelRow
     int SourceRowIndex { get; }
     string Status { get; }
     /// <summary>
-    /// Default implementation: the row number is the same as the source row index unless an
-    /// implementer overrides it.
+    /// The row number; both implementers give the source row index (net48 has no default
+    /// interface members).
     /// </summary>
-    int SourceRowNumber => SourceRowIndex;
+    int SourceRowNumber { get; }
 }

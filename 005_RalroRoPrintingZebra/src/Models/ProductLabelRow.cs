@@ -42,8 +42,8 @@ public sealed record ProductLabelRow(
     /// </summary>
     public ProductLabelRow NormalizeRawData() => this with
     {
-        ProductRawData = ZplFieldDataEncoder.NormalizeImportedCell(ProductRawData, preserveControlByte: true),
-        LinkedBoxRawData = ZplFieldDataEncoder.NormalizeImportedCell(LinkedBoxRawData, preserveControlByte: true),
+        ProductRawData = ZplFieldDataEncoder.NormalizeImportedCell(ProductRawData, preserveGroupSeparator: true),
+        LinkedBoxRawData = ZplFieldDataEncoder.NormalizeImportedCell(LinkedBoxRawData, preserveGroupSeparator: true),
         ProductCode = ZplFieldDataEncoder.NormalizeImportedCell(ProductCode),
         ProductionDate = ZplFieldDataEncoder.NormalizeImportedCell(ProductionDate),
         ExpireDate = ZplFieldDataEncoder.NormalizeImportedCell(ExpireDate),
@@ -114,7 +114,7 @@ public sealed record ProductLabelRow(
             if (string.IsNullOrWhiteSpace(pair.Key)) continue;
             // When two keys differ only by case or surrounding spaces, the later one wins. A null
             // value becomes an empty string.
-            normalized[pair.Key.Trim()] = ZplFieldDataEncoder.NormalizeImportedCell(pair.Value ?? string.Empty, preserveControlByte: true);
+            normalized[pair.Key.Trim()] = ZplFieldDataEncoder.NormalizeImportedCell(pair.Value ?? string.Empty, preserveGroupSeparator: true);
         }
 
         return new ReadOnlyDictionary<string, string>(normalized);

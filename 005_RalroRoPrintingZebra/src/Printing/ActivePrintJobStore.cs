@@ -109,7 +109,7 @@ public sealed class ActivePrintJobStore
             return targetPath;
         }
 
-        await using var source = new FileStream(
+        using var source = new FileStream(
             dataFilePath,
             FileMode.Open,
             FileAccess.Read,
@@ -117,7 +117,7 @@ public sealed class ActivePrintJobStore
             bufferSize: 128 * 1024,
             FileOptions.Asynchronous | FileOptions.SequentialScan);
 
-        await using var target = new FileStream(
+        using var target = new FileStream(
             targetPath,
             FileMode.Create,
             FileAccess.Write,

@@ -1,12 +1,7 @@
 using System;
 using System.Text.Json;
-using RalroRo.Printing.Zebra.Devices;
-using RalroRo.Printing.Zebra.Security;
 using RalroRo.Printing.Zebra.Storage;
 using RalroRo.Printing.Zebra.Templates;
-using RalroRo.Printing.Zebra.Ui.BarcodeVariables;
-using RalroRo.Printing.Zebra.Ui.Licensing;
-using RalroRo.Printing.Zebra.Ui.PrintSequence;
 using RalroRo.RusCodes;
 
 namespace RalroRo.Printing.Zebra.Printing;

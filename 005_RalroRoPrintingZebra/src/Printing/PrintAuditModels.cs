@@ -9,7 +9,16 @@ namespace RalroRo.Printing.Zebra.Printing;
 public enum KoliPrintOrderMode
 {
     BoxFirst,
-    BoxAfterProducts
+    BoxAfterProducts,
+
+    // Second names the windows and older settings use for the same two modes.
+    BoxBeforeProducts = BoxFirst,
+    BeforeProduct = BoxFirst,
+    FirstThenProducts = BoxFirst,
+    FirstOfContainer = BoxFirst,
+    AfterProducts = BoxAfterProducts,
+    ProductsThenBox = BoxAfterProducts,
+    AfterQuota = BoxAfterProducts
 }
 
 /// <summary>
@@ -26,7 +35,24 @@ public enum PrintLabelStatus
     ReprintAllowed = 7,
     Reprinting = 8,
     Reprinted = 9,
-    Cancelled = 10
+    Cancelled = 10,
+    /// <summary>
+    /// Sent over raw TCP without a confirmation of the outcome; locked like SentLocked, but may be
+    /// released for a reprint like Suspect.
+    /// </summary>
+    SentTcpUnconfirmed = 11,
+
+    // Second names the windows use for the same states: a finished print is SentLocked, a reprint
+    // in flight is Reprinting, a label marked as badly printed is FaultyPrint.
+    Locked = SentLocked,
+    Sent = SentLocked,
+    Printed = SentLocked,
+    NotPrinted = Ready,
+    SuspectedUnknown = Suspect,
+    Faulty = FaultyPrint,
+    PrintFailed = FaultyPrint,
+    Rejected = FaultyPrint,
+    RePrintAllowed = Reprinting
 }
 
 public enum PrintAuditAction
@@ -43,5 +69,19 @@ public enum PrintAuditAction
     StateSaved = 10,
     ResetToReady = 11,
     ResetAllToReady = 12,
-    TestPrint = 13
+    TestPrint = 13,
+
+    // Second names used by the windows and the status rules for the same actions.
+    PrintStarted = NormalPrint,
+    Printed = SentLocked,
+    SuspectMarked = MarkSuspect,
+    Suspected = MarkSuspect,
+    Recovery = MarkSuspect,
+    FaultyPrintMarked = MarkFaulty,
+    ReprintAllowed = AllowReprint,
+    ReprintDone = Reprint,
+    RePrinted = Reprint,
+    PossibleDuplicateRiskAccepted = Failed,
+    ResetSelectedToReady = ResetToReady,
+    TestPrintSent = TestPrint
 }

@@ -11,7 +11,7 @@ public static class PrintHashHelper
         value ??= string.Empty;
         // Keeps the first 16 hex characters, i.e. 64 bits of the hash; null hashes the same as an
         // empty string.
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).Substring(0, 16);
+        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value))).Substring(0, 16);
     }
 
     /// <summary>

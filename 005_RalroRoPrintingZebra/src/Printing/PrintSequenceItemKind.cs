@@ -6,5 +6,6 @@ namespace RalroRo.Printing.Zebra.Printing;
 public enum PrintSequenceItemKind
 {
     Product = 1,
-    Box = 2
+    Box = 2,
+    Koli = Box
 }

@@ -111,12 +111,12 @@ public static class PrintStatusRules
     public static bool CanNormalPrint(PrintLabelStatus status) => status == PrintLabelStatus.Ready;
 
     /// <summary>
-    /// Reprint permission starts only from SentLocked, Suspect, FaultyPrint or Failed;
+    /// Reprint permission starts only from SentLocked, Suspect, FaultyPrint, Failed or SentTcpUnconfirmed;
     /// CanTransition has no SentLocked to ReprintAllowed step, so a SentLocked label reaches it
     /// through Suspect or FaultyPrint.
     /// </summary>
     public static bool CanAllowReprint(PrintLabelStatus status) =>
-        status is PrintLabelStatus.SentLocked or PrintLabelStatus.Suspect or PrintLabelStatus.FaultyPrint or PrintLabelStatus.Failed;
+        status is PrintLabelStatus.SentLocked or PrintLabelStatus.Suspect or PrintLabelStatus.FaultyPrint or PrintLabelStatus.Failed or PrintLabelStatus.SentTcpUnconfirmed;
 
     public static bool CanReprint(PrintLabelStatus status) => status == PrintLabelStatus.ReprintAllowed;
 
@@ -125,7 +125,7 @@ public static class PrintStatusRules
     /// as once it has been sent.
     /// </summary>
     public static bool IsLocked(PrintLabelStatus status) =>
-        status is PrintLabelStatus.Sending or PrintLabelStatus.SentLocked or PrintLabelStatus.Reprinting or PrintLabelStatus.Reprinted;
+        status is PrintLabelStatus.Sending or PrintLabelStatus.SentLocked or PrintLabelStatus.Reprinting or PrintLabelStatus.Reprinted or PrintLabelStatus.SentTcpUnconfirmed;
 
     public static bool RequiresReason(PrintAuditAction action) =>
         action is PrintAuditAction.SuspectMarked or PrintAuditAction.FaultyPrintMarked or PrintAuditAction.ReprintAllowed or PrintAuditAction.ReprintDone;
@@ -148,6 +148,7 @@ public static class PrintStatusRules
             (PrintLabelStatus.Suspect, PrintLabelStatus.ReprintAllowed) => true,
             (PrintLabelStatus.FaultyPrint, PrintLabelStatus.ReprintAllowed) => true,
             (PrintLabelStatus.Failed, PrintLabelStatus.ReprintAllowed) => true,
+            (PrintLabelStatus.SentTcpUnconfirmed, PrintLabelStatus.Suspect or PrintLabelStatus.FaultyPrint or PrintLabelStatus.ReprintAllowed) => true,
             (PrintLabelStatus.ReprintAllowed, PrintLabelStatus.Reprinting) => true,
             (PrintLabelStatus.Reprinting, PrintLabelStatus.Reprinted) => true,
             (PrintLabelStatus.Reprinting, PrintLabelStatus.Suspect) => true,
@@ -169,6 +170,7 @@ public static class PrintStatusRules
         PrintLabelStatus.Reprinting => "Tekrar Yazdırılıyor",
         PrintLabelStatus.Reprinted => "Tekrar Yazdırıldı",
         PrintLabelStatus.Cancelled => "İptal",
+        PrintLabelStatus.SentTcpUnconfirmed => "Gönderildi / Teyitsiz",
         _ => status.ToString()
     };
 

@@ -86,7 +86,7 @@ public sealed class ZebraTcpPrinter : IZebraRawPrinter
 
             // The stream is disposed before the client because it was declared later, so the
             // flushed bytes are closed in order.
-            await using var stream = client.GetStream();
+            using var stream = client.GetStream();
 
             using var sendTimeoutCts =
                 CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -267,5 +267,5 @@ public sealed class ZebraTcpPrinter : IZebraRawPrinter
                 port,
                 "Port 1-65535 aralığında olmalıdır.");
     }
-    private static readonly Encoding RawZplEncoding = Encoding.UTF8;
+    private static readonly System.Text.Encoding RawZplEncoding = System.Text.Encoding.UTF8;
 }

@@ -68,15 +68,15 @@ public static class DualPrinterKoliScenarioProbe
         var builder = new PrintSequenceBuilder();
         var boxFirstPlan = builder.Build(imported, new PrintSequenceBuildOptions(
             KoliIcerigi: koliIcerigi,
-            OrderMode: KoliPrintOrderMode.BoxFirst,
-            ExpandRanges: true,
-            PrintCopies: 1));
+            KoliPrintOrderMode: KoliPrintOrderMode.BoxFirst,
+            UseExplicitBoxRows: true,
+            KoliKopyaAdedi: 1));
 
         var boxAfterPlan = builder.Build(imported, new PrintSequenceBuildOptions(
             KoliIcerigi: koliIcerigi,
-            OrderMode: KoliPrintOrderMode.BoxAfterProducts,
-            ExpandRanges: true,
-            PrintCopies: 1));
+            KoliPrintOrderMode: KoliPrintOrderMode.BoxAfterProducts,
+            UseExplicitBoxRows: true,
+            KoliKopyaAdedi: 1));
 
         var checks = new List<DualPrinterKoliScenarioCheck>();
         AddSequenceChecks(checks, boxFirstPlan, boxAfterPlan, jobId);

@@ -114,7 +114,7 @@ public static class KoliOrderBehaviorProbe
         // PrintOrder below.
         var range = PrintSequenceGroupResolver.ResolveCurrentBoxGroupRange(plan.Items, selected.PrintOrder, mode);
         var grouped = plan.Items
-            .Where(x => x.PrintOrder >= range.StartPrintOrder && x.PrintOrder <= range.EndPrintOrder)
+            .Where(x => x.PrintOrder >= range.StartOrder && x.PrintOrder <= range.EndOrder)
             .ToList();
 
         bool hasBox = grouped.Any(x => x.Kind == PrintSequenceItemKind.Box);
@@ -129,7 +129,7 @@ public static class KoliOrderBehaviorProbe
             code,
             pass,
             "Sağ tık / kapsam seçimi seçili koli grubunu doğru aralıkta tutar",
-            $"Mod={mode}, Seçim={selected.Kind}/{selected.DisplayName}, Aralık={range.StartPrintOrder}-{range.EndPrintOrder}, Satır={grouped.Count}, BOX={hasBox}, Ürün={grouped.Count(x => x.Kind == PrintSequenceItemKind.Product)}."));
+            $"Mod={mode}, Seçim={selected.Kind}/{selected.DisplayName}, Aralık={range.StartOrder}-{range.EndOrder}, Satır={grouped.Count}, BOX={hasBox}, Ürün={grouped.Count(x => x.Kind == PrintSequenceItemKind.Product)}."));
     }
 
     private static void AddStableKeyChecks(

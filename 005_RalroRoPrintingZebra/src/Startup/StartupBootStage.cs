@@ -23,6 +23,10 @@ public enum StartupBootStage
     ActiveJobRecoverySkipped = 111,
     ActiveJobRecoveryStarted = 120,
     ActiveJobRecoveryCompleted = 130,
+    CheckingActiveJobSnapshot = ActiveJobRecoveryPrompt,
+    ActiveJobSnapshotChecked = ActiveJobRecoverySkipped,
+    RestoringActiveJob = ActiveJobRecoveryStarted,
+    Completed = ActiveJobRecoveryCompleted,
     ProgramClosed = 900,
     StartupFailed = 999
 }

@@ -21,7 +21,7 @@ public static partial class AtomicFileWriter
 
     public static Task WriteTextAsync(string path, string content, CancellationToken cancellationToken = default)
     {
-        var bytes = Encoding.UTF8.GetBytes(content);
+        var bytes = System.Text.Encoding.UTF8.GetBytes(content);
         return WriteBytesAsync(path, bytes, cancellationToken);
     }
 
@@ -40,7 +40,7 @@ public static partial class AtomicFileWriter
 
         try
         {
-            await using (var stream = new FileStream(
+            using (var stream = new FileStream(
                 tempPath,
                 FileMode.CreateNew,
                 FileAccess.Write,

@@ -244,7 +244,7 @@ public sealed class LabelTemplate
 
         if (element.Type == LabelElementType.Barcode)
         {
-            if (!Enum.IsDefined(element.BarcodeType)) errors.Add($"{prefix}: barcodeType desteklenmiyor: {element.BarcodeType}.");
+            if (!Enum.IsDefined(element.BarcodeType) || element.BarcodeType == BarcodeType.None) errors.Add($"{prefix}: barcodeType desteklenmiyor: {element.BarcodeType}.");
             if (element.BarcodeModuleWidthDot <= 0) errors.Add(prefix + ": barcodeModuleWidthDot pozitif olmalıdır.");
         }
 

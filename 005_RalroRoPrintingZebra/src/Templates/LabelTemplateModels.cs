@@ -10,7 +10,10 @@ public enum LabelElementType
     Line = 4,
     Box = 5,
     Image = 6,
-    QrCode = 7
+    QrCode = 7,
+    StaticText = Text,
+    Barcode128 = Barcode,
+    Rectangle = Box
 }
 
 public enum LabelHorizontalAlignment
@@ -44,7 +47,15 @@ public enum BarcodeType
     Code39 = 2,
     Gs1_128 = 3,
     Ean13 = 4,
-    Itf = 5
+    Itf = 5,
+    /// <summary>
+    /// No barcode symbology (fields that are not linear barcodes); a Barcode element may not use it.
+    /// </summary>
+    None = 0,
+    /// <summary>
+    /// The GS1 type, which also forces GS1 mode on a DataMatrix element.
+    /// </summary>
+    Gs1DataMatrix = Gs1_128
 }
 
 /// <summary>
@@ -53,5 +64,6 @@ public enum BarcodeType
 public enum DataMatrixEncodingMode
 {
     Gs1 = 0,
-    Plain = 1
+    Plain = 1,
+    Gs1Ascii = Gs1
 }

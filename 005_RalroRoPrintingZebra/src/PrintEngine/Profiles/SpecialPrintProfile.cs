@@ -1,4 +1,3 @@
-using RalroRo.Printing.Zebra.Engine;
 using RalroRo.Printing.Zebra.Templates;
 
 namespace RalroRo.Printing.Zebra.PrintEngine.Profiles;
