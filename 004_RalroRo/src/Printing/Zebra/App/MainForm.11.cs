@@ -70,7 +70,7 @@ public sealed partial class MainForm : Form
         var lines = zpl
             .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n')
-            .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0)
             .Where(line => prefixes.Any(prefix => line.StartsWith(prefix, StringComparison.Ordinal)))
             .Take(80);
 

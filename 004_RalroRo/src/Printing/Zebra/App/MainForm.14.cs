@@ -319,7 +319,7 @@ namespace RalroRo.Printing.Zebra.App
                         ? (string.IsNullOrWhiteSpace(item.ColumnLetter) ? item.Kind.ToString() : item.ColumnLetter)
                         : item.DisplayName;
 
-                    values[name.Trim()] = GetDynamicOutputMappingValue(item);
+                    values[name.Trim()] = GetDataPoolDisplayValue(item);
                 }
 
                 // Mappings are used only when no pool item applies, for example with workspaces
@@ -362,15 +362,15 @@ namespace RalroRo.Printing.Zebra.App
                     // Each row field takes the first pool key found among the listed aliases, with
                     // the last argument as the default.
                     var previewRow = new ProductLabelRow(
-                        GetPoolValue(productPool, "No", "Sıra", "Sira", productPool.Count > 0 ? "ÖNİZLEME" : string.Empty),
-                        GetPoolValue(productPool, "DataMatrix", "HamKod", "ProductRawData", "KIZ", "КИЗ", string.Empty),
-                        GetPoolValue(productPool, "ProductCode", "ÜrünKodu", "Kod", "GTIN", string.Empty),
-                        GetPoolValue(productPool, "ProductionDate", "MFG", "PRD", string.Empty),
-                        GetPoolValue(productPool, "ExpireDate", "EXP", "SKT", string.Empty),
+                        FirstNonEmpty(productPool, "No", "Sıra", "Sira", productPool.Count > 0 ? "ÖNİZLEME" : string.Empty),
+                        FirstNonEmpty(productPool, "DataMatrix", "HamKod", "ProductRawData", "KIZ", "КИЗ", string.Empty),
+                        FirstNonEmpty(productPool, "ProductCode", "ÜrünKodu", "Kod", "GTIN", string.Empty),
+                        FirstNonEmpty(productPool, "ProductionDate", "MFG", "PRD", string.Empty),
+                        FirstNonEmpty(productPool, "ExpireDate", "EXP", "SKT", string.Empty),
                         0,
                         string.Empty)
                     {
-                        LinkedBoxRawData = GetPoolValue(productPool, "LinkedBoxRawData", "BoxRawData", "KoliHamKod", string.Empty),
+                        LinkedBoxRawData = FirstNonEmpty(productPool, "LinkedBoxRawData", "BoxRawData", "KoliHamKod", string.Empty),
                         ExtraFields = productPool
                     }.NormalizeRawData();
                     productPreviewSurface.SetTemplate(productTemplate, previewRow);
@@ -387,8 +387,8 @@ namespace RalroRo.Printing.Zebra.App
                 else if (boxTemplate is not null)
                 {
                     var previewRow = new BoxLabelRow(
-                        GetPoolValue(boxPool, "No", "Sıra", "Sira", boxPool.Count > 0 ? "ÖNİZLEME" : string.Empty),
-                        GetPoolValue(boxPool, "Barkod", "Barcode", "BoxRawData", "KoliHamKod", "KITU", "КИТУ", string.Empty),
+                        FirstNonEmpty(boxPool, "No", "Sıra", "Sira", boxPool.Count > 0 ? "ÖNİZLEME" : string.Empty),
+                        FirstNonEmpty(boxPool, "Barkod", "Barcode", "BoxRawData", "KoliHamKod", "KITU", "КИТУ", string.Empty),
                         0,
                         string.Empty)
                     {
@@ -414,7 +414,7 @@ namespace RalroRo.Printing.Zebra.App
                 var model = new OutputDataPoolItem
                 {
                     PoolItemId = Guid.NewGuid().ToString("N"),
-                    Kind = IsFunctionSpecial(item) ? OutputDataPoolItemKind.FunctionCode : OutputDataPoolItemKind.Static,
+                    Kind = IsActionControlSymbol(item) ? OutputDataPoolItemKind.FunctionCode : OutputDataPoolItemKind.Static,
                     SourceRole = "Özel Karakterler",
                     ColumnIndex = -1,
                     ColumnLetter = string.Empty,
@@ -439,7 +439,7 @@ namespace RalroRo.Printing.Zebra.App
                 // OutputMappings holds cloned entries, so later edits to one list do not change
                 // the other.
                 working.OutputMappings = working.OutputWorkspace.Mappings.Select(CloneMapping).ToList();
-                owner.Log("ÖZEL sembol profil veri havuzuna eklendi: " + item.Display + " => " + DescribeOutputTarget(target));
+                owner.Log("ÖZEL sembol profil veri havuzuna eklendi: " + item.Display + " => " + ColumnTargetDisplayText(target));
             }
 
             internal void RefreshProfileCombo()

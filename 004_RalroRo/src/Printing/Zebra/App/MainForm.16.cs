@@ -55,19 +55,19 @@ public sealed partial class MainForm : Form
             FromStatus = from,
             ToStatus = to.Status,
             OperatorName = _session.UserName,
-            Reason = reason,
-            ErrorMessage = error
+            Reason = reason ?? string.Empty,
+            ErrorMessage = error ?? string.Empty,
+            // Printer fields come from the route used for this send when there is one, otherwise
+            // from what the state record last stored.
+            PrinterPurpose = route?.Purpose.ToString() ?? to.PrinterPurpose,
+            PrinterSlot = route?.Slot.ToString() ?? to.PrinterSlot,
+            PrinterName = route?.DisplayName ?? to.PrinterName,
+            PrinterIp = route?.IpAddress ?? to.PrinterIp,
+            PrinterPort = route?.Port ?? to.PrinterPort,
+            RawCodeHash = PrintHashHelper.Sha256Short(rawCode),
+            ZplHash = zplHash ?? string.Empty,
+            ReprintCount = to.ReprintCount
         };
-        // Printer fields come from the route used for this send when there is one, otherwise from
-        // what the state record last stored.
-        entry.PrinterPurpose = route?.Purpose.ToString() ?? to.PrinterPurpose;
-        entry.PrinterSlot = route?.Slot.ToString() ?? to.PrinterSlot;
-        entry.PrinterName = route?.DisplayName ?? to.PrinterName;
-        entry.PrinterIp = route?.IpAddress ?? to.PrinterIp;
-        entry.PrinterPort = route?.Port ?? to.PrinterPort;
-        entry.RawCodeHash = PrintHashHelper.Sha256Short(rawCode);
-        entry.ZplHash = zplHash;
-        entry.ReprintCount = to.ReprintCount;
 
         // An audit write failure is only logged, so it never undoes a saved state or stops printing.
         try { await _printAuditStore.AppendAsync(entry, CancellationToken.None).ConfigureAwait(true); }
@@ -147,15 +147,15 @@ public sealed partial class MainForm : Form
     /// entry is appended after the state is saved, so a failure between the two leaves a saved
     /// state with no audit line.
     /// </summary>
-    private async Task UpdateLabelStateAsync(
+    private async Task UpdateStateAsync(
         PrintSequenceItem item,
         PrintStateRecord oldState,
         PrintLabelStatus targetStatus,
         PrintAuditAction action,
         string? reason,
-        string? error,
-        ResolvedPrinterRoute? route,
-        string? zplHash)
+        string? error = null,
+        string? zplHash = null,
+        ResolvedPrinterRoute? route = null)
     {
         // Reason-required actions are rejected before anything changes, so neither the grid, the
         // state file nor the audit trail sees a half-applied transition.
@@ -165,20 +165,20 @@ public sealed partial class MainForm : Form
         var newState = oldState with
         {
             Status = targetStatus,
-            LastReason = reason,
-            LastError = error,
-            UpdatedAtUtc = DateTimeOffset.UtcNow
+            LastReason = reason ?? string.Empty,
+            LastError = error ?? string.Empty,
+            UpdatedAtUtc = DateTimeOffset.UtcNow,
+            // Without a route the previous printer details are kept, so a status change made
+            // without printing does not blank out where the label last went.
+            PrinterPurpose = route?.Purpose.ToString() ?? oldState.PrinterPurpose,
+            PrinterSlot = route?.Slot.ToString() ?? oldState.PrinterSlot,
+            PrinterName = route?.DisplayName ?? oldState.PrinterName,
+            PrinterIp = route?.IpAddress ?? oldState.PrinterIp,
+            PrinterPort = route?.Port ?? oldState.PrinterPort,
+            // A blank hash keeps the earlier one, so the audit keeps pointing at the ZPL that was
+            // actually sent.
+            ZplHash = string.IsNullOrWhiteSpace(zplHash) ? oldState.ZplHash : zplHash!
         };
-        // Without a route the previous printer details are kept, so a status change made without
-        // printing does not blank out where the label last went.
-        newState.PrinterPurpose = route?.Purpose.ToString() ?? oldState.PrinterPurpose;
-        newState.PrinterSlot = route?.Slot.ToString() ?? oldState.PrinterSlot;
-        newState.PrinterName = route?.DisplayName ?? oldState.PrinterName;
-        newState.PrinterIp = route?.IpAddress ?? oldState.PrinterIp;
-        newState.PrinterPort = route?.Port ?? oldState.PrinterPort;
-        // A blank hash keeps the earlier one, so the audit keeps pointing at the ZPL that was
-        // actually sent.
-        newState.ZplHash = string.IsNullOrWhiteSpace(zplHash) ? oldState.ZplHash : zplHash;
 
         // Keyed by the old record's LabelKey, so the entry is replaced rather than duplicated.
         _printStates[oldState.LabelKey] = newState;

@@ -297,46 +297,6 @@ public sealed partial class MainForm : Form
         await _printStateStore.SaveAsync(_currentJobId, _printStates.Values).ConfigureAwait(true);
     }
 
-    private async Task UpdateStateAsync(
-        PrintSequenceItem item,
-        PrintStateRecord oldState,
-        PrintLabelStatus targetStatus,
-        PrintAuditAction action,
-        string? reason,
-        string? error,
-        string? zplHash,
-        ResolvedPrinterRoute? route = null)
-    {
-        // An empty or blank zplHash keeps the previous hash, so a transition that builds no ZPL
-        // does not wipe the hash of what was last sent.
-        var newState = oldState with
-        {
-            Status = targetStatus,
-            LastReason = reason,
-            LastError = error,
-            ZplHash = string.IsNullOrWhiteSpace(zplHash) ? oldState.ZplHash : zplHash,
-            ReprintCount = targetStatus == PrintLabelStatus.Reprinted ? oldState.ReprintCount + 1 : oldState.ReprintCount,
-            LastPrintedAtUtc = targetStatus is PrintLabelStatus.Printed or PrintLabelStatus.Reprinted
-                ? DateTimeOffset.UtcNow
-                : oldState.LastPrintedAtUtc,
-            UpdatedAtUtc = DateTimeOffset.UtcNow
-        };
-
-        // Going back to Ready clears the reprint reason and requester, so a later reprint cannot
-        // carry over an earlier approval.
-        if (newState.Status is PrintLabelStatus.Ready)
-        {
-            newState = newState with { LastReprintReason = null, ReprintRequesterName = null };
-        }
-
-        // Memory and grid change first, then the state file is saved, then the audit is written;
-        // an audit failure is logged inside AppendAuditAsync and cannot undo the saved state.
-        _printStates[oldState.LabelKey] = newState;
-        ApplyStateToGrid(item.PrintOrder, newState);
-        await SavePrintStatesAsync().ConfigureAwait(true);
-        await AppendAuditAsync(item, oldState.Status, newState, action, reason, error, zplHash, route).ConfigureAwait(true);
-    }
-
     private void ApplyStateToGrid(int printOrder, PrintStateRecord state)
     {
         var current = _sequenceRows.FirstOrDefault(x => x.Sira == printOrder);
