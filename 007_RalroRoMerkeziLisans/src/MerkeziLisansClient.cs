@@ -56,11 +56,10 @@ public sealed class MerkeziLisansClient
         }
 
         var result = await DecideAsync(document, state, now, cancellationToken).ConfigureAwait(false);
-        if (result.Status is MerkeziLisansStatus.StateTampered)
-        {
-            state.ClockTamperSuspected = true;
-        }
-        else
+        // A clock found running behind never moves LastSeenUtc back; once the clock is right again
+        // the flag clears.
+        state.ClockTamperSuspected = result.Status is MerkeziLisansStatus.StateTampered;
+        if (!state.ClockTamperSuspected)
         {
             state.LastSeenUtc = now;
         }
@@ -98,8 +97,19 @@ public sealed class MerkeziLisansClient
         if (state.RevokedAtUtc is not null)
         {
             // After a verified revocation only a different, verified licence may run again.
-            var command = await _storage.LoadRevocationCommandAsync(cancellationToken).ConfigureAwait(false);
-            if (!MerkeziLisansReactivationPolicy.TryValidate(command, true, document.LicenseId, out _))
+            // The stored command is verified again, so an unreadable or edited file keeps the revocation.
+            MerkeziLisansRevocationCommand? command = null;
+            try
+            {
+                command = await _storage.LoadRevocationCommandAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (InvalidDataException)
+            {
+                command = null;
+            }
+
+            if (!MerkeziLisansRevocationVerifier.VerifyAuthoritySignature(command, _options.PublicKeyPem, now, out _)
+                || !MerkeziLisansReactivationPolicy.TryValidate(command, true, document.LicenseId, out _))
                 return Fail(MerkeziLisansStatus.Revoked, "Bu bilgisayardaki lisans merkezden iptal edildi.", document);
         }
 
