@@ -260,7 +260,8 @@ public sealed class MerkeziLisansClient
     }
 
     private bool CanonicalDeviceMatches(MerkeziLisansDocument document)
-        => string.IsNullOrWhiteSpace(document.CanonicalDeviceId) || Same(document.CanonicalDeviceId, SafeCanonicalDeviceId());
+        => string.IsNullOrWhiteSpace(document.CanonicalDeviceId) || Same(document.CanonicalDeviceId, SafeCanonicalDeviceId())
+            || RalroRo.Licensing.Core.MachineFingerprintProvider.MatchesDeviceIdentity(document.CanonicalDeviceId, document.CanonicalDeviceIdStandard);
 
     private string SafeCanonicalDeviceId()
     {
