@@ -18,6 +18,9 @@ public static class LicenseProductProfile
     public const string LicenseScope = "ZebraLabelEditor:WindowsStandalone:ETIKET_YAZDIRMA";
     public const string DefaultLicenseServerUrl = "https://license-server.example";
     public const string GatewayRoutePrefix = "/api/license";
+    public const string LicenseServerUrlEnv = "JT_LICENSE_GATEWAY_URL";
+    /// <summary>Licence gateway address; JT_LICENSE_GATEWAY_URL overrides the fixed DefaultLicenseServerUrl.</summary>
+    public static string ConfiguredLicenseServerUrl => Environment.GetEnvironmentVariable(LicenseServerUrlEnv)?.Trim() is { Length: > 0 } url ? url.TrimEnd('/') : DefaultLicenseServerUrl;
     public const string PackageVersion = "5.8.301";
     public const int ExpiringSoonDays = 30;
     public const int CriticalWarningDays = 7;
@@ -104,8 +107,8 @@ public static class LicenseProductProfile
         DeploymentMode,
         UsageType,
         "Standard",
-        licenseRoot: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductName, "Licensing", "Licenses", ProductRole, DeploymentMode),
-        licenseGatewayBaseUrl: "https://license-server.example/license-api/index.php");
+        programDataLicensePath: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductName, "Licensing", "Licenses", ProductRole, DeploymentMode),
+        gatewayBaseUrl: ConfiguredLicenseServerUrl + "/license-api/index.php");
 
     /// <summary>
     /// Example: "etiket" gives "ZebraLabelEditor:WindowsStandalone:ETIKET"; blank input gives the
@@ -123,7 +126,7 @@ public static class LicenseProductProfile
     public static string NormalizeBaseUrl(string? value)
     {
         var normalized = (value ?? string.Empty).Trim();
-        if (string.IsNullOrWhiteSpace(normalized)) return DefaultLicenseServerUrl;
+        if (string.IsNullOrWhiteSpace(normalized)) return ConfiguredLicenseServerUrl;
         return normalized.TrimEnd('/');
     }
 

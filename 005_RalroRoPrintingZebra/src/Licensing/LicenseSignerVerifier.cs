@@ -104,7 +104,7 @@ xQIDAQAB
         {
             var canonicalJson = BuildCanonicalJson(license);
 
-            return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(canonicalJson)));
+            return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonicalJson)));
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ xQIDAQAB
             // not verified rather than propagating.
             try
             {
-                var dataBytes = Encoding.UTF8.GetBytes(canonicalJson);
+                var dataBytes = System.Text.Encoding.UTF8.GetBytes(canonicalJson);
                 var signatureBytes = Convert.FromBase64String(license.Signature);
 
                 using var rsa = RSA.Create();
@@ -191,7 +191,7 @@ xQIDAQAB
             {
                 // The hash is taken over the trimmed text exactly as stored, before any escape
                 // normalization.
-                var computed = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(canonicalJson)));
+                var computed = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonicalJson)));
                 if (!string.Equals(computed, license.CanonicalSha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     return false;

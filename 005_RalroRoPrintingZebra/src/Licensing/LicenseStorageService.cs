@@ -62,6 +62,47 @@ public sealed class LicenseStorageService
     }
 
     /// <summary>
+    /// Writes a licence the caller has already verified: the local file (with its .bak), the
+    /// standard-path mirror and the import state ("ImportedAndValidated"). A mirror failure is only
+    /// noted in license-mirror-warning.txt when tolerateMirrorFailure is true (the install
+    /// transaction passes false so it rolls back instead); a state that cannot be written to
+    /// StatePath goes to license-state.json under the root with a license-state-warning.txt.
+    /// </summary>
+    public async Task SaveAsync(LicenseFile license, CancellationToken cancellationToken = default, bool tolerateMirrorFailure = true)
+    {
+        ArgumentNullException.ThrowIfNull(license);
+        await AtomicFileWriter.WriteJsonAsync(_licensePath, license, JsonOptions, cancellationToken).ConfigureAwait(false);
+
+        try
+        {
+            await AtomicFileWriter.WriteJsonAsync(StandardLicensePath, license, JsonOptions, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (tolerateMirrorFailure && ex is not OperationCanceledException)
+        {
+            await AtomicFileWriter.WriteTextAsync(Path.Combine(_root, "license-mirror-warning.txt"), $"{DateTimeOffset.UtcNow:O} {StandardLicensePath}: {ex.Message}", cancellationToken).ConfigureAwait(false);
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        var state = new RalroRo.Licensing.Core.LicenseStateDocument
+        {
+            ProductRole = "ZebraLabelEditor",
+            LastSuccessfulLocalValidationUtc = now,
+            LastSeenLocalTimeUtc = now,
+            LastLicenseFilePath = _licensePath,
+            LastImportStatus = "ImportedAndValidated"
+        };
+        try
+        {
+            await AtomicFileWriter.WriteJsonAsync(StatePath, state, JsonOptions, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            await AtomicFileWriter.WriteJsonAsync(Path.Combine(_root, "license-state.json"), state, JsonOptions, cancellationToken).ConfigureAwait(false);
+            await AtomicFileWriter.WriteTextAsync(Path.Combine(_root, "license-state-warning.txt"), $"{now:O} {StatePath}: {ex.Message}", cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
     /// Each path is recorded with its bytes, or null when absent, so a restore can recreate
     /// deletions as well.
     /// </summary>
@@ -128,7 +169,7 @@ public sealed class LicenseStorageService
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".rollback.tmp";
         try
         {
-            await using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
+            using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
             {
                 await stream.WriteAsync(content, cancellationToken).ConfigureAwait(false);
                 await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
@@ -156,7 +197,7 @@ public sealed class LicenseStorageService
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(sourcePath);
 
-        await using var stream = File.OpenRead(sourcePath);
+        using var stream = File.OpenRead(sourcePath);
         return await JsonSerializer.DeserializeAsync<LicenseFile>(stream, JsonOptions, cancellationToken).ConfigureAwait(false);
     }
 

@@ -329,9 +329,9 @@ public sealed partial class LicenseVerifier
         return dashIndex <= 0 ? clean : clean[..dashIndex];
     }
 
-    [GeneratedRegex("^[0-9A-F]{64}$", RegexOptions.Compiled)]
-    private static partial Regex FingerprintRegex();
+    private static readonly Regex FingerprintRegexValue = new("^[0-9A-F]{64}$", RegexOptions.Compiled);
+    private static Regex FingerprintRegex() => FingerprintRegexValue;
 
-    [GeneratedRegex("^[A-Za-z0-9_.:-]+$", RegexOptions.Compiled)]
-    private static partial Regex LicenseIdRegex();
+    private static readonly Regex LicenseIdRegexValue = new("^[A-Za-z0-9_.:-]+$", RegexOptions.Compiled);
+    private static Regex LicenseIdRegex() => LicenseIdRegexValue;
 }

@@ -183,7 +183,7 @@ public static class ZebraLicenseInstallTransaction
         if (!File.Exists(statePath))
             throw new InvalidDataException("Yazdırma lisans state dosyasi commit sonrasi bulunamadi.");
 
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             statePath,
             FileMode.Open,
             FileAccess.Read,

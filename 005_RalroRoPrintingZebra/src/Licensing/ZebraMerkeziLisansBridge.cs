@@ -30,7 +30,7 @@ public static class ZebraMerkeziLisansBridge
             LicenseFileName = "ralroro-license.json",
             AppDataCompanyName = "RalroRo",
             PublicKeyPem = LicenseSignerVerifier.PublicKeyPemText,
-            GatewayBaseUrl = "https://www.license-portal.example".TrimEnd('/') + "/license-api/index.php",
+            GatewayBaseUrl = (Environment.GetEnvironmentVariable("JT_LICENSE_PORTAL_URL")?.Trim() is { Length: > 0 } portalUrl ? portalUrl : "https://www.license-portal.example").TrimEnd('/') + "/license-api/index.php",
             WarningDaysBeforeExpiry = 10,
             HealthPingIntervalHours = 24,
             HealthPingEnabled = true,
@@ -39,7 +39,7 @@ public static class ZebraMerkeziLisansBridge
             ProductDeviceIdFactory = () => ProductIdentityService.CreateProductDeviceId(
                 Guid.Parse("06b35ad0-678a-4aeb-a7f8-e700f793b307"),
                 fingerprintService.GetFingerprint()),
-            CanonicalDeviceIdFactory = MachineFingerprintProvider.CreateCanonicalDeviceId,
+            CanonicalDeviceIdFactory = RalroRo.Licensing.Core.MachineFingerprintProvider.CreateCanonicalDeviceId,
             InstallationIdFactory = () => ProductIdentityService.LoadOrCreate(LicenseProductProfile.CoreProfile).InstallationId,
             AdditionalLicenseArtifactPathsFactory = () => legacyStorage is null
                 ? Array.Empty<string>()
@@ -175,7 +175,7 @@ public static class ZebraMerkeziLisansBridge
                 : license.ProductId,
             ProductDeviceId = license.ProductDeviceId,
             CanonicalDeviceId = string.IsNullOrWhiteSpace(license.CanonicalDeviceId)
-                ? MachineFingerprintProvider.CreateCanonicalDeviceId()
+                ? RalroRo.Licensing.Core.MachineFingerprintProvider.CreateCanonicalDeviceId()
                 : license.CanonicalDeviceId,
             CanonicalDeviceIdStandard = string.IsNullOrWhiteSpace(license.CanonicalDeviceIdStandard)
                 ? "JT-CANONICAL-DEVICE-ID-V3"
