@@ -23,7 +23,7 @@ public sealed class UpdateDownloadSession
     readonly object _gate = new();
     readonly Func<VerifiedUpdateRequest, IProgress<UpdateTransferProgress>?, Task<VerifiedUpdateStageResult>> _stage;
     Task _completion = Task.CompletedTask;
-    public UpdateDownloadSession() : this((request, progress) => VerifiedUpdateStager.StageAsync(request, progress: progress)) { }
+    public UpdateDownloadSession() : this((request, progress) => VerifiedUpdateStager.StageAsync(request, transferProgress: progress)) { }
     internal UpdateDownloadSession(Func<VerifiedUpdateRequest, IProgress<UpdateTransferProgress>?, Task<VerifiedUpdateStageResult>> stage) => _stage = stage;
     public UpdateDownloadSnapshot? Snapshot { get { lock (_gate) return _snapshot; } }
     /// <summary>

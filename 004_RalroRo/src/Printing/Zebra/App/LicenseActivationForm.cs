@@ -90,7 +90,7 @@ public sealed class LicenseActivationForm : Form
         _requestStore = new LicenseActivationRequestStore(_storage.Root);
         _reportStore = new LicenseValidationReportStore(_storage.Root);
 
-        _serverUrlBox = new TextBox { Name = "RalroRoLabelingLicenseServer", AccessibleName = "RalroRoLabelingLicenseServer", Text = "https://lisans.example", Width = 260 };
+        _serverUrlBox = new TextBox { Name = "RalroRoLabelingLicenseServer", AccessibleName = "RalroRoLabelingLicenseServer", Text = Environment.GetEnvironmentVariable(LicenseProductProfile.LicenseServerUrlEnv) is { Length: > 0 } serverUrl ? serverUrl.Trim() : "https://lisans.example", Width = 260 };
         _fingerprintBox = new TextBox { Name = "RalroRoLabelingLicenseFingerprint", AccessibleName = "RalroRoLabelingLicenseFingerprint", ReadOnly = true, Width = 430 };
         _customerBox = new TextBox { Name = "RalroRoLabelingLicenseCustomer", AccessibleName = "RalroRoLabelingLicenseCustomer", Width = 260 };
         _facilityBox = new TextBox { Name = "RalroRoLabelingLicenseFacility", AccessibleName = "RalroRoLabelingLicenseFacility", Width = 260 };
@@ -98,7 +98,8 @@ public sealed class LicenseActivationForm : Form
         _phoneBox = new TextBox { Name = "RalroRoLabelingLicensePhone", AccessibleName = "RalroRoLabelingLicensePhone", Width = 260, MaxLength = 17 };
         _emailBox = new TextBox { Name = "RalroRoLabelingLicenseEmailLocal", AccessibleName = "RalroRoLabelingLicenseEmailLocal", Width = 260 };
         _emailDomainBox = new ComboBox { Name = "RalroRoLabelingLicenseEmailDomain", AccessibleName = "RalroRoLabelingLicenseEmailDomain", DropDownStyle = ComboBoxStyle.DropDownList, Width = 116 };
-        _emailCustomDomainBox = new TextBox { Name = "RalroRoLabelingLicenseEmailCustomDomain", AccessibleName = "RalroRoLabelingLicenseEmailCustomDomain", Width = 116, Visible = false, PlaceholderText = "alanadi.com" };
+        _emailCustomDomainBox = new TextBox { Name = "RalroRoLabelingLicenseEmailCustomDomain", AccessibleName = "RalroRoLabelingLicenseEmailCustomDomain", Width = 116, Visible = false };
+        SetPlaceholder(_emailCustomDomainBox, "alanadi.com");
         _programBox = new ComboBox { Name = "RalroRoLabelingLicenseProgram", AccessibleName = "RalroRoLabelingLicenseProgram", DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Enabled = false };
         _intendedUseBox = new ComboBox { Name = "RalroRoLabelingLicenseUse", AccessibleName = "RalroRoLabelingLicenseUse", DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
         _noteBox = new TextBox { Name = "RalroRoLabelingLicenseNote", AccessibleName = "RalroRoLabelingLicenseNote", Width = 430, Height = 60, Multiline = true, ScrollBars = ScrollBars.Vertical };
@@ -570,8 +571,21 @@ public sealed class LicenseActivationForm : Form
         box.Margin = new Padding(4, 3, 0, 3);
         box.BorderStyle = BorderStyle.FixedSingle;
         box.Font = new Font("Segoe UI", 10F);
-        box.PlaceholderText = placeholder;
+        SetPlaceholder(box, placeholder);
     }
+
+    /// <summary>
+    /// net48's TextBox has no PlaceholderText; Windows draws the same grey hint through
+    /// EM_SETCUEBANNER, and the hint is also the accessible description.
+    /// </summary>
+    private static void SetPlaceholder(TextBox box, string placeholder)
+    {
+        box.AccessibleDescription = placeholder;
+        box.HandleCreated += (_, _) => { if (Environment.OSVersion.Platform == PlatformID.Win32NT) SendMessage(box.Handle, 0x1501, (IntPtr)1, placeholder); };
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
 
     private static Button CreateColoredButton(string text, EventHandler click, int width, Color normalColor, Color pressedColor)
     {
@@ -1481,7 +1495,7 @@ public sealed class LicenseActivationForm : Form
     {
         try
         {
-            var json = File.ReadAllText(path, Encoding.UTF8);
+            var json = File.ReadAllText(path, System.Text.Encoding.UTF8);
             if (string.IsNullOrWhiteSpace(json))
                 return null;
             using var document = JsonDocument.Parse(json);
@@ -1806,7 +1820,7 @@ public sealed class LicenseActivationForm : Form
         }.Select(value => (value ?? string.Empty).Trim().ToUpperInvariant()));
         // SHA-256 of the UTF-8 text gives a fixed 64-character upper-case hex string. That is safe
         // to use as a file name, and the same request always maps to the same receipt file.
-        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(canonical));
+        var bytes = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonical));
         return Convert.ToHexString(bytes);
     }
 
@@ -1927,7 +1941,7 @@ public sealed class LicenseActivationForm : Form
             };
             // Receipts are written with the same options used to read them back, web defaults with
             // case-insensitive names, so the duplicate check can deserialize its own files.
-            File.WriteAllText(path, JsonSerializer.Serialize(receipt, JsonOptions), Encoding.UTF8);
+            File.WriteAllText(path, JsonSerializer.Serialize(receipt, JsonOptions), System.Text.Encoding.UTF8);
         }
         catch
         {
@@ -2028,7 +2042,7 @@ public sealed class LicenseActivationForm : Form
 
         try
         {
-            await using var stream = File.OpenRead(_storage.StandardLicensePath);
+            using var stream = File.OpenRead(_storage.StandardLicensePath);
             var standardLicense = await JsonSerializer.DeserializeAsync<LicenseFile>(stream, JsonOptions).ConfigureAwait(true);
             var standardResult = _verifier.Verify(standardLicense);
             if (standardLicense is null || !standardResult.Success)

@@ -551,15 +551,15 @@ public sealed class PrinterOriginCalibrationForm : Form
         var stamp = timestamp.ToLocalTime().ToString("yyyyMMdd_HHmmss_fffffff", CultureInfo.InvariantCulture);
         var name = $"ORIGIN_TEST_{stamp}_{device.DeviceId[..Math.Min(8, device.DeviceId.Length)]}.zpl";
         var path = Path.Combine(dir, name);
-        File.WriteAllText(path, zpl, Encoding.UTF8);
+        File.WriteAllText(path, zpl, System.Text.Encoding.UTF8);
         // The checksum is computed from the bytes read back from disk, so it covers the UTF-8 file
         // as written, including any byte order mark.
         File.WriteAllText(path + ".sha256", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))));
         // The LAST_ files are overwritten on every test, while the stamped .zpl and .sha256 pair
         // builds up as a history.
-        File.WriteAllText(Path.Combine(dir, "LAST_ORIGIN_TEST.zpl"), zpl, Encoding.UTF8);
+        File.WriteAllText(Path.Combine(dir, "LAST_ORIGIN_TEST.zpl"), zpl, System.Text.Encoding.UTF8);
         File.WriteAllText(Path.Combine(dir, "LAST_ORIGIN_TEST_INFO.txt"),
-            $"Time={timestamp:O}{Environment.NewLine}DeviceId={device.DeviceId}{Environment.NewLine}Printer={device.EffectiveDisplayName} ({device.EndpointText}){Environment.NewLine}CandidateXY={_originX.Value:0.##}/{_originY.Value:0.##}{Environment.NewLine}Dpi={SelectedDpi()}{Environment.NewLine}Media={SelectedMedia()}{Environment.NewLine}Label={_labelWidth.Value:0.##}x{_labelHeight.Value:0.##}{Environment.NewLine}Copies={copies}{Environment.NewLine}Operator={_operatorName}{Environment.NewLine}ProductionState=UNCHANGED{Environment.NewLine}File={path}{Environment.NewLine}", Encoding.UTF8);
+            $"Time={timestamp:O}{Environment.NewLine}DeviceId={device.DeviceId}{Environment.NewLine}Printer={device.EffectiveDisplayName} ({device.EndpointText}){Environment.NewLine}CandidateXY={_originX.Value:0.##}/{_originY.Value:0.##}{Environment.NewLine}Dpi={SelectedDpi()}{Environment.NewLine}Media={SelectedMedia()}{Environment.NewLine}Label={_labelWidth.Value:0.##}x{_labelHeight.Value:0.##}{Environment.NewLine}Copies={copies}{Environment.NewLine}Operator={_operatorName}{Environment.NewLine}ProductionState=UNCHANGED{Environment.NewLine}File={path}{Environment.NewLine}", System.Text.Encoding.UTF8);
     }
 
     private void UpdateView()

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using RalroRo.Printing.Zebra.Access;
+using RalroRo.Printing.Zebra.App.Special;
 using RalroRo.Printing.Zebra.Encoding;
+using RalroRo.Printing.Zebra.Startup;
+using RalroRo.Printing.Zebra.Storage;
 using RalroRo.Printing.Zebra.Templates;
 using RalroRo.RusCodes;
 using ZXing;
@@ -13,6 +17,88 @@ using System.Windows.Forms;
 using SysColor = System.Drawing.Color;
 
 namespace RalroRo.Printing.Zebra.App;
+
+internal static class Program
+{
+    /// <summary>
+    /// Start order follows StartupBootStage: data folders, first administrator on an empty
+    /// profile root, login, then the main window. Cancelling the first password or the login ends
+    /// the program.
+    /// </summary>
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        StartupBootJournal? journal = null;
+        try
+        {
+            var paths = ApplicationDataPaths.CreateDefault();
+            paths.EnsureCreated();
+            journal = new StartupBootJournal(paths.RuntimeRoot);
+            Append(journal, StartupBootStage.ProgramStarted, "Program başladı.");
+            Append(journal, StartupBootStage.ProgramDataReady, "Veri kökü hazır: " + paths.Root);
+            var accounts = new UserAccountStore(paths.ProfilesRoot);
+            while (!accounts.HasConfiguredAccountAsync().GetAwaiter().GetResult())
+            {
+                var password = PromptTextDialog.ShowPasswordDialog(null, "İlk Kurulum - Yönetici Şifresi", UserAccountStore.DefaultAdminUserName + " için yeni şifre (en az 8 karakter, boşluksuz)");
+                if (password is null)
+                {
+                    Append(journal, StartupBootStage.ProgramClosed, "İlk kurulum yönetici şifresi girilmedi; program kapandı.");
+                    return;
+                }
+
+                try
+                {
+                    accounts.CreateInitialAdminAsync(password).GetAwaiter().GetResult();
+                }
+                catch (ArgumentException ex)
+                {
+                    MessageBox.Show(ex.Message, "İlk Kurulum", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
+            }
+
+            Append(journal, StartupBootStage.DefaultAdminEnsured, "Yönetici hesabı hazır.");
+            using var login = new LoginForm(new UserAccountStore(paths.ProfilesRoot));
+            Append(journal, StartupBootStage.LoginShown, "Giriş ekranı açıldı.");
+            if (login.ShowDialog() != DialogResult.OK || login.Session is null)
+            {
+                Append(journal, StartupBootStage.LoginCancelled, "Giriş iptal edildi.");
+                Append(journal, StartupBootStage.ProgramClosed, "Program kapandı.");
+                return;
+            }
+
+            Append(journal, StartupBootStage.LoginSucceeded, "Giriş başarılı.", login.Session.UserName);
+            Append(journal, StartupBootStage.MainFormStarting, "Ana ekran açılıyor.", login.Session.UserName);
+            Application.Run(new MainForm(login.Session, journal));
+            Append(journal, StartupBootStage.ProgramClosed, "Program kapandı.", login.Session.UserName);
+        }
+        catch (Exception ex)
+        {
+            if (journal is not null)
+            {
+                Append(journal, StartupBootStage.StartupFailed, ex.Message);
+            }
+
+            MessageBox.Show("Program başlatılamadı: " + ex.Message, "RalroRo Datamatrix Yazdırma", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
+
+    /// <summary>
+    /// A journal write that fails must not stop the start, so its error only goes to the trace.
+    /// </summary>
+    private static void Append(StartupBootJournal journal, StartupBootStage stage, string message, string? userName = null)
+    {
+        try
+        {
+            journal.AppendAsync(stage, message, userName).GetAwaiter().GetResult();
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Trace.WriteLine("Açılış günlüğü yazılamadı: " + ex.Message);
+        }
+    }
+}
 
 internal static class DataMatrixEcc200Renderer
 {

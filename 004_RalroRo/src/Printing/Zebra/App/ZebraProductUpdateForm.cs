@@ -74,7 +74,7 @@ public sealed class ZebraProductUpdateForm : Form
                 machineFingerprint = license?.MachineFingerprint ?? string.Empty,
                 machineName = Environment.MachineName
             };
-            using var content = new StringContent(JsonSerializer.Serialize(info), Encoding.UTF8, "application/json");
+            using var content = new StringContent(JsonSerializer.Serialize(info), System.Text.Encoding.UTF8, "application/json");
             using var response = await http.PostAsync(url, content);
             var body = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode) { ShowStatus("Güncelleme kanalı şu anda doğrulanamadı. Bir süre sonra yeniden deneyin."); return; }
@@ -193,9 +193,9 @@ public sealed class ZebraProductUpdateForm : Form
     }
     static string UpdateCheckUrl(string? serverUrl)
     {
-        // With no server URL in the licence, the check goes to the built-in default host; the
-        // result always ends in exactly one "/api/license/update-check".
-        var url = string.IsNullOrWhiteSpace(serverUrl) ? "https://www.vendor-updates.example" : serverUrl!.Trim();
+        // With no server URL in the licence, the check goes to JT_UPDATE_SERVER_URL or else the
+        // built-in default host; the result always ends in exactly one "/api/license/update-check".
+        var url = string.IsNullOrWhiteSpace(serverUrl) ? Environment.GetEnvironmentVariable("JT_UPDATE_SERVER_URL") is { Length: > 0 } configured ? configured.Trim() : "https://www.vendor-updates.example" : serverUrl!.Trim();
         url = url.TrimEnd('/');
         foreach (var suffix in new[] { "/api/license/update-check", "/license-api/api/license/update-check", "/license-api", "/api/license/requests" })
         { if (url.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) { url = url[..^suffix.Length].TrimEnd('/'); } }
