@@ -6,21 +6,6 @@ namespace RalroRo.Printing.Zebra.App;
 
 public sealed partial class MainForm : Form
 {
-    /// <summary>
-    /// The printer one label goes to. A legacy fallback route is the address typed in the top bar,
-    /// used only while no printer is defined in the hardware file; it carries no slot calibration.
-    /// </summary>
-    private sealed record ResolvedPrinterRoute(
-        PrinterDevicePurpose Purpose,
-        PrinterDeviceSlot Slot,
-        string DisplayName,
-        string IpAddress,
-        int Port,
-        bool IsLegacyFallback)
-    {
-        public string DisplayText => $"{DisplayName} ({IpAddress}:{Port})";
-    }
-
     private static PrinterDevicePurpose GetPrinterPurposeForKind(PrintSequenceItemKind kind) =>
         kind == PrintSequenceItemKind.Box ? PrinterDevicePurpose.BoxLabels : PrinterDevicePurpose.ProductLabels;
 
