@@ -1,10 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-
-[assembly: InternalsVisibleTo("RalroRo.Tests")]
 
 namespace RalroRo.UpdateClient;
 
@@ -35,7 +32,11 @@ public sealed class VerifiedUpdateWorkflow
     {
     }
 
-    internal VerifiedUpdateWorkflow(string root, HttpClient http, string coordinatorPath)
+    /// <summary>
+    /// Operation folders go under root; the package is fetched with http and installed by the
+    /// coordinator executable at coordinatorPath.
+    /// </summary>
+    public VerifiedUpdateWorkflow(string root, HttpClient http, string coordinatorPath)
     {
         _root = root;
         _http = http;
