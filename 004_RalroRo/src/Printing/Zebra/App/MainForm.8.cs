@@ -228,7 +228,7 @@ public sealed partial class MainForm : Form
             await LoadKoliPrintOrderPreferenceAsync().ConfigureAwait(true);
             await LoadHardwareDefaultsIntoLegacyEndpointAsync().ConfigureAwait(true);
             await RefreshPrinterStatusPanelAsync().ConfigureAwait(true);
-            await AppendStartupAsync(RalroRo.Printing.Zebra.Startup.StartupBootStage.Completed, "Ana ekran initialize edildi; aktif iş recovery kontrolüne geçiliyor.").ConfigureAwait(true);
+            await AppendStartupAsync(RalroRo.Printing.Zebra.Startup.StartupBootStage.MainFormLoaded, "Ana ekran initialize edildi; aktif iş recovery kontrolüne geçiliyor.").ConfigureAwait(true);
             // Recovery runs last, after templates, profiles and printer defaults are in place.
             await TryRecoverActiveJobAsync(false).ConfigureAwait(true);
         }
