@@ -51,7 +51,8 @@ public sealed class LoginForm : Form
         MinimizeBox = false;
         ShowInTaskbar = true;
         StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(430, 230);
+        // 22 padding top and bottom, 204 for the fixed rows and 46 for the message row.
+        ClientSize = new Size(430, 294);
         Font = new Font("Segoe UI", 10F);
         BuildUi();
     }
