@@ -47,11 +47,9 @@ public sealed partial class MainForm : Form
 
 #endregion
 
-      private const string LicenseGatewayUrlEnv = "JT_LICENSE_GATEWAY_URL";
-
       /// <summary>Licence gateway address; JT_LICENSE_GATEWAY_URL overrides the fixed default.</summary>
       private static string LicenseGatewayBaseUrl =>
-          Environment.GetEnvironmentVariable(LicenseGatewayUrlEnv) is { Length: > 0 } url ? url.Trim() : "https://www.ralroro.com";
+          Environment.GetEnvironmentVariable(LicenseProductProfile.LicenseServerUrlEnv)?.Trim() is { Length: > 0 } url ? url : "https://www.ralroro.com";
 
       /// <summary>
       /// Builds the guard from the same storage, verifier and report store chain that the status
