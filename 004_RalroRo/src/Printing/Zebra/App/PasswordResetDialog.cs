@@ -26,7 +26,7 @@ public sealed class PasswordResetDialog : Form
         // A blank or whitespace default user name falls back to "Admin"; otherwise the trimmed
         // value is shown.
         _userNameText = new TextBox { Width = 260, Text = string.IsNullOrWhiteSpace(defaultUserName) ? "Admin" : defaultUserName.Trim() };
-        _requestCodeText = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 92 };
+        _requestCodeText = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 92, Dock = DockStyle.Fill };
         _authorizationCodeText = new TextBox { Width = 390 };
         _newPasswordText = new TextBox { Width = 260, UseSystemPasswordChar = true };
         _confirmPasswordText = new TextBox { Width = 260, UseSystemPasswordChar = true };
