@@ -95,21 +95,29 @@ public sealed partial class MainForm : Form
         _positionPanel.BorderStyle = BorderStyle.FixedSingle;
 
         var format = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(2) };
-        AddFormatField(format, "En", _labelWidthNumber);
-        AddFormatField(format, "Boy", _labelHeightNumber);
-        AddFormatField(format, "DPI", _dpiCombo);
-        AddFormatField(format, "Mod(px)", _moduleNumber);
-        AddFormatField(format, "Hız", _speedNumber);
-        AddFormatField(format, "Koyuluk", _darknessNumber);
-        AddFormatField(format, "Yön", _directionCombo);
-        AddFormatField(format, "K.Boş", _marginNumber);
-        AddFormatField(format, "Baskı X", _offsetXNumber);
-        AddFormatField(format, "Baskı Y", _offsetYNumber);
-        AddFormatField(format, "İlk X", _physicalOffsetXNumber);
-        AddFormatField(format, "İlk Y", _physicalOffsetYNumber);
-        AddFormatField(format, "Veri satırı", _dataStartRowNumber);
-        AddFormatField(format, "Modülü alana sığdır", _autoFitCodeModuleCheck);
-        AddFormatField(format, "İstenen modülü koru", _keepRequestedCodeModuleCheck);
+        // Each caption stays on the same line as its box when the card wraps.
+        void AddField(string label, Control control)
+        {
+            var pair = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty, Padding = Padding.Empty };
+            AddFormatField(pair, label, control);
+            format.Controls.Add(pair);
+        }
+
+        AddField("En", _labelWidthNumber);
+        AddField("Boy", _labelHeightNumber);
+        AddField("DPI", _dpiCombo);
+        AddField("Mod(px)", _moduleNumber);
+        AddField("Hız", _speedNumber);
+        AddField("Koyuluk", _darknessNumber);
+        AddField("Yön", _directionCombo);
+        AddField("K.Boş", _marginNumber);
+        AddField("Baskı X", _offsetXNumber);
+        AddField("Baskı Y", _offsetYNumber);
+        AddField("İlk X", _physicalOffsetXNumber);
+        AddField("İlk Y", _physicalOffsetYNumber);
+        AddField("Veri satırı", _dataStartRowNumber);
+        AddField("Modülü alana sığdır", _autoFitCodeModuleCheck);
+        AddField("İstenen modülü koru", _keepRequestedCodeModuleCheck);
         _koliFirstCheck.Margin = new Padding(4, 0, 4, 0);
         _koliAfterCheck.Margin = new Padding(4, 0, 4, 0);
         format.Controls.Add(_koliFirstCheck);
