@@ -76,7 +76,7 @@ public sealed class OutputExcelForm : Form
     private void BuildUi(IEnumerable<string> elementIds)
     {
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 64, Padding = new Padding(8), WrapContents = true };
-        top.Controls.Add(new Label { AutoSize = true, Padding = new Padding(0, 6, 12, 0), Text = "Ürün: " + DisplayPath(_productPath) + "   Koli: " + DisplayPath(_boxPath) + "   Yapı: " + _sourceMode });
+        top.Controls.Add(new Label { AutoSize = true, Padding = new Padding(0, 6, 12, 0), Text = "Ürün: " + DisplayPath(_productPath) + "   Koli: " + DisplayPath(_boxPath) + "   Yapı: " + SourceModeText(_sourceMode) });
         top.Controls.Add(new Label { AutoSize = true, Padding = new Padding(0, 6, 4, 0), Text = "Veri başlangıç satırı" });
         top.Controls.Add(_dataStartRow);
         var reload = new Button { Text = "Sütunları Oku", AutoSize = true };
@@ -256,6 +256,14 @@ public sealed class OutputExcelForm : Form
             _statusLabel.Text = "Test baskı yapılamadı: " + ex.Message;
         }
     }
+
+    private static string SourceModeText(ExcelSourceMode mode) => mode switch
+    {
+        ExcelSourceMode.SeparateFiles => "Ürün ve Koli ayrı dosyalarda",
+        ExcelSourceMode.ProductOnly => "Sadece Ürün",
+        ExcelSourceMode.BoxOnly => "Sadece Koli",
+        _ => "Ürün ve Koli aynı dosyada"
+    };
 
     private static string DisplayPath(string path) => string.IsNullOrWhiteSpace(path) ? "-" : System.IO.Path.GetFileName(path);
 
