@@ -195,8 +195,6 @@ public sealed partial class MainForm : Form
                 string zpl = CalibrationZplDecorator.Apply(owner._zplBuilder.Build(template, row), profile);
                 restoreSource?.Invoke();
 
-                // Like every other send, a calibration test print goes out only under a valid licence.
-                await owner.EnsureLicenseAllowsPrintBeforeSendAsync().ConfigureAwait(true);
                 await owner._zebraPrinter.SendZplAsync(profile.PrinterIpAddress, profile.PrinterPort, zpl, ZebraTcpPrinterSettings.Default, default(CancellationToken)).ConfigureAwait(true);
                 // The snapshot is saved only after the send succeeds, so it reflects what the
                 // printer actually received.
@@ -254,7 +252,6 @@ public sealed partial class MainForm : Form
                 // the order matters because the calibration measures with the sensing mode set
                 // just before it.
                 string zpl = "^XA\n^FX JT-ZEBRA-FAZ208-MEDIA-GAP-CALIBRATE-COMMAND^FS\n^MNW\n~JC\n^XZ\n";
-                await owner.EnsureLicenseAllowsPrintBeforeSendAsync().ConfigureAwait(true);
                 await owner._zebraPrinter.SendZplAsync(ipText.Text.Trim(), (int)portNumber.Value, zpl, ZebraTcpPrinterSettings.Default, default(CancellationToken)).ConfigureAwait(true);
                 owner.Log("FAZ208 medya gap kalibrasyon komutu gönderildi (^MNW + ~JC). Ardından FEED ile her basışta 1 etiket ilerlediğini kontrol edin.");
             }
