@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace RalroRo.Printing.Zebra.App;
+namespace RalroRo.Printing.Zebra.Storage;
 
 /// <summary>
 /// The "Geçmiş" list: recently loaded data files, newest first, kept in history/recent-files.json.

@@ -2,7 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using RalroRo.Printing.Zebra.Storage;
 
-namespace RalroRo.Printing.Zebra.App;
+namespace RalroRo.Printing.Zebra.Templates;
 
 /// <summary>
 /// Editor choices kept between runs (config/zebra-editor-settings.json): printer endpoint, last

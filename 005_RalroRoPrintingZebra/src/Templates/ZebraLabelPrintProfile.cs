@@ -2,9 +2,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using RalroRo.Printing.Zebra.Labels;
 using RalroRo.Printing.Zebra.Storage;
-using RalroRo.Printing.Zebra.Templates;
 
-namespace RalroRo.Printing.Zebra.App;
+namespace RalroRo.Printing.Zebra.Templates;
 
 /// <summary>
 /// The last saved print set-up of one label type (ÜRÜN or KOLİ): its template together with speed,

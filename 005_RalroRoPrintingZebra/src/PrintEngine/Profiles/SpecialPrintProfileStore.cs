@@ -1,9 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RalroRo.Printing.Zebra.PrintEngine.Profiles;
 using RalroRo.Printing.Zebra.Storage;
 
-namespace RalroRo.Printing.Zebra.App;
+namespace RalroRo.Printing.Zebra.PrintEngine.Profiles;
 
 /// <summary>
 /// The ÖZEL (dynamic) profiles file, profiles/OZEL_DINAMIK_PROFILLER.json.
