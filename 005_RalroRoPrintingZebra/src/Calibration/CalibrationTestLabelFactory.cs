@@ -236,12 +236,12 @@ public static class CalibrationTestLabelFactory
 
     /// <summary>
     /// The matrix side is height - 7 mm, held between 8 and 13.5 mm, e.g. height 20 gives 13 mm;
-    /// text starts at most 16 mm in.
+    /// text starts at most 16 mm in, and never inside the matrix area with its one-module margin.
     /// </summary>
     private static LabelTemplate CreateProductDataMatrixTemplate(PrinterCalibrationProfile profile)
     {
         var dataMatrixSize = Math.Min(13.5m, Math.Max(8m, profile.LabelHeightMm - 7m));
-        var textX = Math.Min(16m, Math.Max(1m, profile.LabelWidthMm - 18m));
+        var textX = Math.Min(16m, Math.Max(dataMatrixSize + 2.4m, profile.LabelWidthMm - 18m));
         // Text keeps at least 8 mm width even when that runs past the right edge on narrow labels.
         var textWidth = Math.Max(8m, profile.LabelWidthMm - textX - 2m);
 
@@ -474,6 +474,9 @@ public static class CalibrationTestLabelFactory
             LabelWidthMm = profile.LabelWidthMm,
             LabelHeightMm = profile.LabelHeightMm,
             Dpi = profile.Dpi,
+            // Codes are fitted into their element area (module size at most the requested one), so
+            // the layout above holds at every DPI; a fixed 7-dot module is 21 mm wide at 203 dpi.
+            AutoFitCodeModuleToElementArea = true,
             GlobalOffsetXMm = 0m,
             GlobalOffsetYMm = 0m,
             Description = "FAZ-09 calibration/test print template. Runtime only; does not overwrite production JSON template.",
