@@ -250,8 +250,8 @@ public sealed partial class MainForm : Form
             {
                 // ^MNW selects gap/notch media sensing and ~JC then runs the media calibration;
                 // the order matters because the calibration measures with the sensing mode set
-                // just before it.
-                string zpl = "^XA\n^FX JT-ZEBRA-FAZ208-MEDIA-GAP-CALIBRATE-COMMAND^FS\n^MNW\n~JC\n^XZ\n";
+                // just before it. ^CI28 is there because the raw TCP sender refuses any job without it.
+                string zpl = "^XA\n^CI28\n^FX JT-ZEBRA-FAZ208-MEDIA-GAP-CALIBRATE-COMMAND^FS\n^MNW\n~JC\n^XZ\n";
                 await owner._zebraPrinter.SendZplAsync(ipText.Text.Trim(), (int)portNumber.Value, zpl, ZebraTcpPrinterSettings.Default, default(CancellationToken)).ConfigureAwait(true);
                 owner.Log("FAZ208 medya gap kalibrasyon komutu gönderildi (^MNW + ~JC). Ardından FEED ile her basışta 1 etiket ilerlediğini kontrol edin.");
             }
