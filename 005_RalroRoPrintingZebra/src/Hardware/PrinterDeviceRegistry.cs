@@ -22,7 +22,8 @@ public enum PrinterDevicePurpose
 }
 
 /// <summary>
-/// NotVerified is 0, the value any unset field defaults to.
+/// NotVerified is 0, the value any unset field defaults to. PendingPhysicalVerification is the
+/// calibration window's name of TestPending: a test label went out and awaits its physical check.
 /// </summary>
 public enum PrinterOriginCalibrationState
 {
@@ -30,7 +31,7 @@ public enum PrinterOriginCalibrationState
     TestPending = 1,
     VerifiedLocked = 2,
     ReverificationRequired = 3,
-    PendingPhysicalVerification = NotVerified,
+    PendingPhysicalVerification = TestPending,
     TestPrinted = TestPending,
     Verified = VerifiedLocked,
     NeedsReverification = ReverificationRequired
