@@ -657,13 +657,14 @@ public sealed class LicenseActivationForm : Form
         _manualModeButton.FlatAppearance.BorderSize = isManual ? 3 : 1;
         _manualModeButton.Text = isManual ? "✓ MANUEL" : "MANUEL";
         // The selected mode button takes the green palette and the other the red one; the online
-        // label also shows whether the gateway last answered.
+        // button stays red while the gateway did not answer its last health check, and its label
+        // says so too.
         ApplyButtonPalette(_manualModeButton, isManual ? manualNormal : onlineNormal, isManual ? manualSelected : onlineSelected);
 
         _onlineModeButton.FlatAppearance.BorderSize = isOnline ? 3 : 1;
         var onlineLabel = onlineReady ? "ONLINE HAZIR" : "ONLINE YOK";
         _onlineModeButton.Text = isOnline ? "✓ " + onlineLabel : onlineLabel;
-        ApplyButtonPalette(_onlineModeButton, isOnline ? manualNormal : onlineNormal, isOnline ? manualSelected : onlineSelected);
+        ApplyButtonPalette(_onlineModeButton, isOnline && onlineReady ? manualNormal : onlineNormal, isOnline && onlineReady ? manualSelected : onlineSelected);
     }
     private void RebuildActionButtons()
     {

@@ -105,11 +105,12 @@ public sealed partial class MainForm : Form
         };
         ralroRoAiMenu.Click += (_, _) => OpenRalroRoAiWindow();
 
-        // The help menu is built inline here. BuildLicenseMenu is not added to the strip in this
-        // method; license actions reach the user through the help menu items.
+        // The licence menu follows the help menu; it holds the licence actions the help menu
+        // lacks (gateway test, end-to-end report, last validation report, fingerprint copy).
         menuStrip.Items.Add(profileMenu);
         menuStrip.Items.Add(ralroRoAiMenu);
         menuStrip.Items.Add(BuildHelpMenu());
+        menuStrip.Items.Add(BuildLicenseMenu());
         menuStrip.Items.Add(hardwareMenu);
         menuStrip.Items.Add(fileMenu);
         menuStrip.Items.Add(_recentFilesMenu);
