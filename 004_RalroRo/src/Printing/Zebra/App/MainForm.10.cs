@@ -282,6 +282,11 @@ public sealed partial class MainForm : Form
         {
             await PrintItemsSequentiallyCoreAsync(items, reprintMode, reason).ConfigureAwait(true);
         }
+        catch (Exception ex)
+        {
+            Log("Yazdırma hatası: " + ex.Message);
+            MessageBox.Show(this, ex.Message, "Yazdırma hatası", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
         finally
         {
             _printFlowRunning = false;
@@ -291,7 +296,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Builds every label's ZPL before anything is sent, so a template or fit error in any item
     /// aborts the run with nothing printed and no state changed. Throws out of here are caught by
-    /// the caller's error handler.
+    /// PrintItemsSequentiallyAsync, which logs and shows them.
     /// </summary>
     private async Task PrintItemsSequentiallyCoreAsync(IReadOnlyList<PrintSequenceItem> items, bool reprintMode, string reason)
     {
@@ -352,6 +357,16 @@ public sealed partial class MainForm : Form
 
             var route = ResolvePrinterRouteForItem(item, hardwareDocument, true);
 
+            // The license is checked before the label leaves its status: a refusal sends nothing,
+            // so the label keeps its state, gets no audit line and the printer is not marked.
+            try { await EnsureLicenseAllowsPrintBeforeSendAsync().ConfigureAwait(true); }
+            catch (Exception ex)
+            {
+                Log($"Yazdırma durduruldu: {item.DisplayName} | {ex.Message}");
+                MessageBox.Show(this, ex.Message, "Yazdırma hatası", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                break;
+            }
+
             var fromStatus = state.Status;
             // A reprint marks the label RePrintAllowed while in flight, a normal print marks it
             // Sending. Either way the state is saved and audited before the network send, so a
@@ -364,9 +379,8 @@ public sealed partial class MainForm : Form
                 var (renderTemplate, zpl) = prepared[item.PrintOrder];
                 var zplHash = PrintHashHelper.Sha256Short(zpl);
                 SaveLastZplSnapshot(zpl, item, route, zplHash, renderTemplate);
-                // The license check and the source guard sit inside the try, so a refusal after
-                // the in-flight state was saved still ends in the catch and stops the run.
-                await EnsureLicenseAllowsPrintBeforeSendAsync().ConfigureAwait(true);
+                // The source guard sits inside the try, so a changed source after the in-flight
+                // state was saved still ends in the catch and stops the run.
                 await SetRouteConnectionStateAsync(route, PrinterDeviceConnectionState.Testing).ConfigureAwait(true);
                 sourceGuards[item.PrintOrder].Invoke();
                 await _zebraPrinter.SendZplAsync(route.IpAddress, route.Port, zpl, ZebraTcpPrinterSettings.Default, CancellationToken.None).ConfigureAwait(true);
