@@ -146,6 +146,12 @@ public sealed partial class MainForm : Form
 
         titleBar.Controls.Add(homeLabel);
         titleBar.Controls.Add(logTitleLabel);
+        // The log strip is too low for the log box and this line one above the other (the label
+        // covered the log): the count sits in the title bar beside "Kısa Log".
+        _remainingUnprintedLabel.Dock = DockStyle.None;
+        _remainingUnprintedLabel.AutoSize = true;
+        _remainingUnprintedLabel.Padding = new Padding(8, 3, 8, 0);
+        titleBar.Controls.Add(_remainingUnprintedLabel);
 
         var logArea = new Panel
         {
@@ -154,7 +160,6 @@ public sealed partial class MainForm : Form
             Padding = new Padding(0)
         };
         logArea.Controls.Add(_logText);
-        logArea.Controls.Add(_remainingUnprintedLabel);
 
         layout.Controls.Add(titleBar, 0, 0);
         layout.Controls.Add(logArea, 0, 1);

@@ -407,12 +407,14 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// All four markers must be present: the solution file, the app project, and the templates and
-    /// profiles folders. A folder that merely holds templates is not treated as a source root.
+    /// profiles folders. A folder that merely holds templates is not treated as a source root. The
+    /// program's own project folder (RalroRo.csproj beside its bundled templates and profiles) counts too.
     /// </summary>
     private static bool IsZebraSourceRoot(string directory)
     {
-        return File.Exists(Path.Combine(directory, "RalroRo.Printing.Zebra.sln"))
+        return (File.Exists(Path.Combine(directory, "RalroRo.Printing.Zebra.sln"))
             && File.Exists(Path.Combine(directory, "src", "RalroRo.Printing.Zebra.App", "RalroRo.Printing.Zebra.App.csproj"))
+            || File.Exists(Path.Combine(directory, "RalroRo.csproj")))
             && Directory.Exists(Path.Combine(directory, "templates"))
             && Directory.Exists(Path.Combine(directory, "profiles"));
     }
