@@ -9,6 +9,7 @@ namespace RalroRo.Tests;
 /// menu bar in the code's order, the design surface, the sequence grid with its columns, the log
 /// strip with the remaining-count line and a disabled print button until a job is loaded.
 /// </summary>
+[Collection("MainWindow")] // one main window at a time: each seeds the machine-wide data root
 public sealed class MainFormTests
 {
     [Fact]
@@ -24,7 +25,7 @@ public sealed class MainFormTests
                 Application.DoEvents();
 
                 Assert.Equal(
-                    new[] { "Profil", "RalroRo AI", "Yardım", "Donanım", "Dosya", "Geçmiş", "Konum Ayarları", "Yazdırma" },
+                    new[] { "Profil", "RalroRo AI", "Yardım", "Lisans", "Donanım", "Dosya", "Geçmiş", "Konum Ayarları", "Yazdırma" },
                     form.MainMenuStrip!.Items.Cast<ToolStripItem>().Select(x => x.Text).ToArray());
                 var controls = AllControls(form).ToList();
                 Assert.Single(controls.OfType<LabelDesignSurface>());
