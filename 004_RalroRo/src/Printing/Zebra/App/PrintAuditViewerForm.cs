@@ -38,8 +38,9 @@ public sealed class PrintAuditViewerForm : Form
         foreach (PrintAuditEntry entry in entries.OrderBy(x => x.TimestampUtc))
         {
             // TimestampUtc is printed as-is without conversion to local time, unlike the reset
-            // dialog's expiry.
-            sb.AppendLine($"{entry.TimestampUtc:yyyy-MM-dd HH:mm:ss} | {entry.Action} | {entry.FromStatus} -> {entry.ToStatus}");
+            // dialog's expiry. Statuses use the grid's texts: their enum names have second names
+            // (Ready is also NotPrinted), so ToString could show either.
+            sb.AppendLine($"{entry.TimestampUtc:yyyy-MM-dd HH:mm:ss} | {entry.Action} | {PrintStatusRules.ToDisplayText(entry.FromStatus)} -> {PrintStatusRules.ToDisplayText(entry.ToStatus)}");
             sb.AppendLine($"  Sıra: {entry.PrintOrder} | {entry.Kind} | {entry.DisplayName} | No: {entry.SourceNo}");
             // Without a printer name only ip:port is shown, and the slot is omitted too.
             string printer = string.IsNullOrWhiteSpace(entry.PrinterName)
