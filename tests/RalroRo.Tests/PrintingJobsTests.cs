@@ -1,0 +1,381 @@
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using RalroRo.Printing.Zebra.Access;
+using RalroRo.Printing.Zebra.App;
+using RalroRo.Printing.Zebra.Hardware;
+using RalroRo.Printing.Zebra.Import;
+using RalroRo.Printing.Zebra.Labels;
+using RalroRo.Printing.Zebra.Printing;
+using RalroRo.Printing.Zebra.Storage;
+using RalroRo.Printing.Zebra.Templates;
+
+namespace RalroRo.Tests;
+
+/// <summary>
+/// Printing jobs of the main window as MainForm joins 004/005: a data file loaded into a job, the
+/// licence refusal before a send, the send path behind the licence guard (route, ZPL, raw TCP to a
+/// listener of the test on 127.0.0.1, state, audit, snapshot), the status commands, the koli order
+/// and the reports, recovery, connection tests and the design surface. The window is built on an STA
+/// thread without being shown; its dialogs are answered by a timer. It works in the machine-wide data
+/// root (as the program does), so the files a test touches there are restored afterwards.
+/// </summary>
+[Collection("MainWindow")]
+public sealed class PrintingJobsTests : IDisposable
+{
+    private const string Product1 = "01046602569019622152pc>HABCDEF1\u001D93lMeR";
+    private const string Product2 = "01046602569019622152pc>HABCDEF2\u001D93lMeR";
+    private const string BoxCode = "00346602569098154770";
+    private const string BadBoxCode = "00346602569098154771";
+
+    private static readonly ApplicationDataPaths Paths = ApplicationDataPaths.CreateDefault();
+    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "print-jobs-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly Dictionary<string, byte[]?> _saved = new();
+    private readonly List<string> _jobIds = new();
+
+    public PrintingJobsTests()
+    {
+        Paths.EnsureCreated();
+        // An active job left in the root would make the window ask for recovery; it is put aside.
+        foreach (var file in new[] { Paths.HardwareDevicesFile, Paths.KoliPrintOrderSettingsFile, ActiveJobFile, ActiveJobFile + ".bak", Path.Combine(Paths.HistoryRoot, "recent-files.json") })
+        {
+            _saved[file] = File.Exists(file) ? File.ReadAllBytes(file) : null;
+            if (file.StartsWith(ActiveJobFile, StringComparison.Ordinal)) File.Delete(file);
+        }
+    }
+
+    private static string ActiveJobFile => Path.Combine(Paths.RuntimeRoot, "active-job.json");
+
+    public void Dispose()
+    {
+        foreach (var pair in _saved)
+        {
+            if (pair.Value is null) File.Delete(pair.Key);
+            else File.WriteAllBytes(pair.Key, pair.Value);
+        }
+
+        foreach (var job in _jobIds)
+        {
+            foreach (var file in new[] { Path.Combine(Paths.PrintStateRoot, job + ".json"), Path.Combine(Paths.AuditRoot, job + ".json") })
+            {
+                File.Delete(file);
+                File.Delete(file + ".bak");
+            }
+
+            if (Directory.Exists(Path.Combine(Paths.JobsRoot, job))) Directory.Delete(Path.Combine(Paths.JobsRoot, job), true);
+        }
+
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void File_load_fills_the_grid_in_print_order_counts_the_rest_names_a_bad_row_and_asks_before_reusing_states()
+    {
+        var good = GoodCsv();
+        var bad = WriteCsv("bad.csv", ProductRow("1", Product1, BoxCode), BoxRow("2", BadBoxCode));
+        OnSta(window =>
+        {
+            var job = Load(window, good);
+            Assert.Equal("BPP", Kinds(window));
+            Assert.Equal(new[] { 1, 2, 3 }, window.Get<System.ComponentModel.BindingList<ProductionSequenceGridRow>>("_sequenceRows").Select(x => x.Sira));
+            Assert.StartsWith("Yazdırılmamış: 3 | Ürün: 2 | Koli: 1", window.Get<Label>("_remainingUnprintedLabel").Text);
+            var snapshot = new ActivePrintJobStore(Paths.RuntimeRoot, Paths.JobsRoot).LoadActiveAsync().GetAwaiter().GetResult()!;
+            Assert.Equal((job, "codes.csv", 3), (snapshot.JobId, snapshot.SourceFileName, snapshot.ReadyCount));
+            Assert.Equal(good, new RecentFileStore(Paths.HistoryRoot).GetExistingFiles().First());
+
+            // A saved non-Ready state makes the same file ask: Yes keeps it, No resets the job.
+            window.Call("UpdateStateAsync", window.Job.SequencePlan.Items[1], StateOf(window, 1), PrintLabelStatus.Suspect, PrintAuditAction.MarkSuspect, "test", null, null, null);
+            window.Answer = _ => DialogResult.Yes;
+            Load(window, good);
+            Assert.Equal(PrintLabelStatus.Suspect, States(job).Values.Single(x => x.PrintOrder == 2).Status);
+            window.Answer = _ => DialogResult.No;
+            Load(window, good);
+            Assert.All(States(job).Values, x => Assert.Equal(PrintLabelStatus.Ready, x.Status));
+            Assert.Equal(2, window.Dialogs.Count(x => x.Contains("Mevcut Yazdırma Durumu Bulundu")));
+
+            Load(window, bad);
+            Assert.Equal("P", Kinds(window));
+            Assert.Contains("UYARI: Satır 2 No=2 | Error | Box | BoxRawData: AI 00 SSCC kontrol basamağı geçersiz.", window.LogText);
+        });
+    }
+
+    [Fact]
+    public void Print_commands_are_refused_by_the_licence_check_and_leave_state_audit_and_printer_untouched()
+    {
+        var csv = GoodCsv();
+        using var printer = new PrinterListener();
+        SavePrinterAsync(printer.Port).GetAwaiter().GetResult();
+        OnSta(window =>
+        {
+            var job = Load(window, csv);
+            window.Call("PrintCurrentBoxGroupAsync");
+            window.Call("PrintSequenceAsync");
+            window.Call("PrintItemsSequentiallyAsync", window.Job.SequencePlan.Items.ToList(), false, "");
+
+            Assert.Equal(3, window.Dialogs.Count(x => x.Contains("Lisans doğrulaması başarısız; yazdırma başlatılmadı.")));
+            Assert.Contains(window.Dialogs, x => x.StartsWith("Yazdırma Kapsamı"));
+            Assert.All(States(job).Values, x => Assert.Equal(PrintLabelStatus.Ready, x.Status));
+            Assert.Empty(Audit(job));
+            Assert.StartsWith("Yazdırılmamış: 3 ", window.Get<Label>("_remainingUnprintedLabel").Text);
+            Assert.NotEqual(PrinterDeviceConnectionState.Error, new HardwareDeviceStore(Paths).LoadAsync().GetAwaiter().GetResult().FindDevice(PrinterDeviceSlot.Printer1)!.LastConnectionState);
+        });
+        Thread.Sleep(200);
+        Assert.Empty(printer.Jobs);
+    }
+
+    [Fact]
+    public void Print_behind_the_licence_guard_sends_one_label_per_item_and_locks_state_audit_and_snapshot()
+    {
+        var csv = GoodCsv();
+        using var printer = new PrinterListener();
+        SavePrinterAsync(printer.Port).GetAwaiter().GetResult();
+        OnSta(window =>
+        {
+            var job = Load(window, csv);
+            SendBehindGuard(window);
+
+            Assert.All(States(job).Values, x => Assert.Equal(PrintLabelStatus.SentLocked, x.Status));
+            Assert.All(Audit(job), x => Assert.Equal(PrintAuditAction.SentLocked, x.Action));
+            Assert.All(Audit(job), x => Assert.Equal(("127.0.0.1", printer.Port, false), (x.PrinterIp, x.PrinterPort, string.IsNullOrEmpty(x.ZplHash))));
+            var snapshot = new ActivePrintJobStore(Paths.RuntimeRoot, Paths.JobsRoot).LoadActiveAsync().GetAwaiter().GetResult()!;
+            Assert.Equal((3, 0, 3), (snapshot.SentLockedCount, snapshot.ReadyCount, snapshot.LastConfirmedPrintOrder));
+            Assert.StartsWith("Yazdırılmamış: 0 ", window.Get<Label>("_remainingUnprintedLabel").Text);
+
+            // A normal print of locked labels skips them before the licence check: nothing goes out.
+            window.Call("PrintItemsSequentiallyAsync", window.Job.SequencePlan.Items.ToList(), false, "");
+            Assert.Contains("Atlanan/Kilitli: 3", window.LogText);
+            Assert.Empty(window.Dialogs);
+        });
+        Thread.Sleep(200);
+        lock (printer.Jobs)
+        {
+            Assert.Equal(3, printer.Jobs.Count);
+            Assert.All(printer.Jobs, x => Assert.Matches(@"^\s*\^XA[\s\S]*\^XZ\s*$", x));
+            Assert.Contains(BoxCode, printer.Jobs[0]);
+            Assert.Contains("HABCDEF1", printer.Jobs[1]);
+            Assert.Contains("HABCDEF2", printer.Jobs[2]);
+        }
+    }
+
+    private string WriteCsv(string name, params string[][] rows)
+    {
+        var path = Path.Combine(_dir, name);
+        File.WriteAllLines(path, rows.Select(x => string.Join(";", x)));
+        return path;
+    }
+
+    // No, product raw, raw without crypto, crypto, box raw, status, expiry, production, product code.
+    private static string[] ProductRow(string no, string code, string box) => new[] { no, code, "", "", box, "", "19.05.2028", "20.05.2026", "LIC200" };
+    private static string[] BoxRow(string no, string box) => new[] { no, "", "", "", box, "", "", "", "" };
+
+    private string GoodCsv() => WriteCsv("codes.csv", ProductRow("1", Product1, BoxCode), ProductRow("2", Product2, BoxCode), BoxRow("3", BoxCode));
+
+    private static LabelTemplate ProductTemplate() => new()
+    {
+        TemplateName = "PRODUCT",
+        LabelType = LabelType.Product,
+        LabelWidthMm = 60m,
+        LabelHeightMm = 40m,
+        Dpi = 203,
+        Elements = new List<LabelElement>
+        {
+            new() { Id = "dm", Type = LabelElementType.DataMatrix, Binding = LabelDataField.ProductRawData, XMm = 2m, YMm = 4m, WidthMm = 22m, HeightMm = 22m, DataMatrixModuleSizeDot = 5 },
+            new() { Id = "no", Type = LabelElementType.Text, Binding = LabelDataField.No, XMm = 30m, YMm = 4m, WidthMm = 20m, HeightMm = 5m },
+        }
+    };
+
+    private static LabelTemplate BoxTemplate() => new()
+    {
+        TemplateName = "BOX",
+        LabelType = LabelType.Box,
+        LabelWidthMm = 80m,
+        LabelHeightMm = 40m,
+        Dpi = 203,
+        Elements = new List<LabelElement>
+        {
+            new() { Id = "bc", Type = LabelElementType.Barcode, BarcodeType = BarcodeType.Code128, Binding = LabelDataField.BoxRawData, XMm = 4m, YMm = 6m, WidthMm = 72m, HeightMm = 15m, BarcodeModuleWidthDot = 2 },
+        }
+    };
+
+    /// <summary>Reflection access to the window's members and a pump for its awaits and dialogs.</summary>
+    private sealed class Window : IDisposable
+    {
+        private readonly PumpContext _pump = new();
+        private readonly System.Windows.Forms.Timer _dialogTimer = new() { Interval = 50 };
+        public MainForm Form { get; }
+        public List<string> Dialogs { get; } = new();
+        public Func<Form, DialogResult> Answer { get; set; } = _ => DialogResult.OK;
+
+        // Mono's WindowsFormsSynchronizationContext posts to a control of the first thread that used
+        // it; a modal dialog installs that context, so the awaits after it are pointed at this thread.
+        private static readonly FieldInfo? InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+        private readonly object? _previousInvokeControl = InvokeControl?.GetValue(null);
+        private readonly Control _invokeControl = new();
+
+        public Window()
+        {
+            _invokeControl.CreateControl();
+            InvokeControl?.SetValue(null, _invokeControl);
+            Form = new MainForm(UserSession.Administrator("Admin"));
+            Set("_productTemplate", ProductTemplate());
+            Set("_boxTemplate", BoxTemplate());
+            _dialogTimer.Tick += (_, _) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(x => x != Form && x.Visible).ToList())
+                {
+                    // A message box keeps its text in a field, a dialog in its controls.
+                    var texts = dialog.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(x => x.FieldType == typeof(string)).Select(x => x.GetValue(dialog) as string)
+                        .Concat(All(dialog).Select(x => x.Text));
+                    Dialogs.Add(dialog.Text + " | " + string.Join(" | ", texts.Where(x => !string.IsNullOrWhiteSpace(x))));
+                    foreach (var box in All(dialog).OfType<TextBox>().Where(x => x.Multiline && string.IsNullOrWhiteSpace(x.Text))) box.Text = "test sebebi";
+                    dialog.DialogResult = Answer(dialog);
+                }
+            };
+            _dialogTimer.Start();
+        }
+
+        private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        private static FieldInfo Field(string name) => typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+        public T Get<T>(string name) => (T)Field(name).GetValue(Form)!;
+        public void Set(string name, object? value) => Field(name).SetValue(Form, value);
+        public string LogText => Get<TextBox>("_logText").Text;
+        public ImportWizardResult Job => Get<ImportWizardResult>("_importResult");
+
+        public object? Call(string name, params object?[] args)
+        {
+            var method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static)
+                .First(x => x.Name == name && x.GetParameters().Length == args.Length);
+            SynchronizationContext.SetSynchronizationContext(_pump);
+            var result = method.Invoke(method.IsStatic ? null : Form, args);
+            if (result is not Task task) return result;
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (!task.IsCompleted && DateTime.UtcNow < until)
+            {
+                Application.DoEvents();
+                _pump.Drain();
+                Thread.Sleep(5);
+            }
+
+            Assert.True(task.IsCompleted, name + " 30 saniyede bitmedi. " + string.Join(" || ", Dialogs) + " || " + string.Join(",", Application.OpenForms.Cast<Form>().Select(x => x.GetType().Name + ":" + x.Visible)));
+            task.GetAwaiter().GetResult();
+            return task.GetType().GetProperty("Result")?.GetValue(task);
+        }
+
+        public void Dispose()
+        {
+            _dialogTimer.Dispose();
+            Form.Dispose();
+            InvokeControl?.SetValue(null, _previousInvokeControl);
+            _invokeControl.Dispose();
+        }
+
+        private sealed class PumpContext : SynchronizationContext
+        {
+            private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Call, object? State)> _queue = new();
+            public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
+            public void Drain() { while (_queue.TryDequeue(out var item)) item.Call(item.State); }
+        }
+    }
+
+    private static void OnSta(Action<Window> action)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                using var window = new Window();
+                action(window);
+            }
+            catch (Exception ex) { failure = ex; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
+    }
+
+    private string Load(Window window, string path)
+    {
+        window.Call("LoadDataFileAsync", path, true, null);
+        var job = window.Get<string>("_currentJobId");
+        _jobIds.Add(job);
+        return job;
+    }
+
+    private static async Task SavePrinterAsync(int port, bool enabled = true)
+    {
+        var store = new HardwareDeviceStore(Paths);
+        var document = HardwareDevicesDocument.CreateDefault();
+        var printer = document.GetOrCreateDevice(PrinterDeviceSlot.Printer1);
+        printer.IsEnabled = enabled;
+        printer.IpAddress = "127.0.0.1";
+        printer.Port = port;
+        await store.SaveAsync(document);
+    }
+
+    /// <summary>Accepts connections on 127.0.0.1 and keeps each one's text, like a Zebra printer.</summary>
+    private sealed class PrinterListener : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        public List<string> Jobs { get; } = new();
+        public int Port { get; }
+
+        public PrinterListener()
+        {
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    using var client = await _listener.AcceptTcpClientAsync();
+                    using var reader = new StreamReader(client.GetStream(), System.Text.Encoding.UTF8);
+                    var text = await reader.ReadToEndAsync();
+                    lock (Jobs) Jobs.Add(text);
+                }
+            });
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+
+    private static string Kinds(Window window) => string.Concat(window.Job.SequencePlan.Items.Select(x => x.Kind == PrintSequenceItemKind.Box ? "B" : "P"));
+
+    private static PrintStateRecord StateOf(Window window, int index)
+    {
+        var item = window.Job.SequencePlan.Items[index];
+        return (PrintStateRecord)window.Call("GetOrCreateState", item, window.Call("BuildLabelKey", item))!;
+    }
+
+    /// <summary>
+    /// What PrintItemsSequentiallyCoreAsync does for each label after EnsureLicenseAllowsPrintBeforeSendAsync:
+    /// route, calibrated template, ZPL with the runtime profile, the ZPL snapshot, the raw TCP send and
+    /// the locked state with its audit line and job snapshot.
+    /// </summary>
+    private static void SendBehindGuard(Window window)
+    {
+        var document = window.Call("LoadHardwareDocumentForPrintAsync")!;
+        for (var i = 0; i < window.Job.SequencePlan.Items.Count; i++)
+        {
+            var item = window.Job.SequencePlan.Items[i];
+            var template = window.Get<LabelTemplate>(item.Kind == PrintSequenceItemKind.Product ? "_productTemplate" : "_boxTemplate");
+            var route = (ResolvedPrinterRoute)window.Call("ResolvePrinterRouteForItem", item, document, true)!;
+            var render = (LabelTemplate)window.Call("ApplyPrinterOriginCalibration", template, route, document)!;
+            var zpl = (string)window.Call("ApplyRuntimePrintSettings", window.Get<ZplBuilder>("_zplBuilder").Build(render, item.Row), window.Call("GetProfile", template.LabelType))!;
+            var hash = PrintHashHelper.Sha256Short(zpl);
+            window.Call("SaveLastZplSnapshot", zpl, item, route, hash, render);
+            window.Get<ZebraTcpPrinter>("_zebraPrinter").SendZplAsync(route.IpAddress, route.Port, zpl, ZebraTcpPrinterSettings.Default, CancellationToken.None).GetAwaiter().GetResult();
+            window.Call("UpdateStateAsync", item, StateOf(window, i), PrintLabelStatus.Locked, PrintAuditAction.Printed, string.Empty, null, hash, route);
+        }
+    }
+
+    private static IReadOnlyDictionary<string, PrintStateRecord> States(string job)
+        => new PrintStateStore(Paths.PrintStateRoot).LoadAsync(job).GetAwaiter().GetResult();
+
+    private static IReadOnlyList<PrintAuditEntry> Audit(string job)
+        => new PrintAuditStore(Paths.AuditRoot).LoadAsync(job).GetAwaiter().GetResult();
+}
