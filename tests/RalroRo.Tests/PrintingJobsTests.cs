@@ -9,6 +9,7 @@ using RalroRo.Printing.Zebra.Hardware;
 using RalroRo.Printing.Zebra.Import;
 using RalroRo.Printing.Zebra.Labels;
 using RalroRo.Printing.Zebra.Printing;
+using RalroRo.Printing.Zebra.Startup;
 using RalroRo.Printing.Zebra.Storage;
 using RalroRo.Printing.Zebra.Templates;
 
@@ -81,7 +82,7 @@ public sealed class PrintingJobsTests : IDisposable
             Assert.Equal("BPP", Kinds(window));
             Assert.Equal(new[] { 1, 2, 3 }, window.Get<System.ComponentModel.BindingList<ProductionSequenceGridRow>>("_sequenceRows").Select(x => x.Sira));
             Assert.StartsWith("Yazdırılmamış: 3 | Ürün: 2 | Koli: 1", window.Get<Label>("_remainingUnprintedLabel").Text);
-            var snapshot = new ActivePrintJobStore(Paths.RuntimeRoot, Paths.JobsRoot).LoadActiveAsync().GetAwaiter().GetResult()!;
+            var snapshot = Task.Run(() => new ActivePrintJobStore(Paths.RuntimeRoot, Paths.JobsRoot).LoadActiveAsync()).GetAwaiter().GetResult()!;
             Assert.Equal((job, "codes.csv", 3), (snapshot.JobId, snapshot.SourceFileName, snapshot.ReadyCount));
             Assert.Equal(good, new RecentFileStore(Paths.HistoryRoot).GetExistingFiles().First());
 
@@ -119,7 +120,7 @@ public sealed class PrintingJobsTests : IDisposable
             Assert.All(States(job).Values, x => Assert.Equal(PrintLabelStatus.Ready, x.Status));
             Assert.Empty(Audit(job));
             Assert.StartsWith("Yazdırılmamış: 3 ", window.Get<Label>("_remainingUnprintedLabel").Text);
-            Assert.NotEqual(PrinterDeviceConnectionState.Error, new HardwareDeviceStore(Paths).LoadAsync().GetAwaiter().GetResult().FindDevice(PrinterDeviceSlot.Printer1)!.LastConnectionState);
+            Assert.NotEqual(PrinterDeviceConnectionState.Error, Task.Run(() => new HardwareDeviceStore(Paths).LoadAsync()).GetAwaiter().GetResult().FindDevice(PrinterDeviceSlot.Printer1)!.LastConnectionState);
         });
         Thread.Sleep(200);
         Assert.Empty(printer.Jobs);
@@ -139,7 +140,7 @@ public sealed class PrintingJobsTests : IDisposable
             Assert.All(States(job).Values, x => Assert.Equal(PrintLabelStatus.SentLocked, x.Status));
             Assert.All(Audit(job), x => Assert.Equal(PrintAuditAction.SentLocked, x.Action));
             Assert.All(Audit(job), x => Assert.Equal(("127.0.0.1", printer.Port, false), (x.PrinterIp, x.PrinterPort, string.IsNullOrEmpty(x.ZplHash))));
-            var snapshot = new ActivePrintJobStore(Paths.RuntimeRoot, Paths.JobsRoot).LoadActiveAsync().GetAwaiter().GetResult()!;
+            var snapshot = Task.Run(() => new ActivePrintJobStore(Paths.RuntimeRoot, Paths.JobsRoot).LoadActiveAsync()).GetAwaiter().GetResult()!;
             Assert.Equal((3, 0, 3), (snapshot.SentLockedCount, snapshot.ReadyCount, snapshot.LastConfirmedPrintOrder));
             Assert.StartsWith("Yazdırılmamış: 0 ", window.Get<Label>("_remainingUnprintedLabel").Text);
 
@@ -157,6 +158,198 @@ public sealed class PrintingJobsTests : IDisposable
             Assert.Contains("HABCDEF1", printer.Jobs[1]);
             Assert.Contains("HABCDEF2", printer.Jobs[2]);
         }
+    }
+
+    [Fact]
+    public void Status_commands_mark_allow_reprint_and_reset_labels_with_their_audit_lines()
+    {
+        var csv = GoodCsv();
+        using var printer = new PrinterListener();
+        SavePrinterAsync(printer.Port).GetAwaiter().GetResult();
+        OnSta(window =>
+        {
+            var job = Load(window, csv);
+            SendBehindGuard(window);
+            var grid = window.Get<DataGridView>("_sequenceGrid");
+            void Select(int order)
+            {
+                grid.ClearSelection();
+                grid.Rows.Cast<DataGridViewRow>().Single(x => ((ProductionSequenceGridRow)x.DataBoundItem).Sira == order).Selected = true;
+            }
+            PrintLabelStatus Status(int order) => States(job).Values.Single(x => x.PrintOrder == order).Status;
+
+            window.Call("MarkLastNSuspectAsync");
+            Assert.All(States(job).Values, x => Assert.Equal(PrintLabelStatus.Suspect, x.Status));
+            Select(2);
+            window.Call("MarkSelectedAsync", PrintLabelStatus.PrintFailed, PrintAuditAction.Failed);
+            Select(3);
+            window.Call("AllowSelectedReprintAsync");
+            Assert.Equal((PrintLabelStatus.FaultyPrint, PrintLabelStatus.ReprintAllowed), (Status(2), Status(3)));
+            window.Call("ReprintSelectedAsync");
+            Assert.Equal(PrintLabelStatus.ReprintAllowed, Status(3));
+            Assert.Contains(window.Dialogs, x => x.Contains("Lisans doğrulaması başarısız"));
+            Select(2);
+            window.Call("ResetSelectedRowsToReadyAsync");
+            Assert.Equal(PrintLabelStatus.Ready, Status(2));
+            window.Call("ResetAllPrintedRowsToReadyAsync");
+            window.Call("ResetWholeJobToReadyAsync");
+            Assert.All(States(job).Values, x => Assert.Equal((PrintLabelStatus.Ready, 0, ""), (x.Status, x.ReprintCount, x.ZplHash)));
+
+            var actions = Audit(job).Select(x => (int)x.Action).ToArray();
+            Assert.Equal(new[] { 2, 2, 2, 3, 3, 3, 7, 5, 11, 12, 12, 12, 12, 12 }, actions);
+            Assert.Equal(new[] { "test sebebi" }, Audit(job).Where(x => x.Action is PrintAuditAction.Failed or PrintAuditAction.AllowReprint).Select(x => x.Reason).Distinct());
+        });
+        Thread.Sleep(200);
+        lock (printer.Jobs) Assert.Equal(3, printer.Jobs.Count);
+    }
+
+    [Fact]
+    public void Koli_order_and_copies_are_saved_and_replan_the_job_until_a_label_leaves_ready()
+    {
+        var csv = GoodCsv();
+        OnSta(window =>
+        {
+            var job = Load(window, csv);
+            window.Call("SetKoliPrintOrderModeFromUserAsync", KoliPrintOrderMode.BoxAfterProducts);
+            Assert.Equal("PPB", Kinds(window));
+            window.Set("_updatingKoliSettingsUi", true);
+            window.Get<NumericUpDown>("_koliKopyaNumber").Value = 2;
+            window.Set("_updatingKoliSettingsUi", false);
+            window.Call("OnKoliSizingChangedAsync", "Kopya");
+            Assert.Equal("PPBB", Kinds(window));
+            var saved = Task.Run(() => new KoliPrintOrderSettingsStore(Paths).LoadAsync()).GetAwaiter().GetResult();
+            Assert.Equal((KoliPrintOrderMode.BoxAfterProducts, 2), (saved.KoliPrintOrderMode, saved.KoliKopyaAdedi));
+            var snapshot = Task.Run(() => new ActivePrintJobStore(Paths.RuntimeRoot, Paths.JobsRoot).LoadActiveAsync()).GetAwaiter().GetResult()!;
+            Assert.Equal((KoliPrintOrderMode.BoxAfterProducts, 2, 4), (snapshot.KoliPrintOrderMode, snapshot.KoliKopyaAdedi, snapshot.TotalPrintCount));
+
+            // Once a label left Ready, the grouping of the loaded job stays.
+            window.Call("UpdateStateAsync", window.Job.SequencePlan.Items[0], StateOf(window, 0), PrintLabelStatus.Suspect, PrintAuditAction.MarkSuspect, "test", null, null, null);
+            window.Call("SetKoliPrintOrderModeFromUserAsync", KoliPrintOrderMode.BoxFirst);
+            Assert.Equal("PPBB", Kinds(window));
+            Assert.Contains(window.Dialogs, x => x.Contains("Koli baskı sırası yüklü işte değiştirilemez"));
+            Assert.Equal(KoliPrintOrderMode.BoxAfterProducts, Task.Run(() => new KoliPrintOrderSettingsStore(Paths).LoadAsync()).GetAwaiter().GetResult().KoliPrintOrderMode);
+        });
+    }
+
+    [Fact]
+    public void Audit_viewer_and_the_koli_order_and_dual_printer_reports_show_the_job()
+    {
+        var csv = GoodCsv();
+        SavePrinterAsync(9100).GetAwaiter().GetResult();
+        var before = Directory.GetFiles(Paths.RuntimeRoot, "FAZ3*.txt");
+        try
+        {
+            OnSta(window =>
+            {
+                Load(window, csv);
+                window.Call("UpdateStateAsync", window.Job.SequencePlan.Items[0], StateOf(window, 0), PrintLabelStatus.Suspect, PrintAuditAction.MarkSuspect, "kontrol", null, null, null);
+                window.Call("ShowSelectedAuditAsync"); // the first row is the selected one
+                var audit = Assert.Single(window.Dialogs, x => x.StartsWith("Baskı / Tekrar Baskı Audit Geçmişi"));
+                Assert.Contains("Hazır -> Şüpheli", audit);
+                Assert.Contains("Sıra: 1 | Box | Koli 1", audit);
+                Assert.Contains("Sebep: kontrol", audit);
+
+                window.Call("ShowKoliOrderBehaviorReportAsync");
+                window.Call("ShowDualPrinterKoliScenarioReportAsync");
+                Assert.Contains(window.Dialogs, x => x.StartsWith("Koli Sırası Davranış Raporu") && x.Contains("| PASS"));
+                Assert.Contains(window.Dialogs, x => x.StartsWith("Çift Yazıcı/Koli Senaryo PASS"));
+            });
+            var reports = Directory.GetFiles(Paths.RuntimeRoot, "FAZ3*.txt").Except(before).Select(File.ReadAllText).ToList();
+            Assert.Equal(2, reports.Count);
+            Assert.All(reports, x => Assert.Contains("Aktif", x));
+            Assert.All(reports, x => Assert.Matches(@"Genel Sonuç\s*: PASS", x));
+        }
+        finally
+        {
+            foreach (var file in Directory.GetFiles(Paths.RuntimeRoot, "FAZ3*.txt").Except(before)) File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void After_a_restart_the_active_job_is_offered_restored_and_a_cut_off_send_becomes_suspect()
+    {
+        var csv = GoodCsv();
+        var journal = new StartupBootJournal(Path.Combine(_dir, "runtime"));
+        OnSta(first =>
+        {
+            var job = Load(first, csv);
+            // The program stopped while label 2 was being sent.
+            first.Call("UpdateStateAsync", first.Job.SequencePlan.Items[1], StateOf(first, 1), PrintLabelStatus.Sending, PrintAuditAction.PrintStarted, string.Empty, null, null, null);
+
+            using var second = new Window(journal);
+            second.Call("TryRecoverActiveJobAsync", false);
+            var dialogs = first.Dialogs.Concat(second.Dialogs).ToList();
+            Assert.Contains(dialogs, x => x.StartsWith("Aktif İşi Güvenli Devam") && x.Contains("Dosya: codes.csv"));
+            Assert.Equal((job, "BPP"), (second.Get<string>("_currentJobId"), Kinds(second)));
+            var restored = States(job).Values.OrderBy(x => x.PrintOrder).ToList();
+            Assert.Equal(new[] { PrintLabelStatus.Ready, PrintLabelStatus.Suspect, PrintLabelStatus.Ready }, restored.Select(x => x.Status).ToArray());
+            Assert.Equal("FAZ28A recovery", restored[1].LastError);
+
+            second.Call("ShowActiveJobSnapshotInfoAsync");
+            second.Call("ShowStartupBootJournalAsync");
+            dialogs = first.Dialogs.Concat(second.Dialogs).ToList();
+            Assert.Contains(dialogs, x => x.StartsWith("Aktif İş Snapshot") && x.Contains("JobId: " + job) && x.Contains("Şüpheli: 1"));
+            Assert.Contains(dialogs, x => x.StartsWith("Son Açılış / Recovery Raporu") && x.Contains("otomatik tekrar baskı yapılmadı: " + job));
+        });
+    }
+
+    [Fact]
+    public void Connection_test_marks_the_printer_ready_with_the_stand_in_up_and_reports_the_failure_when_it_is_down()
+    {
+        var printer = new PrinterListener();
+        SavePrinterAsync(printer.Port).GetAwaiter().GetResult();
+        PrinterDeviceDefinition Device() => Task.Run(() => new HardwareDeviceStore(Paths).LoadAsync()).GetAwaiter().GetResult().FindDevice(PrinterDeviceSlot.Printer1)!;
+        OnSta(window =>
+        {
+            window.Call("TestConnectionAsync");
+            Assert.Equal((PrinterDeviceConnectionState.Ready, ""), (Device().LastConnectionState, Device().LastError));
+            Assert.Contains("Yazıcı TCP bağlantı testi başarılı", window.LogText);
+
+            printer.Dispose();
+            window.Call("TestConnectionAsync");
+            window.Call("RefreshPrinterStatusPanelAsync");
+            Assert.Equal(PrinterDeviceConnectionState.Warning, Device().LastConnectionState);
+            Assert.NotEmpty(Device().LastError);
+            Assert.Contains("Yazıcı TCP bağlantı testi başarısız", window.LogText);
+
+            Task.Run(() => SavePrinterAsync(printer.Port, enabled: false)).GetAwaiter().GetResult();
+            window.Call("TestConnectionAsync");
+            Assert.Equal((PrinterDeviceConnectionState.Warning, "Cihaz pasif"), (Device().LastConnectionState, Device().LastError));
+        });
+        // The connection test connects and sends nothing.
+        Assert.Equal(new[] { "" }, printer.Jobs);
+    }
+
+    [Fact]
+    public void Selected_rows_show_their_label_on_the_design_surface_with_the_row_datamatrix_and_code128()
+    {
+        var csv = GoodCsv();
+        OnSta(window =>
+        {
+            Load(window, csv);
+            var surface = window.Get<LabelDesignSurface>("_surface");
+            Assert.Equal(BoxCode, Decode(surface, ZXing.BarcodeFormat.CODE_128));
+
+            var scroll = typeof(MainForm).GetNestedType("SequenceScrollMode", BindingFlags.NonPublic)!;
+            Assert.True((bool)window.Call("SelectSequenceRowByOrder", 2, Enum.Parse(scroll, "Preserve"))!);
+            Assert.Equal("1", surface.Row!.No);
+            Assert.EndsWith(Product1, Decode(surface, ZXing.BarcodeFormat.DATA_MATRIX));
+        });
+    }
+
+    private static string Decode(LabelDesignSurface surface, ZXing.BarcodeFormat format)
+    {
+        // Without the grid and the selection handles, as an operator sees the label.
+        surface.ShowGrid = false;
+        surface.SelectElement(null);
+        // About 3 to 4 pixels a module: ZXing's DataMatrix detector misses much larger modules.
+        surface.ZoomPercent = format == ZXing.BarcodeFormat.CODE_128 ? 400 : 200;
+        surface.Dock = DockStyle.None;
+        surface.Size = new Size(1400, 900);
+        using var bitmap = new Bitmap(surface.Width, surface.Height);
+        surface.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+        var reader = new ZXing.BarcodeReader { AutoRotate = false, Options = { TryHarder = true, PossibleFormats = new[] { format } } };
+        return Assert.IsType<ZXing.Result>(reader.Decode(bitmap)).Text;
     }
 
     private string WriteCsv(string name, params string[][] rows)
@@ -181,8 +374,8 @@ public sealed class PrintingJobsTests : IDisposable
         Dpi = 203,
         Elements = new List<LabelElement>
         {
-            new() { Id = "dm", Type = LabelElementType.DataMatrix, Binding = LabelDataField.ProductRawData, XMm = 2m, YMm = 4m, WidthMm = 22m, HeightMm = 22m, DataMatrixModuleSizeDot = 5 },
-            new() { Id = "no", Type = LabelElementType.Text, Binding = LabelDataField.No, XMm = 30m, YMm = 4m, WidthMm = 20m, HeightMm = 5m },
+            new() { Id = "dm", Type = LabelElementType.DataMatrix, Binding = LabelDataField.ProductRawData, XMm = 19m, YMm = 9m, WidthMm = 22m, HeightMm = 22m, DataMatrixModuleSizeDot = 5 },
+            new() { Id = "no", Type = LabelElementType.Text, Binding = LabelDataField.No, XMm = 44m, YMm = 2m, WidthMm = 14m, HeightMm = 5m },
         }
     };
 
@@ -195,7 +388,7 @@ public sealed class PrintingJobsTests : IDisposable
         Dpi = 203,
         Elements = new List<LabelElement>
         {
-            new() { Id = "bc", Type = LabelElementType.Barcode, BarcodeType = BarcodeType.Code128, Binding = LabelDataField.BoxRawData, XMm = 4m, YMm = 6m, WidthMm = 72m, HeightMm = 15m, BarcodeModuleWidthDot = 2 },
+            new() { Id = "bc", Type = LabelElementType.Barcode, BarcodeType = BarcodeType.Code128, Binding = LabelDataField.BoxRawData, XMm = 15m, YMm = 6m, WidthMm = 50m, HeightMm = 15m, BarcodeModuleWidthDot = 2 },
         }
     };
 
@@ -206,7 +399,7 @@ public sealed class PrintingJobsTests : IDisposable
         private readonly System.Windows.Forms.Timer _dialogTimer = new() { Interval = 50 };
         public MainForm Form { get; }
         public List<string> Dialogs { get; } = new();
-        public Func<Form, DialogResult> Answer { get; set; } = _ => DialogResult.OK;
+        public Func<Form, DialogResult> Answer { get; set; } = d => All(d).OfType<Button>().Any(x => x.Text == "Yes") ? DialogResult.Yes : DialogResult.OK;
 
         // Mono's WindowsFormsSynchronizationContext posts to a control of the first thread that used
         // it; a modal dialog installs that context, so the awaits after it are pointed at this thread.
@@ -214,11 +407,15 @@ public sealed class PrintingJobsTests : IDisposable
         private readonly object? _previousInvokeControl = InvokeControl?.GetValue(null);
         private readonly Control _invokeControl = new();
 
-        public Window()
+        public Window(StartupBootJournal? journal = null)
         {
             _invokeControl.CreateControl();
             InvokeControl?.SetValue(null, _invokeControl);
-            Form = new MainForm(UserSession.Administrator("Admin"));
+            Form = new MainForm(UserSession.Administrator("Admin"), journal);
+            // Handles for the window and its grid (without Load), so the grid binds its rows.
+            _ = Form.Handle;
+            Get<DataGridView>("_sequenceGrid").CreateControl();
+            Get<DataGridView>("_sequenceGrid").BindingContext = new BindingContext();
             Set("_productTemplate", ProductTemplate());
             Set("_boxTemplate", BoxTemplate());
             _dialogTimer.Tick += (_, _) =>
@@ -368,14 +565,15 @@ public sealed class PrintingJobsTests : IDisposable
             var zpl = (string)window.Call("ApplyRuntimePrintSettings", window.Get<ZplBuilder>("_zplBuilder").Build(render, item.Row), window.Call("GetProfile", template.LabelType))!;
             var hash = PrintHashHelper.Sha256Short(zpl);
             window.Call("SaveLastZplSnapshot", zpl, item, route, hash, render);
-            window.Get<ZebraTcpPrinter>("_zebraPrinter").SendZplAsync(route.IpAddress, route.Port, zpl, ZebraTcpPrinterSettings.Default, CancellationToken.None).GetAwaiter().GetResult();
+            var zebra = window.Get<ZebraTcpPrinter>("_zebraPrinter");
+            Task.Run(() => zebra.SendZplAsync(route.IpAddress, route.Port, zpl, ZebraTcpPrinterSettings.Default, CancellationToken.None)).GetAwaiter().GetResult();
             window.Call("UpdateStateAsync", item, StateOf(window, i), PrintLabelStatus.Locked, PrintAuditAction.Printed, string.Empty, null, hash, route);
         }
     }
 
     private static IReadOnlyDictionary<string, PrintStateRecord> States(string job)
-        => new PrintStateStore(Paths.PrintStateRoot).LoadAsync(job).GetAwaiter().GetResult();
+        => Task.Run(() => new PrintStateStore(Paths.PrintStateRoot).LoadAsync(job)).GetAwaiter().GetResult();
 
     private static IReadOnlyList<PrintAuditEntry> Audit(string job)
-        => new PrintAuditStore(Paths.AuditRoot).LoadAsync(job).GetAwaiter().GetResult();
+        => Task.Run(() => new PrintAuditStore(Paths.AuditRoot).LoadAsync(job)).GetAwaiter().GetResult();
 }
