@@ -22,7 +22,5 @@ public enum LabelDataField
 public enum LabelType
 {
     Product = 1,
-    Box = 2,
-    Urun = Product,
-    Koli = Box
+    Box = 2
 }

@@ -53,8 +53,8 @@ public sealed partial class MainForm : Form
         var positionMenu = new ToolStripMenuItem("Konum Ayarları");
         positionMenu.DropDownItems.Add("Konum Panelini Aç / Kapat", null, (_, _) => TogglePositionPanel());
         positionMenu.DropDownItems.Add(new ToolStripSeparator());
-        positionMenu.DropDownItems.Add("Ürün Konum Dosyası Aç...", null, async (_, _) => await OpenTemplateFileAsync(LabelType.Urun).ConfigureAwait(true));
-        positionMenu.DropDownItems.Add("BOX Konum Dosyası Aç...", null, async (_, _) => await OpenTemplateFileAsync(LabelType.Koli).ConfigureAwait(true));
+        positionMenu.DropDownItems.Add("Ürün Konum Dosyası Aç...", null, async (_, _) => await OpenTemplateFileAsync(LabelType.Product).ConfigureAwait(true));
+        positionMenu.DropDownItems.Add("BOX Konum Dosyası Aç...", null, async (_, _) => await OpenTemplateFileAsync(LabelType.Box).ConfigureAwait(true));
         // _activeLabelType is read when the item is clicked, not when the menu is built. The
         // template opened therefore follows the label type that is current at click time.
         positionMenu.DropDownItems.Add("Aktif Konum Dosyası Aç...", null, async (_, _) => await OpenTemplateFileAsync(_activeLabelType).ConfigureAwait(true));
