@@ -274,7 +274,7 @@ public sealed class PrintingJobsTests : IDisposable
         {
             var job = Load(first, csv);
             // The program stopped while label 2 was being sent.
-            first.Call("UpdateStateAsync", first.Job.SequencePlan.Items[1], StateOf(first, 1), PrintLabelStatus.Sending, PrintAuditAction.PrintStarted, string.Empty, null, null, null);
+            first.Call("UpdateStateAsync", first.Job.SequencePlan.Items[1], StateOf(first, 1), PrintLabelStatus.Sending, PrintAuditAction.NormalPrint, string.Empty, null, null, null);
 
             using var second = new Window(journal);
             second.Call("TryRecoverActiveJobAsync", false);
@@ -567,7 +567,7 @@ public sealed class PrintingJobsTests : IDisposable
             window.Call("SaveLastZplSnapshot", zpl, item, route, hash, render);
             var zebra = window.Get<ZebraTcpPrinter>("_zebraPrinter");
             Task.Run(() => zebra.SendZplAsync(route.IpAddress, route.Port, zpl, ZebraTcpPrinterSettings.Default, CancellationToken.None)).GetAwaiter().GetResult();
-            window.Call("UpdateStateAsync", item, StateOf(window, i), PrintLabelStatus.Locked, PrintAuditAction.Printed, string.Empty, null, hash, route);
+            window.Call("UpdateStateAsync", item, StateOf(window, i), PrintLabelStatus.Locked, PrintAuditAction.SentLocked, string.Empty, null, hash, route);
         }
     }
 

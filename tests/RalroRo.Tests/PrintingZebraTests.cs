@@ -201,8 +201,8 @@ public sealed class PrintingZebraTests : IDisposable
         Assert.Empty(await states.LoadAsync("other"));
 
         var audit = new PrintAuditStore(Path.Combine(_root, "audit"));
-        await audit.AppendAsync(new PrintAuditEntry { JobId = "job/1", LabelKey = key, Action = PrintAuditAction.Printed, ToStatus = PrintLabelStatus.SentLocked });
-        await audit.AppendAsync(new PrintAuditEntry { JobId = "job/1", LabelKey = key, Action = PrintAuditAction.SuspectMarked, ToStatus = PrintLabelStatus.Suspect });
+        await audit.AppendAsync(new PrintAuditEntry { JobId = "job/1", LabelKey = key, Action = PrintAuditAction.SentLocked, ToStatus = PrintLabelStatus.SentLocked });
+        await audit.AppendAsync(new PrintAuditEntry { JobId = "job/1", LabelKey = key, Action = PrintAuditAction.MarkSuspect, ToStatus = PrintLabelStatus.Suspect });
         Assert.Equal(new[] { PrintAuditAction.SentLocked, PrintAuditAction.MarkSuspect }, (await audit.LoadAsync("job/1")).Select(x => x.Action).ToArray());
 
         var jobs = new ActivePrintJobStore(Path.Combine(_root, "runtime"), Path.Combine(_root, "jobs"));

@@ -69,19 +69,5 @@ public enum PrintAuditAction
     StateSaved = 10,
     ResetToReady = 11,
     ResetAllToReady = 12,
-    TestPrint = 13,
-
-    // Second names used by the windows and the status rules for the same actions.
-    PrintStarted = NormalPrint,
-    Printed = SentLocked,
-    SuspectMarked = MarkSuspect,
-    Suspected = MarkSuspect,
-    Recovery = MarkSuspect,
-    FaultyPrintMarked = MarkFaulty,
-    ReprintAllowed = AllowReprint,
-    ReprintDone = Reprint,
-    RePrinted = Reprint,
-    PossibleDuplicateRiskAccepted = Failed,
-    ResetSelectedToReady = ResetToReady,
-    TestPrintSent = TestPrint
+    TestPrint = 13
 }

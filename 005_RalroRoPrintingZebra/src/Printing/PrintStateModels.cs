@@ -128,7 +128,7 @@ public static class PrintStatusRules
         status is PrintLabelStatus.Sending or PrintLabelStatus.SentLocked or PrintLabelStatus.Reprinting or PrintLabelStatus.Reprinted or PrintLabelStatus.SentTcpUnconfirmed;
 
     public static bool RequiresReason(PrintAuditAction action) =>
-        action is PrintAuditAction.SuspectMarked or PrintAuditAction.FaultyPrintMarked or PrintAuditAction.ReprintAllowed or PrintAuditAction.ReprintDone;
+        action is PrintAuditAction.MarkSuspect or PrintAuditAction.MarkFaulty or PrintAuditAction.AllowReprint or PrintAuditAction.Reprint;
 
     public static bool CanTransition(PrintLabelStatus from, PrintLabelStatus to)
     {

@@ -372,7 +372,7 @@ public sealed partial class MainForm : Form
             // Sending. Either way the state is saved and audited before the network send, so a
             // crash mid-send leaves a visible trace.
             var toStatus = reprintMode ? PrintLabelStatus.RePrintAllowed : PrintLabelStatus.Sending;
-            await UpdateStateAsync(item, state, toStatus, reprintMode ? PrintAuditAction.RePrinted : PrintAuditAction.PrintStarted, reason, route: route).ConfigureAwait(true);
+            await UpdateStateAsync(item, state, toStatus, reprintMode ? PrintAuditAction.Reprint : PrintAuditAction.NormalPrint, reason, route: route).ConfigureAwait(true);
 
             try
             {
@@ -413,7 +413,7 @@ public sealed partial class MainForm : Form
                 _printStates[labelKey] = finalState;
                 ApplyStateToGrid(item.PrintOrder, finalState);
                 await SavePrintStatesAsync().ConfigureAwait(true);
-                await AppendAuditAsync(item, current.Status, finalState, reprintMode ? PrintAuditAction.RePrinted : PrintAuditAction.Printed, reason, zplHash: zplHash, route: route).ConfigureAwait(true);
+                await AppendAuditAsync(item, current.Status, finalState, reprintMode ? PrintAuditAction.Reprint : PrintAuditAction.SentLocked, reason, zplHash: zplHash, route: route).ConfigureAwait(true);
                 await SaveActiveJobSnapshotAsync($"Gönderildi/Kilitli: {item.PrintOrder} => {route.DisplayText}").ConfigureAwait(true);
                 sent++;
                 sentOrders.Add(item.PrintOrder);
@@ -450,7 +450,7 @@ public sealed partial class MainForm : Form
                 _printStates[labelKey] = finalState;
                 ApplyStateToGrid(item.PrintOrder, finalState);
                 await SavePrintStatesAsync().ConfigureAwait(true);
-                await AppendAuditAsync(item, fromStatus, finalState, PrintAuditAction.PossibleDuplicateRiskAccepted, finalState.LastReason, ex.Message, route: route).ConfigureAwait(true);
+                await AppendAuditAsync(item, fromStatus, finalState, PrintAuditAction.Failed, finalState.LastReason, ex.Message, route: route).ConfigureAwait(true);
                 await SaveActiveJobSnapshotAsync($"Yazdırma durduruldu: {item.PrintOrder} => {route.DisplayText}").ConfigureAwait(true);
                 Log($"Yazdırma durduruldu: {item.DisplayName} | Yazıcı: {route.DisplayText} | {ex.Message}");
                 MessageBox.Show(this, ex.Message, isZplBuildError ? "Barkod / ZPL sığdırma uyarısı" : "Yazdırma hatası", MessageBoxButtons.OK, isZplBuildError ? MessageBoxIcon.Warning : MessageBoxIcon.Error);

@@ -231,7 +231,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        await ResetItemsToReadyAsync(selected, PrintAuditAction.ResetSelectedToReady, "Seçili satır gönderilmedi yapıldı");
+        await ResetItemsToReadyAsync(selected, PrintAuditAction.ResetToReady, "Seçili satır gönderilmedi yapıldı");
     }
 
     private async Task ResetAllPrintedRowsToReadyAsync()

@@ -91,7 +91,7 @@ public sealed partial class MainForm : Form
             Kind = labelType == LabelType.Box ? PrintSequenceItemKind.Box : PrintSequenceItemKind.Product,
             DisplayName = template.TemplateName,
             SourceNo = row.No,
-            Action = PrintAuditAction.TestPrintSent,
+            Action = PrintAuditAction.TestPrint,
             FromStatus = PrintLabelStatus.NotPrinted,
             ToStatus = PrintLabelStatus.NotPrinted,
             OperatorName = _session.UserName,

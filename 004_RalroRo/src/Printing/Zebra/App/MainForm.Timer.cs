@@ -166,7 +166,7 @@ public sealed partial class MainForm : Form
             ApplyStateToGrid(candidate.Item.PrintOrder, newState);
             // The audit keeps the pre-recovery status as "from", so the trail still shows which
             // label was Sending and which was Reprinting when the session ended.
-            await AppendAuditAsync(candidate.Item, oldState.Status, newState, PrintAuditAction.Recovery, newState.LastReason, newState.LastError, newState.ZplHash).ConfigureAwait(true);
+            await AppendAuditAsync(candidate.Item, oldState.Status, newState, PrintAuditAction.MarkSuspect, newState.LastReason, newState.LastError, newState.ZplHash).ConfigureAwait(true);
         }
 
         // States are saved once after the loop, not per label; if the program stops inside the

@@ -79,7 +79,7 @@ namespace RalroRo.Printing.Zebra.App
             menu.Items.Add("Seçili koli grubunu yazdır", null, async (_, _) => await PrintCurrentBoxGroupAsync().ConfigureAwait(true));
             menu.Items.Add("Seçili koli grubu aralığını göster", null, (_, _) => ShowCurrentBoxGroupRange());
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Şüpheli işaretle...", null, async (_, _) => await MarkSelectedAsync(PrintLabelStatus.Suspect, PrintAuditAction.Suspected).ConfigureAwait(true));
+            menu.Items.Add("Şüpheli işaretle...", null, async (_, _) => await MarkSelectedAsync(PrintLabelStatus.Suspect, PrintAuditAction.MarkSuspect).ConfigureAwait(true));
             menu.Items.Add("Hatalı baskı işaretle...", null, async (_, _) => await MarkSelectedAsync(PrintLabelStatus.PrintFailed, PrintAuditAction.Failed).ConfigureAwait(true));
             menu.Items.Add("Tekrar yazdırmaya izin ver...", null, async (_, _) => await AllowSelectedReprintAsync().ConfigureAwait(true));
             menu.Items.Add("Tekrar yazdır", null, async (_, _) => await ReprintSelectedAsync().ConfigureAwait(true));
