@@ -130,8 +130,7 @@ public sealed class HardwareCalibrationTests : IDisposable
         {
             // The program passes its licence check here; the test runs the code behind it.
             using var form = new PrinterOriginCalibrationForm(store, new ZebraTcpPrinter(), new ZplBuilder(), () => Task.CompletedTask, _ => { }, "Admin", true, runtime, Template25(), null, 22, 5);
-            form.Show();
-            Run(form, "LoadDocumentAsync");
+            ShowOriginForm(form);
             var status = Get<Label>(form, "_statusLabel");
             var (x, y, verify) = (Get<NumericUpDown>(form, "_originX"), Get<NumericUpDown>(form, "_originY"), Get<Button>(form, "_verifyButton"));
             Assert.Equal("DOĞRULANMADI — Varsayılan 0,0", status.Text);
@@ -178,8 +177,7 @@ public sealed class HardwareCalibrationTests : IDisposable
         {
             using (var form = new PrinterOriginCalibrationForm(store, new ZebraTcpPrinter(), new ZplBuilder(), () => Task.CompletedTask, _ => { }, "Operator", false, runtime, Template25(), null, 18, 4))
             {
-                form.Show();
-                Run(form, "LoadDocumentAsync");
+                ShowOriginForm(form);
                 Assert.Equal("Bu ekran salt okunur. Kalibrasyon için yönetici hesabı gerekir.", Get<Label>(form, "_messageLabel").Text);
                 foreach (var name in new[] { "_originX", "_originY", "_dpiCombo", "_mediaCombo", "_testOneButton", "_testCopiesButton", "_verifyButton", "_unlockButton" })
                     Assert.False(Get<Control>(form, name).Enabled, name);
@@ -189,8 +187,7 @@ public sealed class HardwareCalibrationTests : IDisposable
             using (var form = new PrinterOriginCalibrationForm(store, new ZebraTcpPrinter(), new ZplBuilder(), () => throw new InvalidOperationException("Lisans doğrulaması başarısız; yazdırma başlatılmadı."), _ => { }, "Admin", true, runtime, Template25(), null, 18, 4))
             using (var answers = new ModalAnswers())
             {
-                form.Show();
-                Run(form, "LoadDocumentAsync");
+                ShowOriginForm(form);
                 Run(form, "SendTestAsync", 1);
                 boxes.AddRange(answers.Seen);
                 Assert.StartsWith("Test baskısı gönderilemedi: Lisans doğrulaması başarısız", Get<Label>(form, "_messageLabel").Text);
@@ -341,9 +338,17 @@ public sealed class HardwareCalibrationTests : IDisposable
     private static HardwareDevicesForm ShowHardwareForm(HardwareDeviceStore store)
     {
         var form = new HardwareDevicesForm(store);
+        var initial = Get<HardwareDevicesDocument>(form, "_document");
         form.Show();
-        Run(form, "LoadDocumentAsync");
+        // Showing the window loads the file (its Load event); only that load fills the controls.
+        PumpUntil(() => Get<HardwareDevicesDocument>(form, "_document") != initial);
         return form;
+    }
+
+    private static void ShowOriginForm(PrinterOriginCalibrationForm form)
+    {
+        form.Show();
+        PumpUntil(() => Get<ComboBox>(form, "_printerCombo").Items.Count > 0);
     }
 
     private static void FillPrinter(HardwareDevicesForm form, int slot, string name, string ip, int port, bool enabled)
@@ -374,7 +379,7 @@ public sealed class HardwareCalibrationTests : IDisposable
     /// <summary>
     /// Mono's Control constructor puts a WindowsFormsSynchronizationContext in place of the pump,
     /// so an await after a dialog the window creates would resume on another thread; the windows
-    /// here keep the pump.
+    /// here keep the pump, which is in place before the first window loads.
     /// </summary>
     private static void RunOnSta(Action action)
     {
@@ -382,6 +387,7 @@ public sealed class HardwareCalibrationTests : IDisposable
         var thread = new Thread(() =>
         {
             WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(Pump.Value);
             try { action(); } catch (Exception ex) { failure = ex; }
             finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
         });

@@ -545,11 +545,14 @@ public sealed class TemplateEditorTests : IDisposable
     /// <summary>
     /// Answers the modal windows a call opens, from a timer of this thread's message loop: each
     /// PromptTextDialog gets the next reply and OK, a message box is noted (its text) and answered
-    /// with the given result; OnWindow may drive any other modal window.
+    /// with the given result; OnWindow may drive any other modal window. A second timer drains the
+    /// thread's awaits: a dialog opened by a drained await runs inside that timer's tick, and Mono
+    /// fires no timer again while its tick runs, so the answering timer must be another one.
     /// </summary>
     private sealed class ModalAnswers : IDisposable
     {
         private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
+        private readonly System.Windows.Forms.Timer _drain = new() { Interval = 50 };
         private readonly Queue<string> _replies;
         public List<string> Seen { get; } = new();
         public Func<Form, bool>? OnWindow { get; set; }
@@ -557,10 +560,11 @@ public sealed class TemplateEditorTests : IDisposable
         public ModalAnswers(DialogResult messageBoxAnswer, params string[] replies)
         {
             _replies = new Queue<string>(replies);
+            // Inside a modal loop nothing else drains this thread's queue of awaits.
+            _drain.Tick += (_, _) => Pump.Value!.Drain();
+            _drain.Start();
             _timer.Tick += (_, _) =>
             {
-                // Inside a modal loop nothing else drains this thread's queue of awaits.
-                Pump.Value!.Drain();
                 foreach (var form in Application.OpenForms.Cast<Form>().Where(x => x.Modal && x.Visible).Reverse().Take(1).ToList())
                 {
                     // Mono's modal loop leaves its own context installed; the awaits after the
@@ -586,6 +590,10 @@ public sealed class TemplateEditorTests : IDisposable
             _timer.Start();
         }
 
-        public void Dispose() => _timer.Dispose();
+        public void Dispose()
+        {
+            _timer.Dispose();
+            _drain.Dispose();
+        }
     }
 }
