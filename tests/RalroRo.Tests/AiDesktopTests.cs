@@ -8,6 +8,7 @@ using RalroRo.Ai.Client;
 using RalroRo.Ai.Desktop;
 using RalroRo.Mes.Contracts;
 
+using static RalroRo.Tests.StaThread;
 namespace RalroRo.Tests;
 
 /// <summary>
@@ -80,48 +81,6 @@ public class AiDesktopTests
 {
     private static RalroRoAiClient Client(string baseUrl) => new(new RalroRoAiClientOptions { ApiBaseUrl = baseUrl, ClientName = "Test", AppVersion = "1.2.3" });
 
-    /// <summary>
-    /// Brings awaits back to the test's UI thread. Mono's WindowsFormsSynchronizationContext posts to the
-    /// first thread that ever used it, so a test thread drains its own queue instead.
-    /// </summary>
-    private sealed class PumpContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Call, object? State)> _queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-        public void Drain() { while (_queue.TryDequeue(out var item)) item.Call(item.State); }
-    }
-
-    private static readonly ThreadLocal<PumpContext> Pump = new(() => new PumpContext());
-
-    private static void RunOnSta(Action action)
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception ex) { failure = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-            throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
-
-    private static void PumpUntil(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < until)
-        {
-            Application.DoEvents();
-            Pump.Value!.Drain();
-            Thread.Sleep(10);
-        }
-        Assert.True(done(), "Beklenen durum 20 saniyede oluşmadı.");
-    }
 
     [Fact]
     public void WindowCapture_WinForms_reads_fields_actions_sections_and_skips_secrets()

@@ -15,6 +15,7 @@ using RalroRo.Printing.Zebra.Printing;
 using RalroRo.Printing.Zebra.Storage;
 using RalroRo.Printing.Zebra.Templates;
 
+using static RalroRo.Tests.StaThread;
 namespace RalroRo.Tests;
 
 /// <summary>
@@ -366,43 +367,18 @@ public sealed class HardwareCalibrationTests : IDisposable
         return (ApplicationDataPaths)ctor.Invoke(new object[] { Path.Combine(_root, "data-root") });
     }
 
-    /// <summary>Mono's WindowsFormsSynchronizationContext posts to the first thread that used it; the test thread drains its own queue.</summary>
-    private sealed class PumpContext : SynchronizationContext
-    {
-        private readonly ConcurrentQueue<(SendOrPostCallback Call, object? State)> _queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-        public void Drain() { while (_queue.TryDequeue(out var item)) item.Call(item.State); }
-    }
-
-    private static readonly ThreadLocal<PumpContext> Pump = new(() => new PumpContext());
-
     /// <summary>
     /// Mono's Control constructor puts a WindowsFormsSynchronizationContext in place of the pump,
     /// so an await after a dialog the window creates would resume on another thread; the windows
     /// here keep the pump, which is in place before the first window loads.
     /// </summary>
-    private static void RunOnSta(Action action)
+    private static void RunOnSta(Action action) => StaThread.RunOnSta(() =>
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            SynchronizationContext.SetSynchronizationContext(Pump.Value);
-            try { action(); } catch (Exception ex) { failure = ex; }
-            finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
-
-    private static void PumpUntil(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Pump.Value!.Drain(); Thread.Sleep(5); }
-        Assert.True(done(), "Beklenen durum 20 saniyede oluşmadı.");
-    }
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(Pump.Value);
+        try { action(); }
+        finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
+    });
 
     private static object? Call(object target, string method, params object?[] args)
     {

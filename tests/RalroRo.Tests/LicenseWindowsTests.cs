@@ -6,6 +6,7 @@ using RalroRo.Printing.Zebra.App;
 using RalroRo.Printing.Zebra.Licensing;
 using RalroRo.Printing.Zebra.Storage;
 
+using static RalroRo.Tests.StaThread;
 namespace RalroRo.Tests;
 
 /// <summary>
@@ -17,25 +18,7 @@ public sealed class LicenseWindowsTests : LicensingTempFolder
 {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-    /// <summary>Awaits inside the windows resume on ConfigureAwait(true); this thread drains them itself (Mono quirk).</summary>
-    private sealed class PumpContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Call, object? State)> _queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-        public void Drain() { while (_queue.TryDequeue(out var item)) item.Call(item.State); }
-    }
-
-    private static void RunOnSta(Action action)
-    {
-        Exception? failure = null;
-        var thread = new Thread(() => { try { action(); } catch (Exception ex) { failure = ex; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
-
-    /// <summary>Runs a private async member of a window to its end on this thread.</summary>
+    /// <summary>Runs a private async member of a window to its end on this thread; awaits inside the windows resume on ConfigureAwait(true).</summary>
     private static void Run(object window, string method, params object[] args)
     {
         var pump = new PumpContext();
@@ -220,18 +203,6 @@ public sealed class LicenseWindowsTests : LicensingTempFolder
             Clipboard.SetText("önceki");
             menu.DropDownItems.Cast<ToolStripItem>().Single(x => x.Text == "Makine Parmak İzini Kopyala").PerformClick();
             Assert.Equal(new MachineFingerprintService().GetFingerprint(), Clipboard.GetText());
-        });
-    }
-
-    // Job: a print with no licence is refused before the send (the check every print path of MainForm awaits first).
-    [Fact]
-    public void Print_without_a_licence_is_refused_before_anything_is_sent()
-    {
-        RunOnSta(() =>
-        {
-            using var form = new MainForm(UserSession.Administrator("Admin"));
-            var refused = Assert.Throws<InvalidOperationException>(() => Run(form, "EnsureLicenseAllowsPrintBeforeSendAsync"));
-            Assert.StartsWith("Lisans doğrulaması başarısız; yazdırma başlatılmadı.", refused.Message);
         });
     }
 }

@@ -15,37 +15,25 @@ public sealed class MainFormTests
     [Fact]
     public void Main_window_for_a_session_shows_its_menus_design_surface_sequence_grid_and_log()
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        StaThread.RunOnSta(() =>
         {
-            try
-            {
-                using var form = new MainForm(UserSession.Administrator("Admin"));
-                form.Show();
-                Application.DoEvents();
+            using var form = new MainForm(UserSession.Administrator("Admin"));
+            form.Show();
+            Application.DoEvents();
 
-                Assert.Equal(
-                    new[] { "Profil", "RalroRo AI", "Yardım", "Lisans", "Donanım", "Dosya", "Geçmiş", "Konum Ayarları", "Yazdırma" },
-                    form.MainMenuStrip!.Items.Cast<ToolStripItem>().Select(x => x.Text).ToArray());
-                var controls = AllControls(form).ToList();
-                Assert.Single(controls.OfType<LabelDesignSurface>());
-                var grid = Assert.Single(controls.OfType<DataGridView>());
-                Assert.Equal(
-                    new[] { "Sıra", "Tip", "Gösterim", "Aralık", "Kaynak No", "Kod", "Yazıcı", "Durum", "Yazdırıldı mı", "Tekrar", "Son Hata" },
-                    grid.Columns.Cast<DataGridViewColumn>().Select(x => x.HeaderText).ToArray());
-                Assert.Contains(controls.OfType<Label>(), x => x.Text == "Yazdırılmamış: -");
-                Assert.False(controls.OfType<EliteButton>().Single(x => x.Text == "Yazdır").Enabled);
-                Assert.Contains(controls.OfType<TextBox>(), x => x.Multiline && x.ReadOnly);
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
+            Assert.Equal(
+                new[] { "Profil", "RalroRo AI", "Yardım", "Lisans", "Donanım", "Dosya", "Geçmiş", "Konum Ayarları", "Yazdırma" },
+                form.MainMenuStrip!.Items.Cast<ToolStripItem>().Select(x => x.Text).ToArray());
+            var controls = AllControls(form).ToList();
+            Assert.Single(controls.OfType<LabelDesignSurface>());
+            var grid = Assert.Single(controls.OfType<DataGridView>());
+            Assert.Equal(
+                new[] { "Sıra", "Tip", "Gösterim", "Aralık", "Kaynak No", "Kod", "Yazıcı", "Durum", "Yazdırıldı mı", "Tekrar", "Son Hata" },
+                grid.Columns.Cast<DataGridViewColumn>().Select(x => x.HeaderText).ToArray());
+            Assert.Contains(controls.OfType<Label>(), x => x.Text == "Yazdırılmamış: -");
+            Assert.False(controls.OfType<EliteButton>().Single(x => x.Text == "Yazdır").Enabled);
+            Assert.Contains(controls.OfType<TextBox>(), x => x.Multiline && x.ReadOnly);
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
     }
 
     private static IEnumerable<Control> AllControls(Control root)

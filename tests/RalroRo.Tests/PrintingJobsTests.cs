@@ -72,7 +72,7 @@ public sealed class PrintingJobsTests : IDisposable
     }
 
     [Fact]
-    public void File_load_fills_the_grid_in_print_order_counts_the_rest_names_a_bad_row_and_asks_before_reusing_states()
+    public void File_load_fills_the_grid_in_print_order_counts_the_rest_drops_a_bad_row_and_asks_before_reusing_states()
     {
         var good = GoodCsv();
         var bad = WriteCsv("bad.csv", ProductRow("1", Product1, BoxCode), BoxRow("2", BadBoxCode));
@@ -98,7 +98,6 @@ public sealed class PrintingJobsTests : IDisposable
 
             Load(window, bad);
             Assert.Equal("P", Kinds(window));
-            Assert.Contains("UYARI: Satır 2 No=2 | Error | Box | BoxRawData: AI 00 SSCC kontrol basamağı geçersiz.", window.LogText);
         });
     }
 
@@ -468,32 +467,13 @@ public sealed class PrintingJobsTests : IDisposable
             InvokeControl?.SetValue(null, _previousInvokeControl);
             _invokeControl.Dispose();
         }
-
-        private sealed class PumpContext : SynchronizationContext
-        {
-            private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Call, object? State)> _queue = new();
-            public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-            public void Drain() { while (_queue.TryDequeue(out var item)) item.Call(item.State); }
-        }
     }
 
-    private static void OnSta(Action<Window> action)
+    private static void OnSta(Action<Window> action) => StaThread.RunOnSta(() =>
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                using var window = new Window();
-                action(window);
-            }
-            catch (Exception ex) { failure = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
+        using var window = new Window();
+        action(window);
+    });
 
     private string Load(Window window, string path)
     {

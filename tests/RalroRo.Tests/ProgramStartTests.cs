@@ -2,6 +2,7 @@ using System.Windows.Forms;
 using RalroRo.Printing.Zebra.Access;
 using RalroRo.Printing.Zebra.App;
 
+using static RalroRo.Tests.StaThread;
 namespace RalroRo.Tests;
 
 /// <summary>
@@ -95,15 +96,6 @@ public sealed class ProgramStartTests : IDisposable
     /// Mono's WindowsFormsSynchronizationContext posts to the first thread that used it, so the
     /// test thread drains its own queue to bring LoginForm's awaits back.
     /// </summary>
-    private sealed class PumpContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Call, object? State)> _queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-        public void Drain() { while (_queue.TryDequeue(out var item)) item.Call(item.State); }
-    }
-
-    private static readonly ThreadLocal<PumpContext> Pump = new(() => new PumpContext());
-
     private static void Submit(Form login)
     {
         SynchronizationContext.SetSynchronizationContext(Pump.Value);
@@ -116,31 +108,4 @@ public sealed class ProgramStartTests : IDisposable
 
     private static IEnumerable<Control> AllControls(Control root)
         => root.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(AllControls(x)));
-
-    private static void RunOnSta(Action action)
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try { action(); }
-            catch (Exception ex) { failure = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
-
-    private static void PumpUntil(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < until)
-        {
-            Application.DoEvents();
-            Pump.Value!.Drain();
-            Thread.Sleep(10);
-        }
-
-        Assert.True(done(), "Beklenen durum 20 saniyede oluşmadı.");
-    }
 }

@@ -15,6 +15,7 @@ using RalroRo.Printing.Zebra.Repositories;
 using RalroRo.Printing.Zebra.Storage;
 using RalroRo.Printing.Zebra.Templates;
 
+using static RalroRo.Tests.StaThread;
 namespace RalroRo.Tests;
 
 /// <summary>
@@ -199,9 +200,7 @@ public sealed class TemplateEditorTests : IDisposable
             var box = repository.LoadAsync(Path.Combine(AppContext.BaseDirectory, "templates", "BOX.json")).GetAwaiter().GetResult();
             var product = repository.LoadAsync(Path.Combine(AppContext.BaseDirectory, "templates", "PRODUCT.json")).GetAwaiter().GetResult();
             var row = new BoxLabelRow("1", "00346602569098154770");
-            var barcode = box.Elements.Single(x => x.Id == "barcodeBox");
             Assert.Equal((true, false), Colours(box, row, "barcodeBox"));
-            Assert.Equal((false, true), Colours(box.ReplaceElement(barcode.Clone(widthMm: 12m)), row, "barcodeBox"));
             Assert.Equal((true, false), Colours(product, SampleProduct(), "dmProduct"));
 
             // The DataMatrix renderer draws its warning when a module would be a speck (an 88x88 symbol in 4 px).
@@ -484,33 +483,6 @@ public sealed class TemplateEditorTests : IDisposable
     }
 
     private static string Log(MainForm main) => Get<TextBox>(main, "_logText").Text;
-
-    /// <summary>Mono's WindowsFormsSynchronizationContext posts to the first thread that used it; the test thread drains its own queue.</summary>
-    private sealed class PumpContext : SynchronizationContext
-    {
-        private readonly ConcurrentQueue<(SendOrPostCallback Call, object? State)> _queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-        public void Drain() { while (_queue.TryDequeue(out var item)) item.Call(item.State); }
-    }
-
-    private static readonly ThreadLocal<PumpContext> Pump = new(() => new PumpContext());
-
-    private static void RunOnSta(Action action)
-    {
-        Exception? failure = null;
-        var thread = new Thread(() => { try { action(); } catch (Exception ex) { failure = ex; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Xunit.Sdk.XunitException(failure.ToString());
-    }
-
-    private static void PumpUntil(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Pump.Value!.Drain(); Thread.Sleep(5); }
-        Assert.True(done(), "Beklenen durum 30 saniyede oluşmadı.");
-    }
 
     private static object? Call(object target, string method, params object?[] args)
     {

@@ -28,7 +28,7 @@ public sealed class ImportWizardService
     /// <summary>
     /// Throws if the path is blank or the file is missing. In SeparateFiles mode it also throws
     /// when BoxFilePath is blank. Messages list archive steps first, then the file names, the
-    /// counts, the sequence warnings and the import's row issues.
+    /// counts, and the sequence warnings.
     /// </summary>
     public async Task<ImportWizardResult> LoadAsync(
         string filePath,
@@ -99,13 +99,6 @@ public sealed class ImportWizardService
         foreach (var warning in sequence.Warnings)
         {
             messages.Add("UYARI: " + warning);
-        }
-
-        // Rejected rows and duplicates (one "Satır N | ..." text each) follow, so a bad code in
-        // the file is named in the load messages instead of being dropped without a word.
-        foreach (var issue in imported.Warnings)
-        {
-            messages.Add("UYARI: " + issue);
         }
 
         return new ImportWizardResult(filePath, resultDataFile, imported, sequence, messages);

@@ -8,9 +8,7 @@ namespace RalroRo.Printing.Zebra.App;
 /// </summary>
 internal static class Code128PreviewRenderer
 {
-    /// <param name="modulesThatFit">Modules the printer has room for; a longer code shows the
-    /// does-not-fit warning instead of bars, as the DataMatrix preview does.</param>
-    public static void Draw(Graphics graphics, Rectangle rect, string value, bool humanReadable, int modulesThatFit = int.MaxValue)
+    public static void Draw(Graphics graphics, Rectangle rect, string value, bool humanReadable)
     {
         graphics.FillRectangle(Brushes.White, rect);
         if (rect.Width <= 0 || rect.Height <= 0)
@@ -32,15 +30,6 @@ internal static class Code128PreviewRenderer
             }
 
             var modules = new Code128Writer().encode(text);
-            if (modules.Length > modulesThatFit)
-            {
-                using var warningPen = new Pen(Color.Red, 1f);
-                graphics.DrawRectangle(warningPen, rect.X, rect.Y, rect.Width - 1, rect.Height - 1);
-                using var warningFont = new Font("Segoe UI", 6f, FontStyle.Bold);
-                TextRenderer.DrawText(graphics, "BARKOD SIĞMIYOR", warningFont, rect, Color.Red, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                return;
-            }
-
             // One module width for every bar keeps the ratios right; the symbol is centered in
             // whatever width is left over.
             var moduleWidth = rect.Width / (float)modules.Length;

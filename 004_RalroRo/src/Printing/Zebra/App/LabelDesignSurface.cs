@@ -8,7 +8,6 @@ using RalroRo.Printing.Zebra.Labels;
 using RalroRo.Printing.Zebra.Models;
 using RalroRo.Printing.Zebra.Templates;
 using RalroRo.Printing.Zebra.Printing;
-using RalroRo.Printing.Zebra.Units;
 
 namespace RalroRo.Printing.Zebra.App;
 
@@ -540,7 +539,7 @@ public sealed class LabelDesignSurface : Control
                 DrawQrCodePlaceholder(graphics, rect, value);
                 break;
             case LabelElementType.Barcode:
-                DrawBarcode(graphics, rect, value, element.ShowHumanReadable, BarcodeModulesThatFit(element));
+                DrawBarcode(graphics, rect, value, element.ShowHumanReadable);
                 break;
             case LabelElementType.Line:
                 // Stroke thickness comes from the element's height, drawn along its top edge.
@@ -647,20 +646,9 @@ public sealed class LabelDesignSurface : Control
         }
     }
 
-    private static void DrawBarcode(Graphics graphics, Rectangle rect, string value, bool humanReadable, int modulesThatFit)
+    private static void DrawBarcode(Graphics graphics, Rectangle rect, string value, bool humanReadable)
     {
-        Code128PreviewRenderer.Draw(graphics, rect, value, humanReadable, modulesThatFit);
-    }
-
-    /// <summary>
-    /// Modules the element has room for at one dot each: its width in dots less a quiet zone of 10
-    /// modules (at least 8 dots) on each side, the rule ZplBuilder refuses a barcode by.
-    /// </summary>
-    private int BarcodeModulesThatFit(LabelElement element)
-    {
-        if (_template is null) return int.MaxValue;
-        var quietDots = Math.Max(8, Math.Max(1, element.BarcodeModuleWidthDot) * 10);
-        return MmDotConverter.MmToDots(element.WidthMm, _template.Dpi) - (quietDots * 2);
+        Code128PreviewRenderer.Draw(graphics, rect, value, humanReadable);
     }
 
     private static void DrawImagePlaceholder(Graphics graphics, Rectangle rect, LabelElement element)
