@@ -1,13 +1,17 @@
+using System.Reflection;
 using System.Windows.Forms;
 using RalroRo.Printing.Zebra.Access;
 using RalroRo.Printing.Zebra.App;
+using RalroRo.Printing.Zebra.Licensing;
+using RalroRo.Printing.Zebra.Startup;
+using RalroRo.Printing.Zebra.Storage;
 
 using static RalroRo.Tests.StaThread;
 namespace RalroRo.Tests;
 
 /// <summary>
 /// The start path Main takes on an empty data root (first administrator, then LoginForm on a fresh
-/// UserAccountStore of the same profiles root) and Profil → Şifre Değiştir as MainForm joins
+/// UserAccountStore of the same profiles root, then the licence check and activation window) and Profil → Şifre Değiştir as MainForm joins
 /// ChangePasswordDialog with the store. WinForms parts run on an STA thread (xvfb-run).
 /// </summary>
 public sealed class ProgramStartTests : IDisposable
@@ -90,6 +94,46 @@ public sealed class ProgramStartTests : IDisposable
         Assert.True((await store.ChangePasswordAsync("Admin", right.Current, right.New)).Success);
         Assert.False((await store.AuthenticateAsync("Admin", "Ilk-Yonetici-1")).Success);
         Assert.True((await store.AuthenticateAsync("Admin", "Yeni-Sifre-2")).Success);
+    }
+
+    [Fact]
+    public async Task After_login_without_a_licence_the_start_shows_the_activation_window_and_its_kapat_ends_the_program()
+    {
+        var ctor = typeof(ApplicationDataPaths).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string) }, null)!;
+        var paths = (ApplicationDataPaths)ctor.Invoke(new object[] { Path.GetDirectoryName(_profilesRoot)! });
+        paths.EnsureCreated();
+        var journal = new StartupBootJournal(paths.RuntimeRoot);
+        var gateway = Environment.GetEnvironmentVariable(LicenseProductProfile.LicenseServerUrlEnv);
+        // The activation window's health probe goes to a closed port of this machine.
+        Environment.SetEnvironmentVariable(LicenseProductProfile.LicenseServerUrlEnv, "http://127.0.0.1:9");
+        string? status = null;
+        try
+        {
+            RunOnSta(() =>
+            {
+                using var answer = new System.Windows.Forms.Timer { Interval = 50 };
+                answer.Tick += (_, _) =>
+                {
+                    // A main window would mean the check was passed; it is closed so the test ends.
+                    foreach (var main in Application.OpenForms.OfType<MainForm>().ToList()) main.Close();
+                    if (Application.OpenForms.OfType<LicenseActivationForm>().FirstOrDefault(x => x.Visible) is not { } window) return;
+                    status = Find<TextBox>(window, "RalroRoLabelingLicenseStatus").Text;
+                    AllControls(window).OfType<Button>().Single(x => x.Text == "Kapat").PerformClick();
+                };
+                answer.Start();
+                typeof(MainForm).Assembly.GetType("RalroRo.Printing.Zebra.App.Program")!.GetMethod("RunLicensedSession", BindingFlags.Static | BindingFlags.NonPublic)!
+                    .Invoke(null, new object[] { paths, journal, UserSession.Administrator("Admin") });
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(LicenseProductProfile.LicenseServerUrlEnv, gateway);
+        }
+
+        Assert.Contains("Merkezi lisans bulunamadı", status);
+        Assert.Equal(
+            new[] { StartupBootStage.LicenseCheckStarted, StartupBootStage.LicenseActivationRequired, StartupBootStage.LicenseActivationCancelled, StartupBootStage.ProgramClosed },
+            (await journal.LoadAsync()).Entries.Select(x => x.Stage).Reverse().ToArray()); // newest first
     }
 
     /// <summary>

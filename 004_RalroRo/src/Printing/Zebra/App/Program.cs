@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using RalroRo.Printing.Zebra.Access;
 using RalroRo.Printing.Zebra.App.Special;
 using RalroRo.Printing.Zebra.Encoding;
+using RalroRo.Printing.Zebra.Licensing;
 using RalroRo.Printing.Zebra.Startup;
 using RalroRo.Printing.Zebra.Storage;
 using RalroRo.Printing.Zebra.Templates;
@@ -22,8 +23,9 @@ internal static class Program
 {
     /// <summary>
     /// Start order follows StartupBootStage: data folders, first administrator on an empty
-    /// profile root, login, then the main window. Cancelling the first password or the login ends
-    /// the program.
+    /// profile root, login, the licence check (without a valid licence the activation window), then
+    /// the main window. Cancelling the first password, the login or the activation window ends the
+    /// program.
     /// </summary>
     [STAThread]
     private static void Main()
@@ -69,9 +71,7 @@ internal static class Program
             }
 
             Append(journal, StartupBootStage.LoginSucceeded, "Giriş başarılı.", login.Session.UserName);
-            Append(journal, StartupBootStage.MainFormStarting, "Ana ekran açılıyor.", login.Session.UserName);
-            Application.Run(new MainForm(login.Session, journal));
-            Append(journal, StartupBootStage.ProgramClosed, "Program kapandı.", login.Session.UserName);
+            RunLicensedSession(paths, journal, login.Session);
         }
         catch (Exception ex)
         {
@@ -82,6 +82,43 @@ internal static class Program
 
             MessageBox.Show("Program başlatılamadı: " + ex.Message, "RalroRo Datamatrix Yazdırma", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
+    }
+
+    /// <summary>
+    /// After login: the start-up licence gate on the licence folder, built as MainForm builds its
+    /// chain; without a valid licence the activation window must accept one before the main window
+    /// opens, and closing it ends the program.
+    /// </summary>
+    private static void RunLicensedSession(ApplicationDataPaths paths, StartupBootJournal journal, UserSession session)
+    {
+        var fingerprintService = new MachineFingerprintService();
+        var storage = new LicenseStorageService(paths.LicenseRoot);
+        var verifier = new LicenseVerifier(fingerprintService);
+        var gate = new LicenseStartupGate(storage, verifier, new LicenseValidationReportStore(paths.LicenseRoot));
+        Append(journal, StartupBootStage.LicenseCheckStarted, "Lisans kontrolü başladı.", session.UserName);
+        // Run off the UI thread, so no await inside the check waits for this blocked thread.
+        var result = Task.Run(() => gate.CheckCurrentLicenseAsync()).GetAwaiter().GetResult();
+        if (result.Success)
+        {
+            Append(journal, StartupBootStage.LicenseCheckSucceeded, "Lisans doğrulandı.", session.UserName);
+        }
+        else
+        {
+            Append(journal, StartupBootStage.LicenseActivationRequired, "Lisans aktivasyonu gerekli: " + result.Message, session.UserName);
+            using var activation = new LicenseActivationForm(storage, verifier, new LicenseGatewayClient(paths.LicenseRoot), fingerprintService, result.Message);
+            if (activation.ShowDialog() != DialogResult.OK || !activation.LicenseAccepted)
+            {
+                Append(journal, StartupBootStage.LicenseActivationCancelled, "Lisans aktivasyonu kapatıldı.", session.UserName);
+                Append(journal, StartupBootStage.ProgramClosed, "Program kapandı.", session.UserName);
+                return;
+            }
+
+            Append(journal, StartupBootStage.LicenseActivationSucceeded, "Lisans aktive edildi.", session.UserName);
+        }
+
+        Append(journal, StartupBootStage.MainFormStarting, "Ana ekran açılıyor.", session.UserName);
+        Application.Run(new MainForm(session, journal));
+        Append(journal, StartupBootStage.ProgramClosed, "Program kapandı.", session.UserName);
     }
 
     /// <summary>
