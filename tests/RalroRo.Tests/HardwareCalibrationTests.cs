@@ -198,7 +198,11 @@ public sealed class HardwareCalibrationTests : IDisposable
         Assert.Contains("Lisans doğrulaması başarısız", Assert.Single(boxes));
         Assert.True(printer.IsEmpty);
         Assert.False(Directory.Exists(Path.Combine(runtime, "origin-calibration")));
-        Assert.False((await store.LoadAsync()).FindDevice(PrinterDeviceSlot.Printer1)!.OriginCalibration.HasPendingPhysicalTest);
+        var device = (await store.LoadAsync()).FindDevice(PrinterDeviceSlot.Printer1)!;
+        Assert.False(device.OriginCalibration.HasPendingPhysicalTest);
+        // The printer was never contacted, so it is not marked as failed.
+        Assert.NotEqual(PrinterDeviceConnectionState.Failed, device.LastConnectionState);
+        Assert.Empty(device.LastError);
     }
 
     [Fact]
@@ -234,6 +238,8 @@ public sealed class HardwareCalibrationTests : IDisposable
             PumpUntil(() => !printer.IsEmpty);
             Assert.Equal("^XA\n^CI28\n^FX JT-ZEBRA-FAZ208-MEDIA-GAP-CALIBRATE-COMMAND^FS\n^MNW\n~JC\n^XZ\n", printer.Next());
 
+            // As after login: the design surface shows the product label with an element selected.
+            Get<LabelDesignSurface>(main, "_surface").SetTemplate(Template25(), CalibrationTestLabelFactory.CreateRow(CalibrationTestPrintKind.Frame));
             Get<NumericUpDown>(state, "xNumber").Value = 1.5m;
             Get<NumericUpDown>(state, "labelTopNumber").Value = 0.8m;
             Call(state, "OnSaveProfileClick", null, EventArgs.Empty);

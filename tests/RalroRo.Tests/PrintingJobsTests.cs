@@ -287,7 +287,7 @@ public sealed class PrintingJobsTests : IDisposable
             second.Call("ShowActiveJobSnapshotInfoAsync");
             second.Call("ShowStartupBootJournalAsync");
             dialogs = first.Dialogs.Concat(second.Dialogs).ToList();
-            Assert.Contains(dialogs, x => x.StartsWith("Aktif İş Snapshot") && x.Contains("JobId: " + job) && x.Contains("Şüpheli: 1"));
+            Assert.Contains(dialogs, x => x.StartsWith("Aktif İş Snapshot") && x.Contains("JobId: " + job) && x.Contains("Dosya: codes.csv") && x.Contains("Şüpheli: 1"));
             Assert.Contains(dialogs, x => x.StartsWith("Son Açılış / Recovery Raporu") && x.Contains("otomatik tekrar baskı yapılmadı: " + job));
         });
     }

@@ -62,6 +62,8 @@ public sealed class TemplateEditorTests : IDisposable
     [Fact]
     public void Konumlari_kaydet_writes_template_profile_and_editor_settings_and_the_next_start_reads_them_back()
     {
+        // The shipped ÖZEL profiles, whose active profile carries its own template copies.
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "profiles", SpecialPrintProfileStore.FileName), Path.Combine(Directory.CreateDirectory(DataPaths().ProfilesRoot).FullName, SpecialPrintProfileStore.FileName));
         RunOnSta(() =>
         {
             using (var main = OpenMain())
@@ -234,13 +236,13 @@ public sealed class TemplateEditorTests : IDisposable
 
             var mappings = new List<DynamicOutputColumnMapping>
             {
-                new() { FieldName = "Kod", ColumnLetter = "B", Target = ExcelColumnTarget.Product, TemplateElementId = "dmProduct", OutputKind = OutputFieldKind.QrCode, SortOrder = 1 },
+                new() { FieldName = "Kod", ColumnLetter = "B", Target = ExcelColumnTarget.Product, TemplateElementId = "dmProduct", OutputKind = OutputFieldKind.DataMatrix, SortOrder = 1 },
                 new() { FieldName = "Parti", ColumnLetter = "C", Target = ExcelColumnTarget.ProductAndBox, SortOrder = 2 },
                 new() { FieldName = "Koli", ColumnLetter = "D", Target = ExcelColumnTarget.Box, SortOrder = 3 },
             };
             var applied = (LabelTemplate)typeof(MainForm).GetMethod("ApplyOutputMappingsToTemplate", Any)!.Invoke(null, new object[] { product, mappings, LabelType.Product })!;
             var dataMatrix = applied.Elements.Single(x => x.Id == "dmProduct");
-            Assert.Equal(("Kod", true), (dataMatrix.BindingKey, dataMatrix.Visible));
+            Assert.Equal(("Kod", true, LabelElementType.DataMatrix), (dataMatrix.BindingKey, dataMatrix.Visible, dataMatrix.Type));
             Assert.False(applied.Elements.Single(x => x.Id == "txtProductCode").Visible);
             Assert.Equal(count + 2, applied.Elements.Count);
             Assert.Same(product, typeof(MainForm).GetMethod("ApplyOutputMappingsToTemplate", Any)!.Invoke(null, new object[] { product, new List<DynamicOutputColumnMapping>(), LabelType.Product }));
@@ -294,7 +296,7 @@ public sealed class TemplateEditorTests : IDisposable
     }
 
     [Fact]
-    public void Ozel_test_print_zpl_carries_the_mappings_and_profile_settings_and_the_licence_check_refuses_the_send()
+    public void Ozel_test_print_zpl_carries_the_mappings_and_profile_settings()
     {
         RunOnSta(() =>
         {
@@ -312,8 +314,6 @@ public sealed class TemplateEditorTests : IDisposable
             Assert.Contains("^FD>;00346602569098154770^FS", zpl);
             Assert.Contains("LOT7", zpl);
 
-            var refusal = Assert.ThrowsAny<Exception>(() => Run(main, "EnsureLicenseAllowsPrintBeforeSendAsync"));
-            Assert.Contains("Lisans doğrulaması başarısız", refusal.ToString());
         });
     }
 

@@ -95,7 +95,7 @@ public sealed class VerifiedUpdateWorkflow
             TryDelete(partPath);
             var message = DescribeInstallStartFailure(ex);
             await WriteStatusAsync(statusPath, request, operationId, "Failed", message, CancellationToken.None, completed: true).ConfigureAwait(false);
-            await AppendLogAsync(logPath, "Download failed: " + ex.Message).ConfigureAwait(false);
+            await AppendLogAsync(logPath, "İndirme başarısız: " + ex.Message).ConfigureAwait(false);
             return Result(false, "Failed", operationId, message, string.Empty, folder);
         }
 
@@ -107,7 +107,7 @@ public sealed class VerifiedUpdateWorkflow
             TryDelete(partPath);
             const string mismatch = "İndirilen paketin SHA-256 özeti yayın bilgisiyle eşleşmiyor; paket silindi.";
             await WriteStatusAsync(statusPath, request, operationId, "Failed", mismatch, CancellationToken.None, completed: true).ConfigureAwait(false);
-            await AppendLogAsync(logPath, "SHA-256 mismatch: expected " + request.Sha256.Trim() + ", got " + actualHash).ConfigureAwait(false);
+            await AppendLogAsync(logPath, "SHA-256 uyuşmazlığı: beklenen " + request.Sha256.Trim() + ", gelen " + actualHash).ConfigureAwait(false);
             return Result(false, "Failed", operationId, mismatch, string.Empty, folder);
         }
 
@@ -115,7 +115,7 @@ public sealed class VerifiedUpdateWorkflow
         File.Move(partPath, packagePath);
         File.WriteAllText(Path.Combine(folder, RequestFileName), JsonSerializer.Serialize(request, JsonOptions));
         await WriteStatusAsync(statusPath, request, operationId, ReadyToInstallState, "İndirme hazır.", CancellationToken.None).ConfigureAwait(false);
-        await AppendLogAsync(logPath, "Staged " + request.PackageFileName + " " + request.LatestVersion + " sha256=" + actualHash).ConfigureAwait(false);
+        await AppendLogAsync(logPath, "Hazırlandı: " + request.PackageFileName + " " + request.LatestVersion + " sha256=" + actualHash).ConfigureAwait(false);
         progress?.Report("İndirme hazır.");
         return Result(true, ReadyToInstallState, operationId, "İndirme hazır. Ne zaman yüklemek istersiniz?", packagePath, folder);
     }
@@ -202,7 +202,7 @@ public sealed class VerifiedUpdateWorkflow
         await WriteStatusAsync(statusPath, request, operationId, "Installing", "Kurulum koordinatöre devredildi.", cancellationToken).ConfigureAwait(false);
         progress?.Report("Kurulum başlatılıyor…");
         Process.Start(new ProcessStartInfo(_coordinatorPath, "--plan \"" + planPath + "\"") { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(_coordinatorPath) ?? folder });
-        await AppendLogAsync(plan.LogPath, "Coordinator started with " + planPath).ConfigureAwait(false);
+        await AppendLogAsync(plan.LogPath, "Koordinatör başlatıldı: " + planPath).ConfigureAwait(false);
         return new VerifiedUpdateStageResult
         {
             Success = true,

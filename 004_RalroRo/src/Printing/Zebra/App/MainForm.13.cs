@@ -121,6 +121,9 @@ public sealed partial class MainForm : Form
                 // Validation runs before the owner's template is replaced, so an invalid edit
                 // leaves the stored template and active label type unchanged.
                 updated.Validate();
+                // The surface showing this label gets the new template first: saving applies the
+                // element panel, and the surface would otherwise hand its older copy back.
+                if (owner._surface.Template?.LabelType == labelType && owner._surface.Row is not null) { owner._surface.SetTemplate(updated, owner._surface.Row); }
                 if (labelType == LabelType.Product)
                 {
                     owner._productTemplate = updated;

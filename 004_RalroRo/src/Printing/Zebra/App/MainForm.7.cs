@@ -100,6 +100,7 @@ public sealed partial class MainForm : Form
         => outputKind switch
         {
             OutputFieldKind.Barcode => LabelElementType.Barcode,
+            OutputFieldKind.DataMatrix => LabelElementType.DataMatrix,
             OutputFieldKind.QrCode => LabelElementType.DataMatrix,
             OutputFieldKind.Rectangle => LabelElementType.Rectangle,
             OutputFieldKind.Image => LabelElementType.Image,

@@ -338,6 +338,9 @@ public sealed partial class MainForm : Form
                     specialSourceMode,
                     specialBoxFilePath),
                 CancellationToken.None).ConfigureAwait(true);
+            // A recovered job keeps the paths and name of the file first loaded, not its cached copy's.
+            if (recoverySnapshot is not null)
+                result = result with { OriginalFilePath = recoverySnapshot.OriginalFilePath, DataFilePath = recoverySnapshot.DataFilePath };
             _importResult = result;
             // A recovered snapshot keeps its own job id so saved print states reattach; a fresh
             // load derives the id from file path, size and write time, so editing or touching the

@@ -124,6 +124,16 @@ public sealed partial class MainForm : Form
             SetProfile(_activeLabelType, profile);
             _editorSettings = CreateEditorSettingsSnapshot();
             await _editorSettingsStore.SaveAsync(_editorSettings, default).ConfigureAwait(true);
+            // The active ÖZEL profile's template copies are applied again at start, so they take
+            // the saved values too, as SaveRuntimeDefaultsBeforeSourceWriteAsync does.
+            if (_activeSpecialProfile is not null)
+            {
+                var snapshot = CreateCurrentSpecialProfileSnapshot(_activeSpecialProfile.ProfileName, _activeSpecialProfile.ProfileId);
+                UpsertSpecialProfileInDocument(snapshot);
+                _activeSpecialProfile = CloneSpecialProfile(snapshot);
+                await _specialProfileStore.SaveDocumentAsync(_specialProfileDocument, default).ConfigureAwait(true);
+            }
+
             var display = GetLabelTypeDisplay(_activeLabelType);
             Log($"FAZ208: {display} profili kaydedildi. Kapanıp açılsa da en son KAYDEDİLEN {display} ayarı yüklenecek. Kayıt: {_labelPrintProfileStore.GetPath(_activeLabelType)}");
         }

@@ -421,6 +421,7 @@ public sealed class PrinterOriginCalibrationForm : Form
 
         _commandRunning = true;
         UpdateView();
+        var sending = false;
         var sent = false;
         try
         {
@@ -440,6 +441,7 @@ public sealed class PrinterOriginCalibrationForm : Form
             // The physical send comes before any record is written; if saving fails afterwards,
             // `sent` stays true so the error message says the label already went out and nothing
             // is resent automatically.
+            sending = true;
             await _printer.SendZplAsync(device.IpAddress, device.Port, zpl, ZebraTcpPrinterSettings.Default).ConfigureAwait(true);
             sent = true;
 
@@ -462,12 +464,17 @@ public sealed class PrinterOriginCalibrationForm : Form
         }
         catch (Exception ex)
         {
-            device.LastConnectionState = PrinterDeviceConnectionState.Failed;
-            device.LastError = ex.Message;
-            device.LastTestedAtUtc = DateTimeOffset.UtcNow;
-            // Failure state is saved on a best-effort basis; a second error here is swallowed so
-            // the original message is the one shown.
-            try { await _store.SaveAsync(_document).ConfigureAwait(true); } catch { }
+            // Only a failed send marks the printer; a refused profile or licence never contacted it.
+            if (sending && !sent)
+            {
+                device.LastConnectionState = PrinterDeviceConnectionState.Failed;
+                device.LastError = ex.Message;
+                device.LastTestedAtUtc = DateTimeOffset.UtcNow;
+                // Failure state is saved on a best-effort basis; a second error here is swallowed so
+                // the original message is the one shown.
+                try { await _store.SaveAsync(_document).ConfigureAwait(true); } catch { }
+            }
+
             _messageLabel.Text = (sent ? "Test yazıcıya gönderildi, ancak kanıt kaydı tamamlanamadı. Otomatik tekrar gönderilmedi: " : "Test baskısı gönderilemedi: ") + ex.Message;
             _messageLabel.ForeColor = Color.Firebrick;
             MessageBox.Show(this, ex.Message, "0,0 Test Baskısı", MessageBoxButtons.OK, MessageBoxIcon.Error);
