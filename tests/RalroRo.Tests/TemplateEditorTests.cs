@@ -243,6 +243,8 @@ public sealed class TemplateEditorTests : IDisposable
             var applied = (LabelTemplate)typeof(MainForm).GetMethod("ApplyOutputMappingsToTemplate", Any)!.Invoke(null, new object[] { product, mappings, LabelType.Product })!;
             var dataMatrix = applied.Elements.Single(x => x.Id == "dmProduct");
             Assert.Equal(("Kod", true, LabelElementType.DataMatrix), (dataMatrix.BindingKey, dataMatrix.Visible, dataMatrix.Type));
+            // The sample row has no "Kod": the preview draws its warning instead of failing to paint.
+            Assert.True(Colours(applied, SampleProduct(), "dmProduct").Red);
             Assert.False(applied.Elements.Single(x => x.Id == "txtProductCode").Visible);
             Assert.Equal(count + 2, applied.Elements.Count);
             Assert.Same(product, typeof(MainForm).GetMethod("ApplyOutputMappingsToTemplate", Any)!.Invoke(null, new object[] { product, new List<DynamicOutputColumnMapping>(), LabelType.Product }));

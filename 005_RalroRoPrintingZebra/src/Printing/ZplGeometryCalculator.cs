@@ -38,10 +38,11 @@ public static class ZplGeometryCalculator
         var width = Math.Max(0.1M, element.WidthMm);
         var height = Math.Max(0.1M, element.HeightMm);
 
-        if (element.Type is LabelElementType.DataMatrix or LabelElementType.QrCode)
+        if (element.Type is LabelElementType.DataMatrix or LabelElementType.QrCode && !string.IsNullOrEmpty(value))
         {
             // DataMatrix and QR bounds are always square and sized from the estimated DataMatrix
-            // module count, whatever the element's width and height say.
+            // module count, whatever the element's width and height say. An empty value (a row
+            // without the bound field) keeps the element's own box, where the preview warns.
             height = width = GetDataMatrixPrintedSizeMm(template, element, value ?? string.Empty);
         }
 
