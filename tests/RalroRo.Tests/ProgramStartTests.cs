@@ -11,8 +11,9 @@ namespace RalroRo.Tests;
 
 /// <summary>
 /// The start path Main takes on an empty data root (first administrator, then LoginForm on a fresh
-/// UserAccountStore of the same profiles root, then the licence check and activation window) and Profil → Şifre Değiştir as MainForm joins
-/// ChangePasswordDialog with the store. WinForms parts run on an STA thread (xvfb-run).
+/// UserAccountStore of the same profiles root, then the licence check and activation window) and
+/// Profil → Şifre Değiştir as MainForm joins ChangePasswordDialog with the store. WinForms parts run
+/// on an STA thread (xvfb-run).
 /// </summary>
 public sealed class ProgramStartTests : IDisposable
 {

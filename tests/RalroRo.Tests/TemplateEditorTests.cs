@@ -315,7 +315,6 @@ public sealed class TemplateEditorTests : IDisposable
             Assert.Contains("^MD18", zpl);
             Assert.Contains("^FD>;00346602569098154770^FS", zpl);
             Assert.Contains("LOT7", zpl);
-
         });
     }
 
