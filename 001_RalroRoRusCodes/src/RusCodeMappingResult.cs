@@ -131,6 +131,7 @@ public sealed class RusCodeMappingResult
         foreach (var cell in Cells.Where(x => ids.Contains(x.Id)))
         {
             cell.Role = RusCodeRole.Product;
+            cell.NormalizedValue = RusCodeMappingEngine.NormalizeCode(cell.RawValue);
             cell.ParentBoxCode = normalized;
             cell.DetectionReason = "Kullanıcı tarafından koliye bağlandı";
         }
