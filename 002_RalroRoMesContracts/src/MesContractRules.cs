@@ -132,7 +132,7 @@ public static class MesContractRules
             MesRuntimeState.Ready => to is MesRuntimeState.Running or MesRuntimeState.Maintenance or MesRuntimeState.Archived,
             MesRuntimeState.Running => to is MesRuntimeState.Paused or MesRuntimeState.Changeover or MesRuntimeState.Cleaning
                 or MesRuntimeState.Maintenance or MesRuntimeState.PlannedStop or MesRuntimeState.UnplannedStop
-                or MesRuntimeState.Completed,
+                or MesRuntimeState.Blocked or MesRuntimeState.Starved or MesRuntimeState.Completed,
             MesRuntimeState.Paused or MesRuntimeState.Changeover or MesRuntimeState.Cleaning
                 or MesRuntimeState.PlannedStop or MesRuntimeState.UnplannedStop or MesRuntimeState.Blocked
                 or MesRuntimeState.Starved => to is MesRuntimeState.Running or MesRuntimeState.Maintenance or MesRuntimeState.Completed,
