@@ -167,15 +167,19 @@ public sealed class RalroRoAiWinFormsForm : Form
         }
 
         SetBusy(true, "Oturum kapatılıyor…");
-        // Unlike login and send, logout has no try block, so an exception here leaves the window
-        // in the busy state.
-        await _client.LogoutAsync();
-        _conversationId = string.Empty;
-        ClearPendingConfirmation();
-        AppendConversation("SİSTEM", "Merkezi oturum kapatıldı.");
-        _status.Text = "Oturum kapalı";
-        _status.ForeColor = Color.DarkSlateGray;
-        SetBusy(false);
+        // Like login and send, logout runs in a try block, so an exception here still clears the
+        // busy state.
+        try
+        {
+            await _client.LogoutAsync();
+            _conversationId = string.Empty;
+            ClearPendingConfirmation();
+            AppendConversation("SİSTEM", "Merkezi oturum kapatıldı.");
+            _status.Text = "Oturum kapalı";
+            _status.ForeColor = Color.DarkSlateGray;
+        }
+        catch (Exception ex) { ShowError(ex); }
+        finally { SetBusy(false); }
     }
 
     private async Task SendAsync(bool confirmDraft)
@@ -409,6 +413,10 @@ public sealed class RalroRoAiWinFormsForm : Form
         try
         {
             await _client.LogoutAsync();
+        }
+        catch
+        {
+            // The window is already closing; there is nowhere left to show a failed logout.
         }
         finally
         {

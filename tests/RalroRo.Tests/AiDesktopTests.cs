@@ -272,8 +272,18 @@ public class AiDesktopTests
             Click("RalroRoAiLogout");
             PumpUntil(() => conversation.Text.Contains("Merkezi oturum kapatıldı."));
             Assert.False(send.Enabled);
+
+            // A logout the gateway never answers is shown as an error and leaves the window usable.
+            Find<TextBox>("RalroRoAiPassword").Text = "dogru";
+            Click("RalroRoAiLogin");
+            PumpUntil(() => send.Enabled);
+            gateway.Dispose();
+            var shown = conversation.Text.Length;
+            Click("RalroRoAiLogout");
+            PumpUntil(() => Find<Button>("RalroRoAiLogin").Enabled);
+            Assert.Contains("HATA", conversation.Text.Substring(shown));
             window.Close();
         });
-        Assert.Equal(["/api/ai/auth/login", "/api/ai/auth/login", "/api/ai/chat", "/api/ai/auth/logout"], gateway.Requests.Select(r => r.Path));
+        Assert.Equal(["/api/ai/auth/login", "/api/ai/auth/login", "/api/ai/chat", "/api/ai/auth/logout", "/api/ai/auth/login"], gateway.Requests.Select(r => r.Path));
     }
 }
