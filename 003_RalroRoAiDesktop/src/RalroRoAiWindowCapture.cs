@@ -169,6 +169,7 @@ public static class RalroRoAiWindowCapture
                 {
                     var selected = Text(combo.SelectedItem is ContentControl cc ? cc.Content?.ToString() : combo.SelectedItem?.ToString());
                     if (selected.Length > 0) fields.Add(new RalroRoAiWindowField { FieldId = fieldId, Label = label, Value = selected, Enabled = element.IsEnabled });
+                    return;
                 }
                 else if (element is TextBox textBox)
                 {
