@@ -195,27 +195,29 @@ public sealed class LabelDesignSurface : Control
         }
         else
         {
-            // A Ctrl click toggles the element in the set and makes it primary even when it was
-            // just removed. SelectedElement then still returns it, so it gets the handles.
+            // A Ctrl click toggles the element in the set. An added element becomes primary; a
+            // removed one hands the primary role to another selected element and starts no drag.
             if (multiSelect && resizeAnchor == ResizeAnchor.None)
             {
                 if (_selectedElementIds.Contains(hit.Id))
                 {
                     _selectedElementIds.Remove(hit.Id);
+                    _selectedElementId = _selectedElementIds.FirstOrDefault();
+                    hit = null;
                 }
                 else
                 {
                     _selectedElementIds.Add(hit.Id);
+                    _selectedElementId = hit.Id;
                 }
-                _selectedElementId = hit.Id;
             }
-            else if (_selectedElementIds.Contains(hit.Id) && multiSelect)
+            else if (_selectedElementIds.Contains(hit.Id))
             {
                 _selectedElementId = hit.Id;
             }
             else
             {
-                // A plain click replaces the whole selection. A Ctrl press on a handle of an
+                // A plain click on an unselected element replaces the whole selection. A Ctrl press on a handle of an
                 // unselected element adds it.
                 if (!multiSelect)
                 {
