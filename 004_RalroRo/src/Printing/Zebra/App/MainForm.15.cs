@@ -108,6 +108,12 @@ public sealed partial class MainForm : Form
                     if (string.IsNullOrWhiteSpace(newName))
                         return;
 
+                    if (bhc._specialProfileDocument.Profiles.Any(x => string.Equals(x.ProfileName, newName.Trim(), StringComparison.OrdinalIgnoreCase)))
+                    {
+                        MessageBox.Show(form, "Bu profil adı zaten kullanılıyor.", "ÖZEL", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        return;
+                    }
+
                     working.ProfileName = newName.Trim();
                     profileName.Text = working.ProfileName;
                 }
