@@ -307,6 +307,7 @@ public sealed class TemplateEditorTests : IDisposable
             {
                 new() { FieldName = "Koli", ColumnLetter = "B", Target = ExcelColumnTarget.Box, TemplateElementId = "barcodeBox", OutputKind = OutputFieldKind.Barcode, SortOrder = 1 },
                 new() { FieldName = "Parti", ColumnLetter = "C", Target = ExcelColumnTarget.Box, ManualText = "LOT7", PoolItemKind = OutputDataPoolItemKind.StaticText, SortOrder = 2 },
+                new() { FieldName = "Sira", ColumnLetter = "D", Target = ExcelColumnTarget.Box, TemplateElementId = "txtNo", ManualText = "K9", PoolItemKind = OutputDataPoolItemKind.StaticText, SortOrder = 3 },
             };
             var box = (LabelTemplate)typeof(MainForm).GetMethod("ApplyOutputMappingsToTemplate", Any)!.Invoke(null, new object[] { Get<LabelTemplate>(main, "_boxTemplate").Clone(labelHeightMm: 30m), mappings, LabelType.Box })!;
             box = box.ReplaceElement(box.Elements.Single(x => x.Id == "barcodeBox").Clone(yMm: 8m));
@@ -315,6 +316,7 @@ public sealed class TemplateEditorTests : IDisposable
             Assert.Contains("^MD18", zpl);
             Assert.Contains("^FD>;00346602569098154770^FS", zpl);
             Assert.Contains("LOT7", zpl);
+            Assert.Contains("^FDK9^FS", zpl);
         });
     }
 

@@ -71,7 +71,7 @@ public sealed partial class MainForm : Form
                 outputType,
                 null,
                 true,
-                bindingKey: mapping.EffectiveFieldName,
+                bindingKey: ShouldUseLiteral(mapping) ? string.Empty : mapping.EffectiveFieldName,
                 literalText: ShouldUseLiteral(mapping) ? mapping.EffectiveStaticValue : null,
                 visible: mapping.Visible && mapping.OutputKind != OutputFieldKind.SplitCode,
                 barcodeType: mapping.BarcodeType,
