@@ -369,6 +369,7 @@ namespace RalroRo.Printing.Zebra.App
             return freeElement.Type switch
             {
                 LabelElementType.DataMatrix => ApplyDataMatrixModuleVisualScale(element, freeElement, module, labelWidthMm, labelHeightMm),
+                LabelElementType.QrCode => ApplyDataMatrixModuleVisualScale(element, freeElement, module, labelWidthMm, labelHeightMm),
                 LabelElementType.Barcode => ApplyBarcodeModuleVisualScale(element, freeElement, module, labelWidthMm, labelHeightMm),
                 _ => freeElement
             };
