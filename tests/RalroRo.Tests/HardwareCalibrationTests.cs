@@ -141,7 +141,7 @@ public sealed class HardwareCalibrationTests : IDisposable
             var zpl = printer.Next();
             Assert.Contains("X=1.25 Y=-0.5 DPI=203", zpl);
             Assert.Contains("^PQ2,0,1,N", zpl);
-            Assert.Contains("^MD22", zpl);
+            Assert.Contains("~SD22", zpl);
             var file = Assert.Single(Directory.GetFiles(Path.Combine(runtime, "origin-calibration"), "ORIGIN_TEST_*.zpl"));
             Assert.Equal(zpl, File.ReadAllText(file));
             Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))), File.ReadAllText(file + ".sha256"));

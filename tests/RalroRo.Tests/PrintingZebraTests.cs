@@ -322,7 +322,7 @@ public sealed class PrintingZebraTests : IDisposable
             var row = CalibrationTestLabelFactory.CreateRow(kind);
             Assert.Equal(template.LabelType, row.LabelType);
             var zpl = CalibrationZplDecorator.Apply(new ZplBuilder().Build(template, row), profile);
-            Assert.Contains("^MD" + profile.Darkness, zpl);
+            Assert.Contains("~SD" + profile.Darkness, zpl);
             Assert.Contains("^PQ3,0,1,N", CalibrationZplCopies.Apply(zpl, 3));
         }
 

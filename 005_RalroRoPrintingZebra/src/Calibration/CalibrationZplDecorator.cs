@@ -42,7 +42,7 @@ public static class CalibrationZplDecorator
                     + $"Media={profile.MediaType}; OffsetMm={profile.XOffsetMm},{profile.YOffsetMm}; "
                     + $"LabelTopMm={profile.LabelTopMm}; "
                     + $"Scale={profile.GlobalScalePercent}%^FS");
-                builder.AppendLine($"^MD{profile.Darkness}");
+                builder.AppendLine($"~SD{profile.Darkness:00}");
                 builder.AppendLine($"^PR{profile.PrintSpeedIps}");
                 inserted = true;
             }
