@@ -231,7 +231,7 @@ public sealed class HardwareDeviceStore
 
             return document;
         }
-        catch (Exception ex) when (ex is JsonException || ex is IOException || ex is UnauthorizedAccessException)
+        catch (JsonException ex)
         {
             // The damaged file is copied aside before the defaults overwrite it at the same path,
             // so its contents can still be looked at later.
@@ -287,6 +287,8 @@ public sealed class HardwareDeviceStore
 
     private void TryQuarantineCorruptFile(Exception exception)
     {
+        var copied = false;
+
         try
         {
             if (!File.Exists(FilePath))
@@ -302,9 +304,10 @@ public sealed class HardwareDeviceStore
                 _paths.BackupRoot,
                 $"{Path.GetFileNameWithoutExtension(FileName)}.corrupt.{stamp}.json");
 
-            // overwrite is false, so a second failure within the same second throws here. The
-            // empty catch swallows it and loading still goes on with defaults.
+            // overwrite is false, so a second failure within the same second throws here, and
+            // loading stops rather than overwriting the file with defaults.
             File.Copy(FilePath, corruptCopy, overwrite: false);
+            copied = true;
 
             var noteFile = corruptCopy + ".txt";
 
@@ -318,7 +321,7 @@ public sealed class HardwareDeviceStore
 
             File.WriteAllText(noteFile, note);
         }
-        catch
+        catch when (copied)
         {
         }
     }
