@@ -58,7 +58,7 @@ public sealed class PrintSequenceBuilder
                 if (group.Count > 0 && group.Count != options.KoliIcerigi)
                     warnings.Add($"BOX {box.No} için ürün adedi {group.Count}; kullanıcı koli içeriği {options.KoliIcerigi}.");
 
-                if (options.KoliPrintOrderMode == KoliPrintOrderMode.BoxBeforeProducts)
+                if (options.KoliPrintOrderMode == KoliPrintOrderMode.BoxFirst)
                     AddBoxCopies(items, ref order, box, boxOrdinal, range, group.Count, options.KoliKopyaAdedi);
 
                 AddProductGroup(items, group, ref order, ref productOrdinal, options.KoliIcerigi);
@@ -99,7 +99,7 @@ public sealed class PrintSequenceBuilder
                 // beyond the chunks are never printed.
                 var box = boxes.ElementAtOrDefault(boxOrdinal - 1);
                 var range = group.Count > 0 ? $"{productRangeStart}/{productRangeEnd}" : "BOX";
-                if (box is not null && options.KoliPrintOrderMode == KoliPrintOrderMode.BoxBeforeProducts)
+                if (box is not null && options.KoliPrintOrderMode == KoliPrintOrderMode.BoxFirst)
                     AddBoxCopies(items, ref order, box, boxOrdinal, range, group.Count, options.KoliKopyaAdedi);
 
                 AddProductGroup(items, group, ref order, ref productOrdinal, options.KoliIcerigi);
