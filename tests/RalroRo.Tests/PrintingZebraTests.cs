@@ -133,6 +133,11 @@ public sealed class PrintingZebraTests : IDisposable
         Assert.Contains("^BC", zpl);
         Assert.Contains("12345678", zpl);
 
+        // GS1-128 places FNC1 after the start code: subset C for an even digit count, subset B otherwise.
+        var code = ProductTemplate().Elements.Single(x => x.Id == "code").Clone(barcodeType: BarcodeType.Gs1_128, literalText: "1012");
+        Assert.Contains("^FD>;>81012^FS", new ZplBuilder().Build(ProductTemplate().ReplaceElement(code), ProductRow()));
+        Assert.Contains("^FD>:>810A7^FS", new ZplBuilder().Build(ProductTemplate().ReplaceElement(code.Clone(literalText: "10A7")), ProductRow()));
+
         var outside = new LabelElement { Id = "dm2", Type = LabelElementType.DataMatrix, Binding = LabelDataField.ProductRawData, XMm = 50m, YMm = 30m, WidthMm = 20m, HeightMm = 20m };
         Assert.Throws<ZplBuildException>(() => new ZplBuilder().Build(ProductTemplate(outside), ProductRow()));
         var overText = new LabelElement { Id = "over", Type = LabelElementType.Text, LiteralText = "X", XMm = 5m, YMm = 15m, WidthMm = 10m, HeightMm = 5m, ZIndex = 9 };

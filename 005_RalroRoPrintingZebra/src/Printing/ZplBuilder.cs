@@ -650,9 +650,9 @@ public sealed class ZplBuilder : IZplBuilder
 
         if (barcodeType == BarcodeType.Gs1_128)
         {
-            // ">;" is the ZPL invocation code that starts Code 128 in subset C. GS1-128 always
-            // gets this prefix.
-            return ">;" + escaped;
+            // ">;" starts Code 128 in subset C and ">:" in subset B. ">8" then places the FNC1
+            // that marks the symbol as GS1-128.
+            return (useCode128SubsetC ? ">;" : ">:") + ">8" + escaped;
         }
 
         var isCode128 = barcodeType == BarcodeType.Code128 || barcodeType == BarcodeType.Gs1_128;
