@@ -297,7 +297,7 @@ public sealed class HardwareCalibrationTests : IDisposable
             var received = printer.Next();
             Assert.Contains("firstHomeXY=1.25,-0.5", received);
             Assert.Contains("speed=6;darkness=25;direction=R^FS", received);
-            Assert.Contains("^MD25", received);
+            Assert.Contains("~SD25", received);
             Assert.Contains("^PR6", received);
             Assert.Contains("^FWR", received);
 

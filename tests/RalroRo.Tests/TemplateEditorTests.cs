@@ -313,7 +313,7 @@ public sealed class TemplateEditorTests : IDisposable
             box = box.ReplaceElement(box.Elements.Single(x => x.Id == "barcodeBox").Clone(yMm: 8m));
             var zpl = (string)Call(main, "ApplyRuntimePrintSettings", Get<ZplBuilder>(main, "_zplBuilder").Build(box, new BoxLabelRow("1", "00346602569098154770") { ExtraFields = new Dictionary<string, string> { ["Koli"] = "00346602569098154770" } }), Call(main, "GetProfile", LabelType.Box))!;
             Assert.Contains("^PR4", zpl);
-            Assert.Contains("^MD18", zpl);
+            Assert.Contains("~SD18", zpl);
             Assert.Contains("^FD>;00346602569098154770^FS", zpl);
             Assert.Contains("LOT7", zpl);
             Assert.Contains("^FDK9^FS", zpl);

@@ -66,7 +66,7 @@ public sealed partial class MainForm : Form
             return string.Empty;
         }
 
-        var prefixes = new[] { "^PW", "^LL", "^LT", "^LH", "^LS", "^PO", "^FO", "^BY", "^BC", "^BX", "^FD", "^MD", "^PR", "^FW", "^FX JT-ZEBRA-GEOMETRY", "^FX JT-ZEBRA-FAZ204", "^FX JT-ZEBRA-FAZ205", "^FX JT-ZEBRA-FAZ207", "^FX JT-ZEBRA-FAZ208" };
+        var prefixes = new[] { "^PW", "^LL", "^LT", "^LH", "^LS", "^PO", "^FO", "^BY", "^BC", "^BX", "^FD", "~SD", "^PR", "^FW", "^FX JT-ZEBRA-GEOMETRY", "^FX JT-ZEBRA-FAZ204", "^FX JT-ZEBRA-FAZ205", "^FX JT-ZEBRA-FAZ207", "^FX JT-ZEBRA-FAZ208" };
         var lines = zpl
             .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n')

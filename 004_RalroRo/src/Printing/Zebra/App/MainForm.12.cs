@@ -224,9 +224,9 @@ public sealed partial class MainForm : Form
             direction = "N";
 
         const string runtimeCodePageMarker = "^CI28";
-        // The marker line carries the resolved values as a ^FX comment and then the ^MD darkness,
+        // The marker line carries the resolved values as a ^FX comment and then the ~SD darkness,
         // ^PR speed and ^FW direction commands that put them into effect.
-        string runtimeMarker = $"^FX JT-ZEBRA-FAZ208-RUNTIME-PROFILE={(profile is null ? "UI-ACTIVE" : GetLabelTypeDisplay(profile.LabelType) + "-SAVED-PROFILE")};speed={speed};darkness={darkness};direction={direction}^FS{Environment.NewLine}^MD{darkness}{Environment.NewLine}^PR{speed}{Environment.NewLine}^FW{direction}{Environment.NewLine}";
+        string runtimeMarker = $"^FX JT-ZEBRA-FAZ208-RUNTIME-PROFILE={(profile is null ? "UI-ACTIVE" : GetLabelTypeDisplay(profile.LabelType) + "-SAVED-PROFILE")};speed={speed};darkness={darkness};direction={direction}^FS{Environment.NewLine}~SD{darkness:00}{Environment.NewLine}^PR{speed}{Environment.NewLine}^FW{direction}{Environment.NewLine}";
         // The settings go directly after the ^CI28 line. If the built code has no ^CI28, it is
         // returned unchanged, so no speed, darkness or direction is applied. For example,
         // "^XA\n^CI28\n^FO..." becomes "^XA\n^CI28\n<marker>^FO...".
