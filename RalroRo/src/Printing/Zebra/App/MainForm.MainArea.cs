@@ -2,7 +2,7 @@ namespace RalroRo.Printing.Zebra.App;
 
 public sealed partial class MainForm : Form
 {
-    /// <summary>Controls the responsive preview layout works on (see MainForm.14.cs).</summary>
+    /// <summary>Controls the responsive preview layout works on (see MainForm.PreviewLayoutAndSpecialScope.cs).</summary>
     private sealed partial class PreviewLayoutClosure
     {
         public MainForm bgv = null!;

@@ -6,8 +6,8 @@ namespace RalroRo.Printing.Zebra.App;
 public sealed partial class MainForm : Form
 {
     /// <summary>
-    /// MainForm.14.cs and MainForm.15.cs hold the two halves of this closure; MainForm.15.cs names
-    /// the owner and the shared steps by short names, which are the members of MainForm.14.cs.
+    /// MainForm.PreviewLayoutAndSpecialScope.cs and MainForm.SpecialSetupDialogHandlers.cs hold the two halves of this closure; the handlers name
+    /// the owner and the shared steps by short names, which are the members of the other half.
     /// </summary>
     private sealed partial class SpecialSetupDialogScope
     {
