@@ -5,7 +5,7 @@ public sealed partial class MainForm : Form
     /// <summary>Controls the responsive preview layout works on (see MainForm.PreviewLayoutAndSpecialScope.cs).</summary>
     private sealed partial class PreviewLayoutClosure
     {
-        public MainForm bgv = null!;
+        public MainForm owner = null!;
         public Panel body = null!;
         public Control previewBox = null!;
     }
@@ -69,7 +69,7 @@ public sealed partial class MainForm : Form
         body.Controls.Add(previewBox);
         body.Controls.Add(_positionPanel);
 
-        var closure = new PreviewLayoutClosure { bgv = this, body = body, previewBox = previewBox };
+        var closure = new PreviewLayoutClosure { owner = this, body = body, previewBox = previewBox };
         body.SizeChanged += closure.BodyPanel_SizeChanged;
         body.Resize += closure.BodyPanel_Resize;
         body.VisibleChanged += closure.BodyPanel_VisibleChanged;

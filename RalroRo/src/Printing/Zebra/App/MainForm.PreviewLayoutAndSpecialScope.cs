@@ -41,11 +41,11 @@ namespace RalroRo.Printing.Zebra.App
 
                 // Docking is turned off so the explicit Left, Top, Width and Height below take
                 // effect instead of being overridden by the dock layout.
-                bgv._positionPanel.Dock = DockStyle.None;
-                bgv._positionPanel.Left = 6;
-                bgv._positionPanel.Width = actionWidth;
+                owner._positionPanel.Dock = DockStyle.None;
+                owner._positionPanel.Left = 6;
+                owner._positionPanel.Width = actionWidth;
 
-                bool positionVisible = bgv._positionPanel.Visible;
+                bool positionVisible = owner._positionPanel.Visible;
                 const int actionGap = 6;
                 const int positionGap = 8;
                 const int previewMaxHeight = 410;
@@ -75,15 +75,15 @@ namespace RalroRo.Printing.Zebra.App
 
                 if (positionVisible)
                 {
-                    bgv._positionPanel.Height = positionHeight;
-                    bgv._positionPanel.Top = previewBox.Bottom + positionGap;
+                    owner._positionPanel.Height = positionHeight;
+                    owner._positionPanel.Top = previewBox.Bottom + positionGap;
                 }
                 else
                 {
                     // The hidden panel still gets a Top below the preview so that showing it later
                     // starts from a consistent spot before the next layout pass.
-                    bgv._positionPanel.Height = 0;
-                    bgv._positionPanel.Top = previewBox.Bottom + positionGap;
+                    owner._positionPanel.Height = 0;
+                    owner._positionPanel.Top = previewBox.Bottom + positionGap;
                 }
             }
 
@@ -104,12 +104,12 @@ namespace RalroRo.Printing.Zebra.App
 
             internal void DesignerSurface_TemplateChanged(object? sender, LabelTemplate template)
             {
-                bgv.ApplySurfaceTemplate(template);
+                owner.ApplySurfaceTemplate(template);
             }
 
             internal void DesignerSurface_ElementSelectionChanged(object? sender, LabelElement element)
             {
-                bgv.LoadSelectedElement(element);
+                owner.LoadSelectedElement(element);
             }
         }
 

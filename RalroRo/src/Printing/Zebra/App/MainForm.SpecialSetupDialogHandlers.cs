@@ -14,7 +14,7 @@ public sealed partial class MainForm : Form
         internal void OnProfileSelected(object? sender, EventArgs e)
         {
             string? selectedName = profileCombo.SelectedItem?.ToString();
-            SpecialPrintProfile? profile = bhc._specialProfileDocument.Profiles
+            SpecialPrintProfile? profile = owner._specialProfileDocument.Profiles
                 .FirstOrDefault(x => string.Equals(x.ProfileName, selectedName, StringComparison.OrdinalIgnoreCase));
             if (profile is null)
                 return;
@@ -34,10 +34,10 @@ public sealed partial class MainForm : Form
             firstY.Value = ClampDecimal(working.ProductTemplate?.PhysicalPrintOffsetYMm ?? 0m, firstY.Minimum, firstY.Maximum);
             // A second clone is stored as the active profile so that later edits to the dialog's
             // working copy never change the active profile or the entry in the document.
-            bhc._activeSpecialProfile = CloneSpecialProfile(profile);
-            bhc.ApplySpecialProfileToCurrentUi(bhc._activeSpecialProfile, true);
-            bho();
-            bhc.Log("ÖZEL profil çağrıldı: " + profile.ProfileName);
+            owner._activeSpecialProfile = CloneSpecialProfile(profile);
+            owner.ApplySpecialProfileToCurrentUi(owner._activeSpecialProfile, true);
+            RefreshPreview();
+            owner.Log("ÖZEL profil çağrıldı: " + profile.ProfileName);
         }
 
         internal async void OnSaveProfileClick(object? sender, EventArgs e)
@@ -53,7 +53,7 @@ public sealed partial class MainForm : Form
         internal async void OnDeleteProfileClick(object? sender, EventArgs e)
         {
             string? selectedName = profileCombo.SelectedItem?.ToString();
-            SpecialPrintProfile? profile = bhc._specialProfileDocument.Profiles
+            SpecialPrintProfile? profile = owner._specialProfileDocument.Profiles
                 .FirstOrDefault(x => string.Equals(x.ProfileName, selectedName, StringComparison.OrdinalIgnoreCase));
             if (profile is null)
                 return;
@@ -61,31 +61,31 @@ public sealed partial class MainForm : Form
             if (MessageBox.Show(form, "'" + profile.ProfileName + "' profili silinsin mi?", "Profil sil", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
                 return;
 
-            bhc._specialProfileDocument.Profiles.Remove(profile);
+            owner._specialProfileDocument.Profiles.Remove(profile);
             // The active profile is cleared only when the deleted profile was the active one.
             // Otherwise the current selection stays as it is.
-            if (string.Equals(bhc._specialProfileDocument.ActiveProfileId, profile.ProfileId, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(owner._specialProfileDocument.ActiveProfileId, profile.ProfileId, StringComparison.OrdinalIgnoreCase))
             {
-                bhc._specialProfileDocument.ActiveProfileId = string.Empty;
-                bhc._activeSpecialProfile = null;
+                owner._specialProfileDocument.ActiveProfileId = string.Empty;
+                owner._activeSpecialProfile = null;
             }
 
-            await bhc._specialProfileStore.SaveDocumentAsync(bhc._specialProfileDocument, CancellationToken.None).ConfigureAwait(true);
-            bhq();
-            bho();
-            bhc.Log("ÖZEL profil silindi: " + profile.ProfileName);
+            await owner._specialProfileStore.SaveDocumentAsync(owner._specialProfileDocument, CancellationToken.None).ConfigureAwait(true);
+            RefreshProfileCombo();
+            RefreshPreview();
+            owner.Log("ÖZEL profil silindi: " + profile.ProfileName);
         }
 
         internal async void OnOriginCalibrationClick(object? sender, EventArgs e)
         {
-            await bhc.OpenPrinterOriginCalibrationAsync().ConfigureAwait(true);
+            await owner.OpenPrinterOriginCalibrationAsync().ConfigureAwait(true);
         }
 
         internal async Task SaveProfileAsync(bool forceNew)
         {
             // This pulls the current control values into the working copy before validation.
             // Without it, the name check and the saved profile would use stale values.
-            bhr();
+            ApplyUi();
             if (string.IsNullOrWhiteSpace(working.ProfileName))
             {
                 MessageBox.Show(form, "Profil adı boş olamaz.", "ÖZEL", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -97,18 +97,18 @@ public sealed partial class MainForm : Form
             // existing entry is overwritten.
             if (forceNew
                 || string.IsNullOrWhiteSpace(working.ProfileId)
-                || !bhc._specialProfileDocument.Profiles.Any(x => string.Equals(x.ProfileId, working.ProfileId, StringComparison.OrdinalIgnoreCase)))
+                || !owner._specialProfileDocument.Profiles.Any(x => string.Equals(x.ProfileId, working.ProfileId, StringComparison.OrdinalIgnoreCase)))
             {
                 // A name clash is checked case-insensitively, matching how profiles are looked up
                 // by name in the combo handlers. A new entry with a clashing name must be renamed
                 // first, and cancelling the prompt aborts the whole save.
-                if (forceNew || bhc._specialProfileDocument.Profiles.Any(x => string.Equals(x.ProfileName, working.ProfileName, StringComparison.OrdinalIgnoreCase)))
+                if (forceNew || owner._specialProfileDocument.Profiles.Any(x => string.Equals(x.ProfileName, working.ProfileName, StringComparison.OrdinalIgnoreCase)))
                 {
                     string? newName = PromptTextDialog.ShowDialog(form, "Yeni Profil", "Profil adı", working.ProfileName);
                     if (string.IsNullOrWhiteSpace(newName))
                         return;
 
-                    if (bhc._specialProfileDocument.Profiles.Any(x => string.Equals(x.ProfileName, newName.Trim(), StringComparison.OrdinalIgnoreCase)))
+                    if (owner._specialProfileDocument.Profiles.Any(x => string.Equals(x.ProfileName, newName.Trim(), StringComparison.OrdinalIgnoreCase)))
                     {
                         MessageBox.Show(form, "Bu profil adı zaten kullanılıyor.", "ÖZEL", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
@@ -121,7 +121,7 @@ public sealed partial class MainForm : Form
                 // A fresh id is always issued here, so "save as new" never shares an id with the
                 // profile it was copied from.
                 working.ProfileId = Guid.NewGuid().ToString("N");
-                bhc._specialProfileDocument.Profiles.Add(CloneSpecialProfile(working));
+                owner._specialProfileDocument.Profiles.Add(CloneSpecialProfile(working));
             }
             else
             {
@@ -130,26 +130,26 @@ public sealed partial class MainForm : Form
 
                 // The save dialog only opens when the id was found by the check above. No await or
                 // other list change happens in between, so the index is not -1 here.
-                int index = bhc._specialProfileDocument.Profiles.FindIndex(x => string.Equals(x.ProfileId, working.ProfileId, StringComparison.OrdinalIgnoreCase));
-                bhc._specialProfileDocument.Profiles[index] = CloneSpecialProfile(working);
+                int index = owner._specialProfileDocument.Profiles.FindIndex(x => string.Equals(x.ProfileId, working.ProfileId, StringComparison.OrdinalIgnoreCase));
+                owner._specialProfileDocument.Profiles[index] = CloneSpecialProfile(working);
             }
 
             // The active id is set before the document is persisted, so the saved file already
             // points at the profile just written.
-            bhc._specialProfileDocument.ActiveProfileId = working.ProfileId;
-            await bhc._specialProfileStore.SaveDocumentAsync(bhc._specialProfileDocument, CancellationToken.None).ConfigureAwait(true);
-            bhc._activeSpecialProfile = CloneSpecialProfile(working);
-            bhc._editorSettings.LastDynamicProfileName = working.ProfileName;
-            await bhc.SaveEditorSettingsAsync().ConfigureAwait(true);
-            bhc.ApplySpecialProfileToCurrentUi(bhc._activeSpecialProfile, true);
-            bhq();
-            bho();
-            bhc.Log("ÖZEL profil kaydedildi: " + working.ProfileName);
+            owner._specialProfileDocument.ActiveProfileId = working.ProfileId;
+            await owner._specialProfileStore.SaveDocumentAsync(owner._specialProfileDocument, CancellationToken.None).ConfigureAwait(true);
+            owner._activeSpecialProfile = CloneSpecialProfile(working);
+            owner._editorSettings.LastDynamicProfileName = working.ProfileName;
+            await owner.SaveEditorSettingsAsync().ConfigureAwait(true);
+            owner.ApplySpecialProfileToCurrentUi(owner._activeSpecialProfile, true);
+            RefreshProfileCombo();
+            RefreshPreview();
+            owner.Log("ÖZEL profil kaydedildi: " + working.ProfileName);
         }
 
         internal void OnBrowseProductClick(object? sender, EventArgs e)
         {
-            string path = bhc.SelectDataPath("Ürün Excel/CSV dosyasını seç");
+            string path = owner.SelectDataPath("Ürün Excel/CSV dosyasını seç");
             if (string.IsNullOrWhiteSpace(path))
                 return;
 
@@ -162,7 +162,7 @@ public sealed partial class MainForm : Form
                 // ProductContainsBox clear any stale box path, and other modes leave it unchanged.
                 if (modeDialog.SelectedMode == ExcelSourceMode.BothSeparate)
                 {
-                    string box = bhc.SelectDataPath("Koli / BOX Excel/CSV dosyasını seç");
+                    string box = owner.SelectDataPath("Koli / BOX Excel/CSV dosyasını seç");
                     if (!string.IsNullOrWhiteSpace(box))
                         boxPath.Text = box;
                 }
@@ -172,12 +172,12 @@ public sealed partial class MainForm : Form
                 }
             }
 
-            bho();
+            RefreshPreview();
         }
 
         internal void OnBrowseBoxClick(object? sender, EventArgs e)
         {
-            string path = bhc.SelectDataPath("Koli / BOX Excel/CSV dosyasını seç");
+            string path = owner.SelectDataPath("Koli / BOX Excel/CSV dosyasını seç");
             if (string.IsNullOrWhiteSpace(path))
                 return;
 
@@ -187,12 +187,12 @@ public sealed partial class MainForm : Form
                 sourceMode.SelectedIndex = ExcelSourceModeToIndex(ExcelSourceMode.BothSeparate);
             else
                 sourceMode.SelectedIndex = ExcelSourceModeToIndex(ExcelSourceMode.BoxOnly);
-            bho();
+            RefreshPreview();
         }
 
         internal void OnOutputDefinitionClick(object? sender, EventArgs e)
         {
-            bhr();
+            ApplyUi();
             List<DynamicOutputColumnMapping>? workspaceMappings = working.OutputWorkspace?.Mappings;
             // Workspace mappings win only when there is at least one. An empty or missing
             // workspace falls back to the flat OutputMappings list.
@@ -200,13 +200,13 @@ public sealed partial class MainForm : Form
             // Empty profile paths fall back to the files currently loaded in the main form.
             // Likewise, missing templates fall back to the main form's templates.
             using var outputForm = new OutputExcelForm(
-                string.IsNullOrWhiteSpace(working.ProductSourcePath) ? bhc._importResult?.DataFilePath : working.ProductSourcePath,
-                string.IsNullOrWhiteSpace(working.BoxSourcePath) ? bhc._currentBoxDataFilePath : working.BoxSourcePath,
+                string.IsNullOrWhiteSpace(working.ProductSourcePath) ? owner._importResult?.DataFilePath : working.ProductSourcePath,
+                string.IsNullOrWhiteSpace(working.BoxSourcePath) ? owner._currentBoxDataFilePath : working.BoxSourcePath,
                 working.SourceMode,
                 mappings,
-                bhc.GetTemplateElementIds(),
-                working.ProductTemplate ?? bhc._productTemplate,
-                working.BoxTemplate ?? bhc._boxTemplate,
+                owner.GetTemplateElementIds(),
+                working.ProductTemplate ?? owner._productTemplate,
+                working.BoxTemplate ?? owner._boxTemplate,
                 working.OutputWorkspace,
                 PrintTestLabelAsync,
                 Math.Max(2, working.DataStartRowNumber),
@@ -224,52 +224,52 @@ public sealed partial class MainForm : Form
             working.DataStartRowNumber = Math.Max(1, outputForm.DataStartRowNumber);
             working.OutputWorkspace.DataStartRowNumber = working.DataStartRowNumber;
             dataStartRow.Value = ClampDecimal(working.DataStartRowNumber, dataStartRow.Minimum, dataStartRow.Maximum);
-            bhc._dataStartRowNumber.Value = ClampDecimal(working.DataStartRowNumber, bhc._dataStartRowNumber.Minimum, bhc._dataStartRowNumber.Maximum);
+            owner._dataStartRowNumber.Value = ClampDecimal(working.DataStartRowNumber, owner._dataStartRowNumber.Minimum, owner._dataStartRowNumber.Maximum);
             working.LastOutputPage = "Tanıt";
-            bho();
-            bhc.Log($"ÖZEL/Çıktı/Tanıt güncellendi. Aktif alan: {working.OutputMappings.Count}");
+            RefreshPreview();
+            owner.Log($"ÖZEL/Çıktı/Tanıt güncellendi. Aktif alan: {working.OutputMappings.Count}");
         }
 
         internal async Task PrintTestLabelAsync(LabelType labelType, LabelTemplate template, ILabelRow row)
         {
-            await bhc.PrintSpecialTestLabelAsync(labelType, template, row).ConfigureAwait(true);
+            await owner.PrintSpecialTestLabelAsync(labelType, template, row).ConfigureAwait(true);
         }
 
         internal ILabelRow FirstActualRow(LabelType labelType)
         {
-            return LoadedPrintSource.FirstActual(bhc._currentJobId, bhc._importResult?.ImportedRows, labelType);
+            return LoadedPrintSource.FirstActual(owner._currentJobId, owner._importResult?.ImportedRows, labelType);
         }
 
         internal void OnInsertSpecialIntoTextClick(object? sender, EventArgs e)
         {
-            bhc.InsertSpecialCharacterIntoSelectedText(selectedSpecial.TextValue, selectedSpecial.Display);
-            bhr();
-            bho();
+            owner.InsertSpecialCharacterIntoSelectedText(selectedSpecial.TextValue, selectedSpecial.Display);
+            ApplyUi();
+            RefreshPreview();
         }
 
         internal void OnAddStandaloneSpecialClick(object? sender, EventArgs e)
         {
-            bhc.AddStandaloneSpecialCharacterElement(selectedSpecial.StandaloneValue, selectedSpecial.Display);
-            bhr();
-            bho();
+            owner.AddStandaloneSpecialCharacterElement(selectedSpecial.StandaloneValue, selectedSpecial.Display);
+            ApplyUi();
+            RefreshPreview();
         }
 
         internal void OnAssignSpecialToProductColumnClick(object? sender, EventArgs e)
         {
-            bhp(selectedSpecial, ExcelColumnTarget.Product);
-            bho();
+            AddSelectedSpecialToDataPool(selectedSpecial, ExcelColumnTarget.Product);
+            RefreshPreview();
         }
 
         internal void OnAssignSpecialToBoxColumnClick(object? sender, EventArgs e)
         {
-            bhp(selectedSpecial, ExcelColumnTarget.Box);
-            bho();
+            AddSelectedSpecialToDataPool(selectedSpecial, ExcelColumnTarget.Box);
+            RefreshPreview();
         }
 
         internal void OnAssignSpecialToBothColumnsClick(object? sender, EventArgs e)
         {
-            bhp(selectedSpecial, ExcelColumnTarget.Both);
-            bho();
+            AddSelectedSpecialToDataPool(selectedSpecial, ExcelColumnTarget.Both);
+            RefreshPreview();
         }
 
         internal void OnInsertCustomTextClick(object? sender, EventArgs e)
@@ -278,9 +278,9 @@ public sealed partial class MainForm : Form
             if (string.IsNullOrEmpty(customText.Text))
                 return;
 
-            bhc.InsertSpecialCharacterIntoSelectedText(customText.Text, "Manuel");
-            bhr();
-            bho();
+            owner.InsertSpecialCharacterIntoSelectedText(customText.Text, "Manuel");
+            ApplyUi();
+            RefreshPreview();
         }
 
         internal void OnAddStandaloneCustomTextClick(object? sender, EventArgs e)
@@ -288,9 +288,9 @@ public sealed partial class MainForm : Form
             if (string.IsNullOrEmpty(customText.Text))
                 return;
 
-            bhc.AddStandaloneSpecialCharacterElement(customText.Text, "Manuel");
-            bhr();
-            bho();
+            owner.AddStandaloneSpecialCharacterElement(customText.Text, "Manuel");
+            ApplyUi();
+            RefreshPreview();
         }
     }
 
@@ -302,7 +302,7 @@ public sealed partial class MainForm : Form
 
         internal void OnCardClick(object? sender, EventArgs e)
         {
-            dialog.bhj(item, card);
+            dialog.SelectSpecialCard(item, card);
         }
     }
 

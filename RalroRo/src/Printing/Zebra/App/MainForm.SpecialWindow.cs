@@ -6,31 +6,18 @@ namespace RalroRo.Printing.Zebra.App;
 public sealed partial class MainForm : Form
 {
     /// <summary>
-    /// MainForm.PreviewLayoutAndSpecialScope.cs and MainForm.SpecialSetupDialogHandlers.cs hold the two halves of this closure; the handlers name
-    /// the owner and the shared steps by short names, which are the members of the other half.
+    /// MainForm.PreviewLayoutAndSpecialScope.cs and MainForm.SpecialSetupDialogHandlers.cs hold the
+    /// two halves of this closure.
     /// </summary>
     private sealed partial class SpecialSetupDialogScope
     {
-        private MainForm bhc => owner;
-
-        /// <summary>Rebuilds both previews.</summary>
-        internal void bho() => RefreshPreview();
-
-        /// <summary>Reloads the profile list.</summary>
-        internal void bhq() => RefreshProfileCombo();
-
-        /// <summary>Copies the dialog fields into the working profile.</summary>
-        internal void bhr() => ApplyUi();
-
-        internal void bhp(SpecialCharacterItem? item, ExcelColumnTarget target)
+        internal void AddSelectedSpecialToDataPool(SpecialCharacterItem? item, ExcelColumnTarget target)
         {
             if (item is not null)
             {
                 AddSpecialToDataPool(item, target);
             }
         }
-
-        internal void bhj(SpecialCharacterItem item, Panel card) => SelectSpecialCard(item, card);
     }
 
     /// <summary>
