@@ -186,17 +186,17 @@ public sealed partial class MainForm : Form
                 // generated test row.
                 bool useLoadedRow = kind is CalibrationTestPrintKind.LoadedProduct or CalibrationTestPrintKind.LoadedBox;
                 ILabelRow row = useLoadedRow ? owner.LoadedCalibrationRow(kind) : CalibrationTestLabelFactory.CreateRow(kind);
-                Action restoreSource = useLoadedRow ? owner.CaptureLoadedPrintSource(row) : null;
+                Action sourceGuard = useLoadedRow ? owner.CaptureLoadedPrintSource(row) : null;
                 if (useLoadedRow)
                 {
                     LoadedPrintSource.EnsureBoundPayload(template, row);
                 }
 
-                // The ZPL is built while the loaded print source is swapped in; restoreSource must
-                // run right after Build and before the network send, so a send failure does not
-                // leave the captured source replaced. If Build throws, restore is skipped.
+                // The guard checks, right after Build and before the network send, that the loaded
+                // job and file are still the ones the row was taken from. If Build throws, the check
+                // is skipped.
                 string zpl = CalibrationZplDecorator.Apply(owner._zplBuilder.Build(template, row), profile);
-                restoreSource?.Invoke();
+                sourceGuard?.Invoke();
 
                 await owner._zebraPrinter.SendZplAsync(profile.PrinterIpAddress, profile.PrinterPort, zpl, ZebraTcpPrinterSettings.Default, default(CancellationToken)).ConfigureAwait(true);
                 // The snapshot is saved only after the send succeeds, so it reflects what the
