@@ -284,9 +284,9 @@ public static class ZplFieldDataEncoder
         int offset = 0;
         // One leading GS is dropped because "_1" is always written as the opening FNC1; two
         // leading GS throw.
-        if (text.Length > 0 && text[0] == '\u001D')
+        if (text.Length > 0 && text[0] == GroupSeparator)
         {
-            if (text.Length > 1 && text[1] == '\u001D')
+            if (text.Length > 1 && text[1] == GroupSeparator)
                 throw new InvalidOperationException("GS1 DataMatrix payload'u birden fazla başlangıç FNC1/GS işareti içeremez.");
             offset = 1;
         }

@@ -415,7 +415,7 @@ public sealed class ZplBuilder : IZplBuilder
 
         // Example: 2 dots at 203 dpi is about 0.250 mm, which is below 0.255 mm, so a warning is
         // written. 3 dots gives about 0.375 mm, which passes.
-        var moduleMm = (double)actualModuleDots * 25.4 / Math.Max(1, template.Dpi);
+        var moduleMm = actualModuleDots * 25.4 / Math.Max(1, template.Dpi);
         // The 0.000001 allowance stops floating-point rounding from flagging a module of exactly
         // 0.255 mm.
         if (encodingMode == DataMatrixEncodingMode.Gs1 && moduleMm + 0.000001 < 0.255)

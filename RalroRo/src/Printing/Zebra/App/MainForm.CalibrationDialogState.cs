@@ -76,8 +76,8 @@ public sealed partial class MainForm : Form
             {
                 // Speed and darkness come from the print profile, not the template, and are only
                 // refreshed when a profile exists for this label type.
-                owner._speedNumber.Value = ClampDecimal((decimal)profile.PrintSpeedIps, owner._speedNumber.Minimum, owner._speedNumber.Maximum);
-                owner._darknessNumber.Value = ClampDecimal((decimal)profile.Darkness, owner._darknessNumber.Minimum, owner._darknessNumber.Maximum);
+                owner._speedNumber.Value = ClampDecimal(profile.PrintSpeedIps, owner._speedNumber.Minimum, owner._speedNumber.Maximum);
+                owner._darknessNumber.Value = ClampDecimal(profile.Darkness, owner._darknessNumber.Minimum, owner._darknessNumber.Maximum);
             }
         }
 
