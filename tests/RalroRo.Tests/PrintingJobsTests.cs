@@ -91,13 +91,19 @@ public sealed class PrintingJobsTests : IDisposable
             window.Answer = _ => DialogResult.Yes;
             Load(window, good);
             Assert.Equal(PrintLabelStatus.Suspect, States(job).Values.Single(x => x.PrintOrder == 2).Status);
+
+            // Cancel keeps the job the grid shows: its plan, id and states.
+            var badJob = Load(window, bad);
+            Assert.Equal("P", Kinds(window));
+            window.Answer = _ => DialogResult.Cancel;
+            Assert.Equal(badJob, Load(window, good));
+            Assert.Equal("P", Kinds(window));
+            Assert.DoesNotContain(window.Get<Dictionary<string, PrintStateRecord>>("_printStates").Values, x => x.Status == PrintLabelStatus.Suspect);
+
             window.Answer = _ => DialogResult.No;
             Load(window, good);
             Assert.All(States(job).Values, x => Assert.Equal(PrintLabelStatus.Ready, x.Status));
-            Assert.Equal(2, window.Dialogs.Count(x => x.Contains("Mevcut Yazdırma Durumu Bulundu")));
-
-            Load(window, bad);
-            Assert.Equal("P", Kinds(window));
+            Assert.Equal(3, window.Dialogs.Count(x => x.Contains("Mevcut Yazdırma Durumu Bulundu")));
         });
     }
 

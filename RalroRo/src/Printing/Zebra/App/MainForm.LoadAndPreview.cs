@@ -341,6 +341,8 @@ public sealed partial class MainForm : Form
             // A recovered job keeps the paths and name of the file first loaded, not its cached copy's.
             if (recoverySnapshot is not null)
                 result = result with { OriginalFilePath = recoverySnapshot.OriginalFilePath, DataFilePath = recoverySnapshot.DataFilePath };
+            // The shown job, kept so a cancelled prompt can put it back.
+            var previousJob = (ImportResult: _importResult, JobId: _currentJobId, PrintStates: _printStates.ToList());
             _importResult = result;
             // A recovered snapshot keeps its own job id so saved print states reattach; a fresh
             // load derives the id from file path, size and write time, so editing or touching the
@@ -371,7 +373,13 @@ public sealed partial class MainForm : Form
                 {
                     Log("Dosya yükleme iptal edildi: mevcut yazdırma durumuna kullanıcı karar vermedi.");
                     // Cancel returns before the grid, snapshot and recent-files list are touched,
-                    // but the import result, job id and loaded print states set above remain.
+                    // and puts back the import result, job id and print states of the shown job.
+                    (_importResult, _currentJobId) = (previousJob.ImportResult, previousJob.JobId);
+                    _printStates.Clear();
+                    foreach (var pair in previousJob.PrintStates)
+                    {
+                        _printStates[pair.Key] = pair.Value;
+                    }
                     return;
                 }
 
